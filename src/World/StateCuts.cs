@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using MapExpansions.Lifecycle;
+using UnityEngine;
+
+namespace MapExpansions.World;
+
+internal static class StateCuts
+{
+    private static readonly HashSet<nint> RenderersInUse = [];
+    /// <summary>
+    /// Keyed by native pointer. CollidersInUse holds every box a lease recorded, and CutOff holds
+    /// only those that were enabled when cut, so HoldsOff is true just for boxes this class
+    /// switched off.
+    /// </summary>
+    private static readonly HashSet<nint> CollidersInUse = [];
+    private static readonly HashSet<nint> CutOff = [];
+
+    internal static bool HoldsOff(nint collider) => CutOff.Contains(collider);
+    internal static bool HoldsRendererOff(nint renderer) => RenderersInUse.Contains(renderer);
+    // Collider parents can carry scale, and a parented slab would multiply it in.
+    private static GameObject IndependentFrame(BuiltExpansion owner, Transform source, string name)
+    {
+        var frame = new GameObject(name) { layer = source.gameObject.layer };
+        frame.transform.SetParent(owner.Root.transform, false);
+        frame.transform.SetPositionAndRotation(source.position, source.rotation);
+        frame.transform.localScale = source.lossyScale;
+        return frame;
+    }
+
+    private static bool Overlap(BoxCollider source, Bounds area, out Vector3 lo, out Vector3 hi)
+    {
+        var local = source.transform;
+        // The area's eight world corners go into the box's local space, and their bounding box is
+        // clipped to the box's own extents. Example: a box centred at the origin with size
+        // (4,2,4), against an area spanning local x 1 to 3, gives lo.x 1 and hi.x 2.
+        var corners = new Vector3[8];
+        for (int mask = 0; mask < 8; mask++)
+        {
+            corners[mask] = local.InverseTransformPoint(new Vector3(
+                (mask & 1) == 0 ? area.min.x : area.max.x,
+                (mask & 2) == 0 ? area.min.y : area.max.y,
+                (mask & 4) == 0 ? area.min.z : area.max.z));
+        }
+
+        var cardinal = new Bounds(corners[0], Vector3.zero);
+        for (int i = 1; i < 8; i++) cardinal.Encapsulate(corners[i]);
+
+        var a = source.center - source.size * 0.5f;
+        var b = source.center + source.size * 0.5f;
+        lo = Vector3.Max(a, cardinal.min);
+        hi = Vector3.Min(b, cardinal.max);
+        // Every axis needs more than 1e-4 of overlap, so a box that only touches the area counts
+        // as outside.
+        return hi.x - lo.x > 1e-4f && hi.y - lo.y > 1e-4f && hi.z - lo.z > 1e-4f;
+    }
+
+    // False when the box does not reach the cut area.
+    private static bool SubtractBox(BoxCollider source, Bounds area, Lease lease)
+    {
+        var t = source.transform;
+
+        void Slab(Vector3 a, Vector3 z)
+        {
+            var size = z - a;
+            if (size.x <= 1e-4f || size.y <= 1e-4f || size.z <= 1e-4f) return;
+            // The child collider: its scale may not touch the slab's sizes.
+            var go = IndependentFrame(lease.Owner, t, "MapExpansions state cut slab");
+            // Listed in the lease before the collider is set up, so disposal destroys the slab
+            // even if a later step throws.
+            lease.Objects.Add(go);
+            var nc = go.AddComponent<BoxCollider>();
+            // Example: a=(0,0,0) and z=(2,1,4) give centre (1,0.5,2) and size (2,1,4) in the box's
+            // local units.
+            nc.center = (a + z) * 0.5f;
+            nc.size = size;
+            nc.sharedMaterial = source.sharedMaterial;
+            nc.contactOffset = source.contactOffset;
+        }
+
+        var min = source.center - source.size * 0.5f;
+        var max = source.center + source.size * 0.5f;
+        // The overlap test runs before the rotation check, so a rotated box away from the area is
+        // left alone instead of throwing.
+        if (!Overlap(source, area, out var lo, out var hi))
+            return false;
+        // Slabs are cut along the box's local axes, which only line up with the
+        // area's world axes when the box is cardinally rotated.
+        foreach (var axis in new[] { t.right, t.up, t.forward })
+        {
+            // Each axis is a unit vector, so a largest component near 1 means it lies along a
+            // world axis. A 45° turn gives about 0.707 and throws.
+            var m = Mathf.Max(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
+            if (m < 1 - 1e-4f)
+                throw new System.InvalidOperationException(
+                    $"state cut box '{MeshCarver.Path(t)}' is not cardinally rotated and lies in the cut area");
+        }
+
+        // Removal restores main-world collider state. Recording a box that does
+        // not overlap the area would make disposal undo an object this pack never
+        // moved: the lease owns state changes, not neighbouring authored boxes.
+        lease.Colliders.Add((source, source.enabled, null, false));
+        CollidersInUse.Add(source.Pointer);
+        if (source.enabled) StateCuts.CutOff.Add(source.Pointer);
+
+        foreach (var box in BoxDifference.Subtract(
+            new BoxDifference.Box(min.x, min.y, min.z, max.x, max.y, max.z),
+            new BoxDifference.Box(lo.x, lo.y, lo.z, hi.x, hi.y, hi.z)))
+        {
+            Slab(new Vector3(box.MinX, box.MinY, box.MinZ),
+                 new Vector3(box.MaxX, box.MaxY, box.MaxZ));
+        }
+        // Disabled only once its replacement slabs exist.
+        source.enabled = false;
+        return true;
+    }
+
+    // Clears the indexes without restoring any objects.
+    internal static void Reset()
+    {
+        RenderersInUse.Clear();
+        CollidersInUse.Clear();
+        CutOff.Clear();
+    }
+
+    internal sealed class Lease : IDisposable
+    {
+        internal readonly List<(Renderer Renderer, bool WasEnabled)> Renderers = [];
+        internal readonly List<(Collider Collider, bool WasEnabled, Mesh SharedMesh, bool Convex)> Colliders = [];
+        internal readonly List<GameObject> Objects = [];
+        internal readonly List<UnityEngine.Object> Assets = [];
+        internal readonly List<Action> Undo = [];
+
+        internal BuiltExpansion Owner;
+        internal string Signature;
+
+        public void Dispose()
+        {
+            foreach (var undo in Undo)
+            {
+                // Each undo runs on its own, so one failure does not stop the rest.
+                try { undo(); }
+                catch (Exception e) { Core.Log.Warning("state cut: taking a replacement out of its LOD group failed: " + e.Message); }
+            }
+            Undo.Clear();
+
+            foreach (var go in Objects)
+                if (go != null) { go.SetActive(false); UnityEngine.Object.Destroy(go); }
+            Objects.Clear();
+            foreach (var (renderer, wasEnabled) in Renderers)
+                if (renderer != null) { renderer.enabled = wasEnabled; RenderersInUse.Remove(renderer.Pointer); }
+            Renderers.Clear();
+            foreach (var (collider, wasEnabled, sharedMesh, convex) in Colliders)
+            {
+                if (collider == null) continue;
+                // The pointer outlives the UnityEngine handle: a leftover pointer
+                // lets a new collider read as disabled, or Unity may hand that
+                // address to another component.
+                if (collider.TryCast<MeshCollider>() is { } mc) { mc.sharedMesh = sharedMesh; mc.convex = convex; }
+                collider.enabled = wasEnabled;
+                CollidersInUse.Remove(collider.Pointer); CutOff.Remove(collider.Pointer);
+            }
+            Colliders.Clear();
+            foreach (var asset in Assets)
+                if (asset != null) { Owner.Owned.Remove(asset); UnityEngine.Object.Destroy(asset); }
+            Assets.Clear();
+            // Pushes transform changes to the physics engine so queries later in the same frame
+            // see the restored state.
+            Physics.SyncTransforms();
+        }
+    }
+}
