@@ -258,7 +258,7 @@ internal static class WorldStates
             if (!ObjectRules.CanRevert(rule.Effect) &&
                 rule.Effect is not (ObjectEffect.Cut or ObjectEffect.CutCollision or ObjectEffect.ClearDetails or ObjectEffect.Paint))
                 errors.Add($"state '{state.Id}' uses irreversible rule {rule.Effect}");
-            if (rule.Side != ExpansionWorldSide.Main)
+            if (rule.Side != WorldSide.Main)
                 errors.Add($"state '{state.Id}' rule must select the main world");
             // This assigns Key on the rule itself. A rule without an id gets its made id, and logs
             // and repeat checks use that key.
@@ -276,7 +276,7 @@ internal static class WorldStates
             // A state copy is therefore always either visual-only or built without a prefab.
             if (!string.IsNullOrEmpty(copy.Prefab))
                 errors.Add($"state '{state.Id}' prefabs require a network lifecycle and cannot be switched locally");
-            if (copy.TemplateSide != ExpansionWorldSide.Main)
+            if (copy.TemplateSide != WorldSide.Main)
                 errors.Add($"state '{state.Id}' copy must use the main world");
         }
         var moveIds = new HashSet<string>(StringComparer.Ordinal);

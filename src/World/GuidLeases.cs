@@ -25,4 +25,34 @@ internal static class GuidLeases
         GUIDManager.DeregisterObject(owner.Cast<IGUIDRegisterable>());
         Core.Log.Warning($"property guid: {what} {guid} was held by a destroyed object; the stale entry is removed");
     }
+
+    /// <summary>
+    /// Gives back the GUID the object holds, so a later RequireFree for it passes; only while the
+    /// registration is still this object's. Never throws.
+    /// </summary>
+    internal static void Release(Component owner, string what)
+    {
+        // "is null" again, so the wrapper of an object Unity already destroyed still gives its GUID back.
+        if (owner is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var registerable = owner.Cast<IGUIDRegisterable>();
+            var guid = registerable.GUID;
+            if (!GUIDManager.IsGUIDAlreadyRegistered(guid) || GUIDManager.GetObject<Component>(guid)?.Pointer != owner.Pointer)
+            {
+                return;
+            }
+
+            GUIDManager.DeregisterObject(registerable);
+            Core.Log.Msg($"property guid: {what} gives back {guid}");
+        }
+        catch (Exception e)
+        {
+            Core.Log.Warning($"property guid: {what} could not give back its GUID: {e.Message}");
+        }
+    }
 }

@@ -1,10 +1,11 @@
 using MelonLoader;
 using UnityEngine;
-using Il2Cpp = Il2CppScheduleOne.Heatmap;
+using Object = UnityEngine.Object;
 using Il2CppTiles = Il2CppScheduleOne.Tiles;
 
 namespace MapExpansions.World
 {
+    using Il2Cpp = Il2CppScheduleOne.Heatmap;
     /// <summary>
     /// The property heatmap keeps a per-region mask of the tiles a property's grids held when it was
     /// laid out. A tile laid afterwards lies outside the mask and stays uncoloured.

@@ -552,10 +552,10 @@ internal static class MainCopies
             Parts.Add(part);
         }
 
-        // When the copy's root is its only network object, the root itself was moved under the
+        // When the copy's root is its outermost network object, the root itself was moved under the
         // templates and registered. There is then no local copy, and it never joins the Copies
         // holder. Only in this case does the part carry the copy's obstacle setting.
-        if (partsNetworked.Length == 1 && networked.Count == 1 && networked[0].gameObject == go)
+        if (networked.Count == 1 && networked[0].gameObject == go)
         {
             Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}' is networked as a whole");
             if (built.Parts.Count == 1)
@@ -624,7 +624,7 @@ internal static class MainCopies
         var workMove = move * Matrix4x4.TRS(pose.position, pose.rotation, pose.localScale);
         // Fresh with an identity ToMain: settling this part stops after doors and obstacle and
         // only reports where it stands.
-        var part = new Part { Key = $"prefab:{b.Id}/{KeyOf(owner)}/{d.Id}", Template = prefab,
+        var part = new Part { Key = $"prefab:{b.Id}/{KeyOf(owner)}/{d.Id}", Expansion = b.Id, Owner = owner, CopyId = d.Id, Template = prefab,
             Position = workMove.GetColumn(3), Rotation = workMove.rotation, Scale = workMove.lossyScale,
             ToMain = Matrix4x4.identity, Fresh = true, ObstacleOf = d };
         var built = new Built { Def = d, Move = move };
@@ -658,7 +658,7 @@ internal static class MainCopies
             }
             // A cube drawn in the given material, without a collider of its own.
             go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            Object.Destroy(go.GetComponent<Collider>());
+            Object.DestroyImmediate(go.GetComponent<Collider>());
             go.layer = copy.gameObject.layer;
             go.GetComponent<MeshRenderer>().sharedMaterial = material;
             if (box.TileMetres > 0)

@@ -175,7 +175,7 @@ internal static class Obstacles
         from = "colliders";
         foreach (var collider in root.GetComponentsInChildren<Collider>(true))
         {
-            if (collider == null || collider.isTrigger || !collider.enabled ||
+            if (collider == null || collider.isTrigger || !collider.enabled || !collider.gameObject.activeInHierarchy ||
                 collider.TryCast<TerrainCollider>() != null)
             {
                 continue;
@@ -207,7 +207,7 @@ internal static class Obstacles
             from = "renderers";
             foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer == null || !renderer.enabled)
+                if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy)
                 {
                     continue;
                 }

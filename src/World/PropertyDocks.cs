@@ -1,7 +1,6 @@
 using Il2CppFishNet;
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.DevUtilities;
-using MapExpansions.Content;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -53,6 +52,23 @@ internal sealed class PropertyDockLease
         GuidLeases.Release(Dock, $"dock {Index}");
         GuidLeases.Release(Parking, $"dock {Index} parking");
     }
+
+    /// <summary>
+    /// Takes the dock out of the property's slots, gives its guids back and destroys its root. A retry after a
+    /// throw skips what is already undone.
+    /// </summary>
+    internal void Remove()
+    {
+        if (Attached)
+        {
+            // Matched by native pointer; other slots, null ones too, keep their place.
+            Property.LoadingDocks = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<LoadingDock>(Property.LoadingDocks.Where(d => d is null || d.Pointer != Dock.Pointer).ToArray());
+            Attached = false;
+        }
+        ReleaseGuids();
+        if (Root != null) { Root.SetActive(false); UnityEngine.Object.Destroy(Root); }
+        Core.Log.Msg($"property dock: '{Property.PropertyCode}' dock {Index} removed");
+    }
 }
 
 /// <summary>
@@ -87,6 +103,72 @@ internal static class PropertyDocks
     /// the origin with yaw 0 is treated as having none.
     /// </summary>
     internal static bool HasPlacement(PropertyDockDefinition def) => def.At.Position != Vector3.zero || def.At.Yaw != 0;
+
+    /// <summary>
+    /// Copies the template property's dock with its parking lot, places it at the definition's point and puts it
+    /// into the property's next free slot, which must be the definition's permanent index. A throw takes the
+    /// partial dock back out first.
+    /// </summary>
+    internal static PropertyDockLease Add(string expansion, PropertyExtensionDefinition ext, PropertyDockDefinition def, Il2CppScheduleOne.Property.Property prop)
+    {
+        var label = ext.Id + "/" + def.Id;
+        if (!HasPlacement(def)) { throw new InvalidOperationException($"property dock: '{label}' has no placement (At) yet"); }
+        var template = UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>(true).FirstOrDefault(p => p != null && p.PropertyCode == def.TemplatePropertyCode);
+        var source = template?.LoadingDocks != null && def.TemplateDockIndex < template.LoadingDocks.Length ? template.LoadingDocks[def.TemplateDockIndex] : null;
+        if (source == null) { throw new InvalidOperationException($"property dock: '{label}' template property '{def.TemplatePropertyCode}' has no dock {def.TemplateDockIndex}"); }
+        // Deliveries name docks by slot, so a dock only ever goes on the end, at its permanent index.
+        var docks = prop.LoadingDocks?.ToArray() ?? Array.Empty<LoadingDock>();
+        if (def.Index != docks.Length) { throw new InvalidOperationException($"property dock: '{label}' slot {def.Index} is not the next free slot of '{prop.PropertyCode}' ({docks.Length})"); }
+        var dockGuid = new Il2CppSystem.Guid(Places.StableGuid(expansion, "dock", label).ToString());
+        var parkingGuid = new Il2CppSystem.Guid(Places.StableGuid(expansion, "dock-parking", label).ToString());
+        GuidLeases.RequireFree(dockGuid, $"dock '{label}'");
+        GuidLeases.RequireFree(parkingGuid, $"dock '{label}' parking");
+        var lease = new PropertyDockLease { Property = prop, Index = def.Index };
+        // Cloned below an inactive holder, so the copy's Awake runs only once its own guids are set and not
+        // with the template's.
+        var holder = new GameObject("MapExpansions.DockHolder");
+        holder.SetActive(false);
+        try
+        {
+            lease.Root = UnityEngine.Object.Instantiate(source.gameObject, holder.transform);
+            lease.Root.name = $"MapExpansions.{expansion}.{label}.Dock";
+            lease.Dock = lease.Root.GetComponent<LoadingDock>();
+            lease.Parking = lease.Root.GetComponentInChildren<Il2CppScheduleOne.Map.ParkingLot>(true);
+            if (lease.Parking == null) { throw new InvalidOperationException($"property dock: '{label}' template dock has no parking lot below it"); }
+            lease.Dock.BakedGUID = dockGuid.ToString();
+            lease.Parking.BakedGUID = parkingGuid.ToString();
+            lease.Root.transform.SetPositionAndRotation(def.At.Position, Quaternion.Euler(0, def.At.Yaw, 0));
+            OverridePoint(lease.Parking.EntryPoint, def.Entry);
+            OverridePoint(lease.Parking.ExitPoint, def.Exit);
+            OverridePoint(lease.Parking.HiddenVehicleAccessPoint, def.HiddenVehicleAccess);
+            FitMarkingsToGround(lease.Root, label);
+            lease.Root.transform.SetParent(prop.transform, true);
+            prop.LoadingDocks = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<LoadingDock>(docks.Append(lease.Dock).ToArray());
+            lease.Attached = true;
+        }
+        catch { lease.Remove(); throw; }
+        finally { UnityEngine.Object.Destroy(holder); }
+        Core.Log.Msg($"property dock: '{label}' copied from '{def.TemplatePropertyCode}' dock {def.TemplateDockIndex} into '{prop.PropertyCode}' slot {def.Index} at {def.At.Position}");
+        return lease;
+    }
+
+    /// <summary>
+    /// Throws, before anything changes, when removing exactly these docks would leave a dock of the same
+    /// property in a higher slot than a removed one.
+    /// </summary>
+    internal static void CheckRemovalOrder(IEnumerable<PropertyDockLease> docks)
+    {
+        var leaving = docks.Where(d => d.Attached && d.Property != null).ToList();
+        foreach (var d in leaving)
+        {
+            var slots = d.Property.LoadingDocks;
+            for (var i = d.Index + 1; slots != null && i < slots.Length; i++)
+            {
+                if (slots[i] is null || leaving.Any(l => l.Dock is not null && l.Dock.Pointer == slots[i].Pointer)) { continue; }
+                throw new InvalidOperationException($"property '{d.Property.PropertyCode}' dock {d.Index} cannot go while dock {i} above it stays");
+            }
+        }
+    }
 
     /// <summary>
     /// Deepens each downward decal of a cloned marking so its projection box reaches the

@@ -13,8 +13,6 @@ using Il2CppScheduleOne.Persistence.Datas;
 using Il2CppScheduleOne.Persistence.Loaders;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Tiles;
-using MapExpansions.Content;
-using MapExpansions.Placement;
 using UnityEngine;
 
 namespace MapExpansions.World;
@@ -162,6 +160,122 @@ internal sealed class PropertyExtensionLease : IDisposable
 
 internal static class PropertyExtensions
 {
+    /// <summary>
+    /// Extends the game property the definition names: tiles on its grid at GridIndex, or on a grid of its own
+    /// when GridOrigin is given, surfaces, bounds, docks and fixtures. A throw takes the partial extension back
+    /// out before the error leaves.
+    /// </summary>
+    internal static PropertyExtensionLease Apply(string expansion, PropertyExtensionDefinition ext)
+    {
+        var prop = UnityEngine.Object.FindObjectsOfType<Property>(true).FirstOrDefault(p => p != null && p.PropertyCode == ext.PropertyCode)
+            ?? throw new InvalidOperationException($"property extension '{ext.Id}': no property '{ext.PropertyCode}'");
+        var lease = new PropertyExtensionLease { Property = prop, ExtensionId = ext.Id, Signature = Lifecycle.WorldStateSignatures.Of(ext), CarrierCopies = Lifecycle.WorldStateSignatures.Carriers(ext) };
+        try
+        {
+            if (prop.Grids == null || ext.GridIndex >= prop.Grids.Count) { throw new InvalidOperationException($"property '{prop.PropertyCode}' has no grid {ext.GridIndex}"); }
+            var grid = prop.Grids[ext.GridIndex];
+            if (ext.GridOrigin.HasValue)
+            {
+                grid = lease.OwnGrid = CreateGrid(expansion, ext, prop, grid);
+                prop.Grids.Add(grid);
+                grid.gameObject.SetActive(true);
+            }
+            var laid = new List<(int, int)>();
+            foreach (var c in ext.Tiles)
+            {
+                if (grid.GetTile(new Coordinate(c.X, c.Y)) != null) { throw new InvalidOperationException($"property '{prop.PropertyCode}' grid '{grid.name}' already has tile {c.X},{c.Y}"); }
+                var go = new GameObject($"MapExpansions.{expansion}.{ext.Id}.Tile.{c.X}.{c.Y}");
+                go.layer = grid.gameObject.layer;
+                go.transform.SetParent(grid.transform, false);
+                // Tile (x,y) lies at grid-local (x, 0, y) times the tile size.
+                go.transform.localPosition = new Vector3(c.X * Grid.TileSize, 0f, c.Y * Grid.TileSize);
+                var tile = go.AddComponent<Tile>();
+                lease.Tiles.Add((grid, tile));
+                tile.x = c.X;
+                tile.y = c.Y;
+                tile.OwnerGrid = grid;
+                grid.RegisterTile(tile);
+                grid._coordinateToTile[new Coordinate(c.X, c.Y)] = tile;
+                grid.SetGridSize();
+                laid.Add((c.X, c.Y));
+            }
+            if (lease.OwnGrid != null) { HeatmapTiles.Relayout(prop, "'" + ext.Id + "' added its own grid"); }
+            else { HeatmapTiles.Set(prop, grid, laid, true); }
+            foreach (var s in ext.Surfaces) { AddSurface(expansion, ext, s, prop, lease); }
+            foreach (var bounds in ext.Bounds)
+            {
+                // Below the bounding box, where the audio zones' child search finds it; a trigger, so it walls
+                // nothing in.
+                var parent = prop.BoundingBox != null ? prop.BoundingBox.transform : prop.transform;
+                var go = new GameObject($"MapExpansions.{expansion}.{ext.Id}.Bounds.{lease.Boxes.Count}");
+                go.transform.position = bounds.center;
+                go.transform.SetParent(parent, true);
+                go.layer = parent.gameObject.layer;
+                var box = go.AddComponent<BoxCollider>();
+                lease.Boxes.Add(box);
+                box.isTrigger = true;
+                box.size = bounds.size;
+            }
+            if (lease.Boxes.Count > 0)
+            {
+                prop.propertyBoundsColliders = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<BoxCollider>((prop.propertyBoundsColliders?.AsEnumerable() ?? Array.Empty<BoxCollider>()).Concat(lease.Boxes).ToArray());
+                RefreshAudioZones(prop, null, "'" + ext.Id + "' added its bounds");
+            }
+            foreach (var d in ext.Docks) { lease.Docks.Add(PropertyDocks.Add(expansion, ext, d, prop)); }
+            foreach (var f in ext.Fixtures) { PropertyFixtures.Register(expansion, ext, f, prop, grid, lease.Fixtures); }
+        }
+        catch (Exception e)
+        {
+            try { lease.Dispose(); }
+            catch (Exception undo) { Core.Log.Error($"property extension: '{ext.Id}' failed ({e.Message}) and could not be taken back out: {undo}"); }
+            throw;
+        }
+        Core.Log.Msg($"property extension: '{ext.Id}' on '{prop.PropertyCode}': {lease.Tiles.Count} tiles{(lease.OwnGrid != null ? " on its own grid" : "")}, {lease.Surfaces.Count} surfaces, {lease.Boxes.Count} bounds, {lease.Docks.Count} docks, {lease.Fixtures.Count} fixtures");
+        return lease;
+    }
+
+    /// <summary>
+    /// A standalone surface gets a root of its own with a box over its bounds; a copy-bound one goes onto the
+    /// named box of the standing copy. Either way under a stable guid.
+    /// </summary>
+    private static void AddSurface(string expansion, PropertyExtensionDefinition ext, PropertySurfaceDefinition def, Property prop, PropertyExtensionLease lease)
+    {
+        var guid = new Il2CppSystem.Guid(Places.StableGuid(expansion, "surface", ext.Id + "/" + def.Id).ToString());
+        GuidLeases.RequireFree(guid, "surface '" + def.Id + "'");
+        var kind = Enum.Parse<Surface.ESurfaceType>(def.SurfaceType.ToString());
+        var faces = new Il2CppSystem.Collections.Generic.List<Surface.EFace>();
+        foreach (var face in def.ValidFaces) { faces.Add(Enum.Parse<Surface.EFace>(face.ToString())); }
+        var ownRoot = string.IsNullOrEmpty(def.CopyId);
+        GameObject target;
+        if (ownRoot)
+        {
+            target = new GameObject($"MapExpansions.{expansion}.{ext.Id}.Surface.{def.Id}");
+            target.transform.position = def.Bounds.center;
+            target.transform.SetParent(prop.transform, true);
+        }
+        else
+        {
+            // The copy standing last wins, so a state copy shadows a definition copy of the same id.
+            var placed = MainCopies.All.LastOrDefault(p => p.Expansion?.Id == expansion && p.Built.Def.Id == def.CopyId && p.Built.Local != null)
+                ?? throw new InvalidOperationException($"surface '{def.Id}': copy '{def.CopyId}' does not stand");
+            var box = placed.Built.Def.Boxes.FirstOrDefault(b => (b.Id ?? "") == (def.BoxId ?? ""));
+            var t = box == null ? null : placed.Built.Local.transform.Find(MainCopies.BoxName(box));
+            target = t != null ? t.gameObject : throw new InvalidOperationException($"surface '{def.Id}': copy '{def.CopyId}' has no box '{def.BoxId}'");
+        }
+        if (ownRoot) { target.AddComponent<BoxCollider>().size = def.Bounds.size; }
+        // Added while the object is inactive, so the Surface's Awake does not run until its guid and property
+        // are set.
+        var active = target.activeSelf;
+        target.SetActive(false);
+        var surface = target.AddComponent<Surface>();
+        lease.Surfaces.Add((surface, ownRoot));
+        surface.SurfaceType = kind;
+        surface.ValidFaces = faces;
+        surface.ParentProperty = prop;
+        surface.BakedGUID = guid.ToString();
+        target.SetActive(active);
+    }
+
     /// <summary>
     /// Rebuilds the collider cache of the audio zone volumes above the property's bounding box
     /// from their live children, leaving out the colliders that are about to be removed.

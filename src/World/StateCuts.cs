@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MapExpansions.Connections;
 using MapExpansions.Lifecycle;
 using UnityEngine;
 
@@ -112,6 +113,139 @@ internal static class StateCuts
         }
         // Disabled only once its replacement slabs exist.
         source.enabled = false;
+        return true;
+    }
+
+    /// <summary>
+    /// Cuts the rule's area out of the main-world objects it selects: box colliders become slabs around
+    /// the area and mesh colliders get a carved mesh; with Cut, renderers are drawn by a carved patch in
+    /// their place. Triggers, colliders another lease holds and colliders off in vanilla (off and in no
+    /// collider group) are left alone. Every collider taken goes into detachedKeepAlive, so its
+    /// collider group cannot switch it back on. A throw hands back what was already cut.
+    /// </summary>
+    internal static Lease Apply(BuiltExpansion owner, SceneIndex index, ObjectRule rule, HashSet<nint> detachedKeepAlive)
+    {
+        var what = $"'{owner.Id}' cut '{rule.Key}'";
+        var main = index?.Of(WorldSide.Main, owner) ?? throw new InvalidOperationException($"{what}: cutting needs a main-world index");
+        var area = rule.Area;
+        var boxes = new[] { new OrientedBox(area.center, Quaternion.identity, area.extents) };
+        var grouped = ColliderKeepAlive.GroupMembers();
+        var lease = new Lease { Owner = owner };
+        int slabbed = 0, carved = 0, patched = 0;
+        try
+        {
+            foreach (var collider in main.Colliders)
+            {
+                if (collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy || CollidersInUse.Contains(collider.Pointer) ||
+                    (!collider.enabled && !grouped.Contains(collider.Pointer)) || !ObjectRules.Selected(collider.transform, rule)) continue;
+                if (collider.TryCast<BoxCollider>() is { } box) { if (!SubtractBox(box, area, lease)) continue; slabbed++; }
+                else if (collider.TryCast<MeshCollider>() is { } mesh && mesh.sharedMesh != null) { if (!CarveCollider(mesh, boxes, lease)) continue; carved++; }
+                else continue;
+                detachedKeepAlive.Add(collider.Pointer);
+            }
+            if (rule.Effect == ObjectEffect.Cut)
+                foreach (var renderer in main.Renderers)
+                {
+                    var source = renderer == null ? null : renderer.TryCast<MeshRenderer>();
+                    if (source == null || !source.enabled || !source.gameObject.activeInHierarchy || RenderersInUse.Contains(source.Pointer) ||
+                        !source.bounds.Intersects(area) || !ObjectRules.Selected(source.transform, rule)) continue;
+                    if (Patch(source, boxes, lease)) patched++;
+                }
+        }
+        catch
+        {
+            lease.Dispose();
+            throw;
+        }
+        Core.Log.Msg($"state cut: {what} {rule.Effect} over {area.min}..{area.max}: {slabbed} boxes into slabs, {carved} mesh colliders carved, {patched} renderers patched");
+        return lease;
+    }
+
+    // The triangles of a mesh's first submeshes in world space, less the boxes; touched counts those reaching into them.
+    private static MeshPatch Carve(Mesh mesh, Transform t, OrientedBox[] boxes, int submeshes, out int touched)
+    {
+        var patch = new MeshPatch(boxes, submeshes);
+        var v = mesh.vertices; var n = mesh.normals; var uv = mesh.uv; var uv2 = mesh.uv2; var colors = mesh.colors;
+        patch.HasUv2 = uv2.Length == v.Length; patch.HasColors = colors.Length == v.Length;
+        var world = new MeshPatch.V[v.Length];
+        for (int i = 0; i < v.Length; i++)
+            world[i] = new MeshPatch.V(t.TransformPoint(v[i]), i < n.Length ? t.TransformDirection(n[i]) : Vector3.up,
+                i < uv.Length ? uv[i] : Vector2.zero, patch.HasUv2 ? uv2[i] : Vector2.zero, patch.HasColors ? colors[i] : Color.white);
+        touched = 0;
+        for (int s = 0; s < submeshes; s++)
+        {
+            var tris = mesh.GetTriangles(s);
+            for (int k = 0; k + 2 < tris.Length; k += 3)
+            {
+                MeshPatch.V a = world[tris[k]], b = world[tris[k + 1]], c = world[tris[k + 2]];
+                if (boxes[0].Intersects(a.P, b.P, c.P)) touched++;
+                patch.Add(s, a, b, c);
+            }
+        }
+        return patch;
+    }
+
+    // A carved patch drawn in the renderer's place, which is switched off; false when the area misses its triangles.
+    private static bool Patch(MeshRenderer source, OrientedBox[] boxes, Lease lease)
+    {
+        var name = "MapExpansions state cut " + source.name;
+        // A batched renderer draws from the scene's combined mesh, so its own part is taken out first.
+        var batched = source.isPartOfStaticBatch;
+        var mesh = batched ? MeshCarver.BuildForward(source, name) : source.GetComponent<MeshFilter>()?.sharedMesh;
+        if (mesh == null) return false;
+        try
+        {
+            var materials = source.sharedMaterials;
+            var used = new Material[Math.Min(materials.Length, mesh.subMeshCount)];
+            for (int i = 0; i < used.Length; i++) used[i] = materials[i];
+            var patch = Carve(mesh, source.transform, boxes, used.Length, out var touched);
+            if (touched == 0) return false;
+            if (patch.Capped) Core.Log.Warning($"state cut: '{MeshCarver.Path(source.transform)}' has more triangles than a patch keeps; part of it is not drawn");
+            var teardown = lease.Owner.OnTeardown;
+            var before = teardown.Count;
+            var made = patch.Build(source, used, lease.Owner, name);
+            if (made != null)
+            {
+                lease.Objects.Add(made.gameObject);
+                lease.Assets.Add(made.GetComponent<MeshFilter>().sharedMesh);
+                // Build files the LOD-group undo with the expansion's teardown; it goes with the cut instead.
+                lease.Undo.AddRange(teardown.Skip(before));
+                teardown.RemoveRange(before, teardown.Count - before);
+            }
+            lease.Renderers.Add((source, source.enabled));
+            RenderersInUse.Add(source.Pointer);
+            source.enabled = false;
+            return true;
+        }
+        finally
+        {
+            if (batched) UnityEngine.Object.Destroy(mesh);
+        }
+    }
+
+    // The collider's mesh with the area carved out, in its own space; a collider left with nothing is switched off.
+    private static bool CarveCollider(MeshCollider source, OrientedBox[] boxes, Lease lease)
+    {
+        var t = source.transform;
+        var patch = Carve(source.sharedMesh, t, boxes, source.sharedMesh.subMeshCount, out var touched);
+        if (touched == 0) return false;
+        lease.Colliders.Add((source, source.enabled, source.sharedMesh, source.convex));
+        CollidersInUse.Add(source.Pointer);
+        if (patch.Pieces == 0)
+        {
+            if (source.enabled) CutOff.Add(source.Pointer);
+            source.enabled = false;
+            return true;
+        }
+        var mesh = lease.Owner.Own(new Mesh { name = "MapExpansions state cut " + source.name });
+        lease.Assets.Add(mesh);
+        if (patch.Positions.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+        mesh.vertices = patch.Positions.Select(p => t.InverseTransformPoint(p)).ToArray();
+        mesh.SetTriangles(Enumerable.Range(0, patch.Submeshes).SelectMany(s => patch.Indices(s)).ToArray(), 0, false);
+        mesh.RecalculateBounds();
+        // A carved mesh is open, so it cannot stay convex.
+        source.convex = false;
+        source.sharedMesh = mesh;
         return true;
     }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Misc;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using MapExpansions.Expansions;
-using MapExpansions.Persistence;
 using UnityEngine;
 
 namespace MapExpansions.World;

@@ -1,0 +1,3 @@
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(MapExpansions.Core), "MapExpansions", "1.0.0", "MapExpansions")]
