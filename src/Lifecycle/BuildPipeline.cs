@@ -48,11 +48,13 @@ internal static class BuildPipeline
             Built.Add(b);
             added.Add(b);
         }
+        Core.Log.Msg($"build: {added.Count}/{missing.Count} expansions placed, {Built.Count} stand in the world");
+        if (added.Count == 0)
+            return;
         // The networked copies of every state get their slots before any state is applied.
         foreach (var b in added)
             WorldStates.ReserveNetworkParts(b);
         WorldStates.ApplyPending();
-        Core.Log.Msg($"build: {added.Count}/{missing.Count} expansions placed, {Built.Count} stand in the world");
     }
 
     /// <summary>
@@ -80,6 +82,8 @@ internal static class BuildPipeline
             foreach (var c in b.Connections)
             {
                 SlopeAssist.Add(c);
+                // Collider groups within a road width of the route stay on, so cars on it never
+                // meet switched-off ground however far the player is.
                 ColliderKeepAlive.KeepNear(c.Curve.Points, c.Curve.MaxRoadWidth, $"'{def.Id}' connection {c.Name}");
             }
             WeatherCover.Add(b);
@@ -150,6 +154,7 @@ internal static class BuildPipeline
     internal static void OnMainUnloaded()
     {
         WorldStates.Teardown();
+        // The copies take the models' cache with them.
         MainCopies.Clear();
         PayPhones.Clear();
         RealtorListings.Clear();
@@ -157,7 +162,6 @@ internal static class BuildPipeline
         SlopeAssist.Clear();
         NavLinks.Clear();
         InstancedObjects.ReleaseAll();
-        Models.Clear();
         SeparateViews.Clear();
         for (var i = Built.Count - 1; i >= 0; i--)
             Dispose(Built[i]);
@@ -167,14 +171,14 @@ internal static class BuildPipeline
     }
 
     /// <summary>
-    /// The teardown actions run first, while the owned assets still exist, then the assets and the
-    /// root go.
+    /// The teardown actions run first, last added first, while the owned assets still exist; then the
+    /// assets and the root go.
     /// </summary>
     private static void Dispose(BuiltExpansion b)
     {
-        foreach (var action in b.OnTeardown)
+        for (var i = b.OnTeardown.Count - 1; i >= 0; i--)
         {
-            try { action(); }
+            try { b.OnTeardown[i](); }
             catch (Exception e) { Core.Log.Error($"build: '{b.Id}' teardown action failed: {e}"); }
         }
         b.OnTeardown.Clear();
