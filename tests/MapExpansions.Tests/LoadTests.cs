@@ -13,8 +13,8 @@ public class LoadTests
     [Fact]
     public void LoadingTheModAppliesEveryPatchAndCreatesThePreference()
     {
-        HostRuntime.Reset();
-        var mod = HostRuntime.LoadMod(typeof(Core).Assembly);
+        TestHost.Start();
+        var mod = HostRuntime.Mods.Single();
 
         var targets = typeof(Core).Assembly.GetTypes()
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0)
@@ -25,6 +25,6 @@ public class LoadTests
         Assert.All(targets, t => Assert.Contains(mod.HarmonyInstance.Id, Harmony.GetPatchInfo(t).Owners));
         Assert.Contains($"[MapExpansions] initialized; {targets.Distinct().Count()} methods patched", HostRuntime.LogLines);
         Assert.Equal(1, MelonPreferences.GetEntry<int>("MapExpansions", "CaptureCycles").Value);
-        HostRuntime.Reset();
+        TestHost.Leave();
     }
 }
