@@ -76,6 +76,12 @@ public sealed class ConnectionDefinition
 
     /// <summary>Defaults to 8 m.</summary>
     public float RoadWidth { get; set; } = 8f;
+
+    /// <summary>The built legs' road surface; null draws it plain grey.</summary>
+    public MaterialRef Road { get; set; }
+
+    /// <summary>The median between the lanes, where the route has one; null draws it plain grey.</summary>
+    public MaterialRef Median { get; set; }
 }
 
 /// <summary>A material taken from a renderer already in the scene, with a plain colour when none is found.</summary>

@@ -10,7 +10,7 @@ namespace MapExpansions.Connections;
 internal sealed class BuiltConnection
 {
     /// <summary>How high a tunnel's interior reaches above the road.</summary>
-    private const float InteriorHeight = 5f;
+    internal const float InteriorHeight = 5f;
 
     /// <summary>A tunnel leg is boxed in pieces this long, so a curved tunnel is followed closely.</summary>
     private const float InteriorStep = 4f;

@@ -48,7 +48,7 @@ internal static class BuildPipeline
             Built.Add(b);
             added.Add(b);
         }
-        Core.Log.Msg($"build: {added.Count}/{missing.Count} expansions placed, {Built.Count} stand in the world");
+        Core.Log.Msg($"build: {added.Count}/{missing.Count} expansions placed, {Built.Count} stand in the world, {WeatherCover.AreaCount} weather cover areas, {NavLinks.Count} nav seams");
         if (added.Count == 0)
             return;
         // The networked copies of every state get their slots before any state is applied.
@@ -85,6 +85,7 @@ internal static class BuildPipeline
                 // Collider groups within a road width of the route stay on, so cars on it never
                 // meet switched-off ground however far the player is.
                 ColliderKeepAlive.KeepNear(c.Curve.Points, c.Curve.MaxRoadWidth, $"'{def.Id}' connection {c.Name}");
+                RoadSurface.Build(b, c, Index);
             }
             WeatherCover.Add(b);
             Seams(b);

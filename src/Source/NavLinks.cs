@@ -143,6 +143,7 @@ internal static class NavLinks
             // Added only after every agent's link succeeded, so a failed lease leaves no seam
             // behind.
             Ends.Add(lease.End);
+            lease.Added = true;
             return lease;
         }
         catch (Exception failure)
@@ -205,6 +206,7 @@ internal static class NavLinks
     internal sealed class Lease : IDisposable
     {
         internal (Vector3, Vector3, float) End;
+        internal bool Added;
         internal readonly List<NavMeshLinkInstance> Links = new();
 
         public void Dispose()
@@ -215,7 +217,7 @@ internal static class NavLinks
                 Instances.Remove(link);
             }
             Links.Clear();
-            Ends.Remove(End);
+            if (Added) Ends.Remove(End);
         }
     }
 

@@ -714,6 +714,7 @@ internal static class MainCopies
             triangles = cube.triangles,
         };
         mesh.RecalculateBounds();
+        mesh.RecalculateTangents();             // the cube's tangents follow its own uv, not the projected one
         b.Own(mesh);
         return mesh;
     }
@@ -1360,6 +1361,8 @@ internal static class MainCopies
     static System.Collections.IEnumerator SpawnWhenNetworked()
     {
         var w = System.Diagnostics.Stopwatch.StartNew();
+        // Start runs up to the first yield, so the caller stores the token before it is cleared.
+        yield return null;
         while (!InstanceFinder.IsServer && !InstanceFinder.IsClient)
         {
             if (w.Elapsed.TotalMinutes > 3)

@@ -161,6 +161,44 @@ internal static class StateCuts
         return lease;
     }
 
+    /// <summary>
+    /// Cuts the boxes out of every main-world mesh collider and mesh renderer reaching into them, as a tunnel's interior
+    /// is kept clear for as long as its expansion stands; the lease goes with the expansion's teardown. Triggers, pieces
+    /// another lease holds and colliders off in vanilla are left alone. Returns the colliders left with nothing, now off.
+    /// </summary>
+    internal static HashSet<nint> Hollow(BuiltExpansion owner, SceneIndex index, OrientedBox[] boxes, string what)
+    {
+        var main = index.Of(WorldSide.Main, owner);
+        var grouped = ColliderKeepAlive.GroupMembers();
+        var lease = new Lease { Owner = owner };
+        owner.OnTeardown.Add(lease.Dispose);
+        var off = new HashSet<nint>();
+        int carved = 0, patched = 0;
+        foreach (var collider in main.Colliders)
+        {
+            var mesh = collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy ? null : collider.TryCast<MeshCollider>();
+            if (mesh == null || mesh.sharedMesh == null || CollidersInUse.Contains(mesh.Pointer) || (!mesh.enabled && !grouped.Contains(mesh.Pointer)))
+                continue;
+            // A collider switched off by its group's distance has no bounds, so its mesh's are taken into the world.
+            var t = mesh.transform;
+            var reach = new OrientedBox(t.TransformPoint(mesh.sharedMesh.bounds.center), t.rotation, Vector3.Scale(mesh.sharedMesh.bounds.extents, t.lossyScale)).WorldBounds;
+            var whole = mesh.sharedMesh;
+            if (!boxes.Any(box => box.Intersects(reach)) || !CarveCollider(mesh, boxes, lease))
+                continue;
+            carved++;
+            // A carved collider takes a mesh of its own; one left with nothing keeps the whole mesh and is off.
+            if (mesh.sharedMesh == whole) off.Add(mesh.Pointer);
+        }
+        foreach (var renderer in main.Renderers)
+        {
+            var source = renderer == null ? null : renderer.TryCast<MeshRenderer>();
+            if (source != null && source.enabled && source.gameObject.activeInHierarchy && !RenderersInUse.Contains(source.Pointer) &&
+                boxes.Any(box => box.Intersects(source.bounds)) && Patch(source, boxes, lease)) patched++;
+        }
+        Core.Log.Msg($"tunnel: {what} interior of {boxes.Length} boxes cut out of the main world: {carved} mesh colliders carved ({off.Count} left with nothing), {patched} renderers patched");
+        return off;
+    }
+
     // The triangles of a mesh's first submeshes in world space, less the boxes; touched counts those reaching into them.
     private static MeshPatch Carve(Mesh mesh, Transform t, OrientedBox[] boxes, int submeshes, out int touched)
     {
@@ -178,7 +216,7 @@ internal static class StateCuts
             for (int k = 0; k + 2 < tris.Length; k += 3)
             {
                 MeshPatch.V a = world[tris[k]], b = world[tris[k + 1]], c = world[tris[k + 2]];
-                if (boxes[0].Intersects(a.P, b.P, c.P)) touched++;
+                foreach (var box in boxes) if (box.Intersects(a.P, b.P, c.P)) { touched++; break; }
                 patch.Add(s, a, b, c);
             }
         }

@@ -23,6 +23,9 @@ internal static class TestHost
             if (value is IList list) list.Clear();
             else ((IDictionary)value!).Clear();
         }
+        // So do the selected world states and their failures; an earlier test's selection would be applied in Main.
+        foreach (var name in new[] { "Selections", "Failures" })
+            ((IDictionary)typeof(WorldStates).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
         Shader.Create("Universal Render Pipeline/Lit", "_BaseColor", "_BaseMap", "_Smoothness", "_EmissionColor");
         HostRuntime.RegisterScene("Menu", menu ?? (_ => new GameObject("MenuCanvas")));
         HostRuntime.RegisterScene("Main", main ?? (_ => new GameObject("World")));

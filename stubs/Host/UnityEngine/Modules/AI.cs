@@ -128,7 +128,7 @@ namespace UnityEngine.AI
         private static readonly List<(NavMeshBuildSettings settings, string name)> Agents = new();
         private static int _next;
 
-        static NavMesh() => Reset();
+        static NavMesh() { Reset(); HostRuntime.OnReset += Reset; }
 
         internal static void Reset()
         {

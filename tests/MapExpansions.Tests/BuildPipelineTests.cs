@@ -1,0 +1,333 @@
+using Il2CppScheduleOne.Calling;
+using Il2CppScheduleOne.Dialogue;
+using Il2CppScheduleOne.Interaction;
+using Il2CppScheduleOne.Misc;
+using Il2CppScheduleOne.Tools;
+using Il2CppScheduleOne.Vehicles;
+using MapExpansions.Lifecycle;
+using MapExpansions.World;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using static MapExpansions.Tests.PipelineWorld;
+using Object = UnityEngine.Object;
+using Resources = UnityEngine.Resources;
+
+namespace MapExpansions.Tests;
+
+/// <summary>Small worlds for the build: a main world with a working pay phone, the realtor's conversation, a bench to
+/// copy and a camera; a source scene "Site" with a roof and a pay phone stand; an expansion "harbor" at x 1000.</summary>
+internal static class PipelineWorld
+{
+    public static readonly Vector3 At = new(1000f, 0f, 0f);
+
+    public static GameObject Cube(string name, Vector3 p, Vector3 size, Transform parent = null)
+    {
+        var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = name;
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.transform.position = p;
+        go.transform.localScale = size;
+        return go;
+    }
+
+    public static void Main(Scene _)
+    {
+        var camera = new GameObject("Camera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>();
+        camera.transform.position = new Vector3(-3000f, 2f, 0f);
+        var phone = new GameObject("PayPhone").AddComponent<PayPhone>();
+        phone.IntObj = new GameObject("Interaction").AddComponent<InteractableObject>();
+        phone.Light = new GameObject("Light").AddComponent<ToggleableLight>();
+        phone.RingSound = new GameObject("Ring").AddComponent<AudioSource>();
+        foreach (var part in new Component[] { phone.IntObj, phone.Light, phone.RingSound })
+            part.transform.SetParent(phone.transform, false);
+        new GameObject("Calls").AddComponent<CallManager>().QueuedCallData = new PhoneCallData { name = "Intro call" };
+        Cube("Bench", new Vector3(5f, 0.5f, 5f), new Vector3(2f, 1f, 0.5f));
+        new GameObject("Vehicles").AddComponent<VehicleManager>();
+    }
+
+    public static void Site(Scene _)
+    {
+        var site = new GameObject("Site");
+        Cube("Roof", new Vector3(0f, 4f, 0f), new Vector3(10f, 0.2f, 10f), site.transform);
+        var booth = new GameObject("Booth");
+        booth.transform.SetParent(site.transform, false);
+        booth.transform.localPosition = new Vector3(3f, 0f, 2f);
+        var stand = new GameObject("PayPhone");
+        stand.AddComponent<PayPhone>();
+        stand.transform.SetParent(booth.transform, false);
+        stand.transform.localPosition = new Vector3(0f, 0f, 1f);
+        var closed = new GameObject("Closed");
+        closed.transform.SetParent(site.transform, false);
+        closed.SetActive(false);
+        new GameObject("PayPhone").AddComponent<PayPhone>().transform.SetParent(closed.transform, false);
+    }
+
+    /// <summary>Content, a bench copy, a property for the realtor, a ground region and a road that climbs into a tunnel.</summary>
+    public static ExpansionDefinition Harbor(string id = "harbor", string source = "Site")
+    {
+        var def = new ExpansionDefinition { Id = id, At = new LocalPoint(At), Source = source };
+        def.Copies.Add(new CopyDefinition("bench", "Bench", null, new LocalPoint(new Vector3(-6f, 0.5f, 4f))));
+        def.Properties.Add(new PropertyDefinition { Id = "dock", Code = id + "_dock", Name = "Dock" });
+        var region = new RegionDefinition { Name = "yard" };
+        region.Polygon.AddRange(new[] { new Vector2(-20f, -20f), new Vector2(20f, -20f), new Vector2(20f, 20f), new Vector2(-20f, 20f) });
+        def.Regions.Add(region);
+        var road = new ConnectionDefinition { Id = "road" };
+        road.Route.Add(new RoutePoint(new Vector3(0f, 0f, -20f), RouteStyle.Road));
+        road.Route.Add(new RoutePoint(new Vector3(0f, 12f, -80f), RouteStyle.Tunnel));
+        road.Route.Add(new RoutePoint(new Vector3(0f, 12f, -120f)));
+        def.Connections.Add(road);
+        return def;
+    }
+
+    /// <summary>Starts the host, registers the definitions, captures the source scene in the menu and enters Main.</summary>
+    public static void Enter(Action<Scene> main, params ExpansionDefinition[] defs)
+    {
+        TestHost.Start(main);
+        HostRuntime.RegisterScene("Site", Site);
+        // The realtor's conversation is an asset of the game: it outlives every Main.
+        var conversation = new Conversation { name = "Realtor_SellProperty" };
+        foreach (var (label, codes) in new[] { ("PROPERTY_CHOICE", new[] { "bungalow", "EXIT" }), ("BUSINESS_CHOICE", new[] { "laundromat" }) })
+        {
+            var node = new DialogueNodeData { Guid = label + "-node", DialogueNodeLabel = label };
+            node.choices = codes.Select(c => new DialogueChoiceData { Guid = c + "-guid", ChoiceLabel = c, ChoiceText = c }).ToArray();
+            foreach (var c in codes)
+                conversation.NodeLinks.Add(new NodeLinkData { BaseDialogueOrBranchNodeGuid = node.Guid, BaseChoiceOrOptionGUID = c + "-guid", TargetNodeGuid = c + "-target" });
+            conversation.Nodes.Add(node);
+        }
+        foreach (var d in defs) MapExpansionsApi.Register(d);
+        HostRuntime.LoadScene("Menu");
+        Assert.True(HostRuntime.RunUntil(() => TestHost.Logged("source: capture done"), 50));
+        TestHost.EnterMain();
+    }
+
+    public static OptimizedColliderGroup Group(string name, Vector3 p)
+    {
+        var group = new GameObject(name).AddComponent<OptimizedColliderGroup>();
+        group.transform.position = p;
+        group.Colliders = new[] { Cube(name + " wall", p, Vector3.one, group.transform).GetComponent<Collider>() };
+        return group;
+    }
+
+    /// <summary>An AI-driven car at full throttle on the route at that fraction of its length, heading along it.</summary>
+    public static LandVehicle Car(string name, float along, float throttle = 1f)
+    {
+        var curve = BuildPipeline.Get("harbor").Connections[0].Curve;
+        var i = curve.IndexAt(curve.Length * along);
+        var car = new GameObject(name).AddComponent<LandVehicle>();
+        car.transform.position = curve.Points[i];
+        car.transform.rotation = Quaternion.LookRotation(curve.Points[i + 2] - curve.Points[i - 2]);
+        car.Rb = car.gameObject.AddComponent<Rigidbody>();
+        car.Agent = car.gameObject.AddComponent<VehicleAgent>();
+        car.Agent.AutoDriving = true;
+        car.currentThrottle = throttle;
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<VehicleManager>.Instance.AllVehicles.Add(car);
+        return car;
+    }
+
+    public static GameObject Root(string id = "harbor") =>
+        SceneManager.GetSceneByName("Main").GetRootGameObjects().FirstOrDefault(r => r.name == "MapExpansions." + id);
+
+    public static Transform Named(GameObject root, string name) => root.GetComponentsInChildren<Transform>().Single(t => t.name == name);
+
+    public static PayPhone[] Phones() => Object.FindObjectsOfType<PayPhone>();
+
+    public static DialogueNodeData Node(string label) => Resources.FindObjectsOfTypeAll<Conversation>()
+        .Single(c => c.name == "Realtor_SellProperty").GetDialogueNodeByLabel(label);
+}
+
+public class BuildPipelineTests
+{
+    [Fact]
+    public void MainPlacesTheExpansionWithContentCopiesPhonesListingCoverAndConnection()
+    {
+        try
+        {
+            Enter(Main, Harbor());
+            var root = Root();
+            Assert.Equal(new Vector3(1000f, 4f, 0f), Named(root, "Roof").position);
+            Assert.Equal(new Vector3(994f, 0.5f, 4f), Named(root, "Bench").position);
+            var copy = Phones().Single(p => p.transform.root == root.transform);
+            Assert.Equal(new Vector3(1003f, 0f, 3f), copy.transform.position);
+            Assert.Equal(new[] { "bungalow", "harbor_dock", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
+            Assert.True(WeatherCover.InArea(new Vector3(1019f, 0f, -19f)));
+            Assert.False(WeatherCover.InArea(new Vector3(1021f, 0f, 0f)));
+            var road = BuildPipeline.Get("harbor").Connections.Single();
+            Assert.Equal(new Vector3(1000f, 0f, -20f), road.Curve.Points[0]);
+            Assert.True(new Vector3(1000f, 12f, -120f) == road.Curve.Points[^1]);
+            Assert.True(road.Interior.Any(box => box.Contains(new Vector3(1000f, 14f, -100f))));
+            Assert.False(road.Interior.Any(box => box.Contains(new Vector3(1000f, 3f, -40f))));
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    [Fact]
+    public void PayPhoneStandsBecomeWorkingCopiesThatGetTheQueuedCall()
+    {
+        try
+        {
+            Enter(Main, Harbor());
+            var root = Root();
+            var stand = root.GetComponentsInChildren<Transform>(true).Single(t => t.name == "PayPhone (stripped)");
+            var main = Phones().Single(p => p.transform.root != root.transform);
+            var copy = Phones().Single(p => p.transform.root == root.transform);
+            Assert.False(stand.gameObject.activeSelf);
+            Assert.Equal((stand.parent, stand.localPosition), (copy.transform.parent, copy.transform.localPosition));
+            Assert.True(copy.IntObj.transform.IsChildOf(copy.transform));
+            Assert.Null(copy.QueuedCall);
+            HostRuntime.RunFrames(2);
+            Assert.Equal("Intro call", copy.QueuedCall.name);
+            Assert.True(copy.Light.isOn);
+            Assert.Null(main.QueuedCall);
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    [Fact]
+    public void AHiddenStandIsLeftACopyDropsItsLightmapSlotAndACopyWithACallOfItsOwnKeepsIt()
+    {
+        try
+        {
+            Enter(s =>
+            {
+                Main(s);
+                var phone = s.GetRootGameObjects().Single(r => r.name == "PayPhone").transform;
+                Cube("Body", Vector3.zero, Vector3.one, phone).GetComponent<MeshRenderer>().lightmapIndex = 3;
+                Cube("Glass", Vector3.zero, Vector3.one, phone).GetComponent<MeshRenderer>().lightmapIndex = 65534;
+            }, Harbor());
+            var root = Root();
+            var copy = Phones().Single(p => p.transform.root == root.transform);
+            Assert.Equal(new[] { 3, 65534, -1, 65534 }, Phones().SelectMany(p => p.GetComponentsInChildren<MeshRenderer>()).Select(r => r.lightmapIndex));
+            Assert.True(TestHost.Logged("'Site/Closed/PayPhone' is hidden in the expansion; it is not replaced"));
+            copy.QueuedCall = new PhoneCallData { name = "Own call" };
+            HostRuntime.RunFrames(2);
+            Assert.Equal("Own call", copy.QueuedCall.name);
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    /// <summary>Only the horizontal distance counts, strictly within the road width (8 m) of a route point.</summary>
+    [Fact]
+    public void CollidersAlongAConnectionStayOnHoweverFarThePlayerIs()
+    {
+        try
+        {
+            Enter(s =>
+            {
+                Main(s);
+                foreach (var (name, x, y) in new[] { ("near", 1005f, 0f), ("far", 1030f, 0f), ("above", 1000f, 60f), ("edge in", 1007.9f, 0f), ("edge out", 1008.1f, 0f) })
+                    Group(name, new Vector3(x, y, -50f));
+            }, Harbor());
+            HostRuntime.RunFrame();
+            var on = Object.FindObjectsOfType<OptimizedColliderGroup>().Where(g => g.Colliders[0].enabled).Select(g => g.name);
+            Assert.Equal(new[] { "near", "above", "edge in" }, on);
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    [Fact]
+    public void AnAiCarDrivingUphillOnAConnectionIsPushedAPlayersCarIsNot()
+    {
+        try
+        {
+            Enter(Main, Harbor());
+            var ai = Car("ai", 0.3f);
+            var player = Car("player", 0.3f);
+            player.LocalPlayerIsDriver = true;
+            HostRuntime.RunFrame();
+            Assert.True(Vector3.Dot(ai.Rb.velocity, ai.transform.forward) > 0.02f);
+            Assert.Equal(Vector3.zero, player.Rb.velocity);
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    /// <summary>Each car differs from a pushed one in one point: then it gets no push.</summary>
+    [Fact]
+    public void SlopeAssistHelpsOnlyAiDrivenUphillCarsOnTheRouteInProportionToTheThrottle()
+    {
+        try
+        {
+            Enter(Main, Harbor());
+            var full = Car("full", 0.3f);
+            var half = Car("half", 0.3f, 0.5f);
+            var over = Car("over", 0.3f, 3f);
+            Car("idle", 0.3f, 0f);
+            var down = Car("down", 0.3f);
+            down.transform.forward = -down.transform.forward;
+            Car("kinematic", 0.3f).Rb.isKinematic = true;
+            Car("parked", 0.3f).Agent.AutoDriving = false;
+            Car("aside", 0.3f).transform.position += new Vector3(9f, 0f, 0f);
+            Car("below", 0.3f).transform.position += new Vector3(0f, -6f, 0f);
+            Car("flat", 0.9f);
+            HostRuntime.RunFrame();
+            var push = full.Rb.velocity.magnitude;
+            // One physics step of the gravity along the heading: 9.81 * sin(slope) * 0.02 s.
+            Assert.Equal(9.81f * full.transform.forward.y * 0.02f, push, 3);
+            Assert.Equal(push * 0.5f, half.Rb.velocity.magnitude, 4);
+            Assert.Equal(push, over.Rb.velocity.magnitude, 4);
+            Assert.Equal(new[] { "idle", "down", "kinematic", "parked", "aside", "below", "flat" },
+                Object.FindObjectsOfType<LandVehicle>().Where(v => v.Rb.velocity == Vector3.zero).Select(v => v.name));
+            Assert.Contains(HostRuntime.LogLines, l => l.Contains("AI car 'idle' on a connection slope"));
+            Assert.DoesNotContain(HostRuntime.LogLines, l => l.Contains("AI car 'down'"));
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    [Fact]
+    public void LeavingMainTakesEverythingOutAndASecondMainBuildsItAgain()
+    {
+        try
+        {
+            Enter(Main, Harbor());
+            var built = BuildPipeline.Get("harbor");
+            var ran = false;
+            built.OnTeardown.Add(() => ran = true);
+            var owned = built.Own(new Material(Shader.Find("Universal Render Pipeline/Lit")));
+            HostRuntime.UnloadScene("Main");
+            HostRuntime.RunFrame();
+            Assert.True(ran);
+            Assert.True(owned == null);
+            Assert.Empty(BuildPipeline.All);
+            Assert.Empty(MainCopies.All);
+            Assert.Equal(new[] { "bungalow", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
+            Assert.Equal(3, Resources.FindObjectsOfTypeAll<Conversation>().Single().NodeLinks.Count);
+            HostRuntime.LogLines.Clear();
+            TestHost.EnterMain();
+            var root = Root();
+            Assert.NotSame(built.Root, root);
+            Assert.Single(Phones(), p => p.transform.root == root.transform);
+            Assert.Equal(new[] { "bungalow", "harbor_dock", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
+            Assert.Equal(2, WeatherCover.AreaCount);
+            Assert.True(TestHost.Logged("slope assist: road adds 166 route points (166 in all)"));
+        }
+        finally { TestHost.Leave(); }
+    }
+
+    [Fact]
+    public void ABuildOnlyPlacesWhatIsMissingAndAFailedExpansionStaysOut()
+    {
+        try
+        {
+            var broken = Harbor("broken");
+            broken.Connections[0].Route.RemoveRange(1, 2);
+            var unknown = Harbor("unknown", "Nowhere");
+            var rejected = Harbor("rejected");
+            rejected.WorldStates.Add(new WorldStateDefinition());
+            Enter(Main, Harbor(), broken, unknown, rejected);
+            Assert.Equal(new[] { "harbor" }, BuildPipeline.All.Select(b => b.Id));
+            Assert.True(TestHost.Logged("build: 'broken' could not be placed"));
+            Assert.True(TestHost.Logged("source 'Nowhere' was not captured"));
+            Assert.True(TestHost.Logged("build: 1/3 expansions placed, 1 stand in the world"));
+            HostRuntime.RunFrame();
+            Assert.Null(Root("broken"));
+            var first = Root();
+            MapExpansionsApi.Register(Harbor("pier", null));
+            BuildPipeline.OnMainInitialized();
+            Assert.True(TestHost.Logged("build: 1/3 expansions placed, 2 stand in the world"));
+            Assert.Same(first, Root());
+            Assert.NotNull(Root("pier"));
+        }
+        finally { TestHost.Leave(); }
+    }
+}
