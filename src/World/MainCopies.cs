@@ -714,7 +714,8 @@ internal static class MainCopies
             triangles = cube.triangles,
         };
         mesh.RecalculateBounds();
-        mesh.RecalculateTangents();             // the cube's tangents follow its own uv, not the projected one
+        // The cube's tangents follow its own uv, not the projected one.
+        mesh.RecalculateTangents();
         b.Own(mesh);
         return mesh;
     }

@@ -287,7 +287,8 @@ public static class SampleWorld
         built.Copies.Add(new CopyDefinition("stall", "Kiosk", null, new LocalPoint(-4, 1, -4)));
         built.Rules.Add(new ObjectRule { Id = "dirt-path", Effect = ObjectEffect.Paint, PaintLayer = "Dirt", PaintWidth = 3, PaintPath = { new Vector2(-8, -60), new Vector2(0, -56), new Vector2(8, -60) } });
         built.Rules.RemoveAll(r => r.Id == "hide-hedge");
-        d.WorldStates.Add(built);
+        // The layer turns the stall and moves it two metres west.
+        d.WorldStates.Add(built.UseLayer(typeof(SampleWorld).Assembly, "yard.layer.json"));
         return d;
     }
 
