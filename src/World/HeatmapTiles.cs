@@ -183,7 +183,7 @@ namespace MapExpansions.World
                 // The reference is read, changed and stored back, so the change reaches the list
                 // even if the element is a value type.
                 var reference = refs[refIndex];
-                reference.RegionAmount = grids.Count;
+                reference.RegionAmount = regionAmount;
                 refs[refIndex] = reference;
 
                 if (data.InitialDispatched)

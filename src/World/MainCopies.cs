@@ -1362,7 +1362,7 @@ internal static class MainCopies
     static System.Collections.IEnumerator SpawnWhenNetworked()
     {
         var w = System.Diagnostics.Stopwatch.StartNew();
-        // Start runs up to the first yield, so the caller stores the token before it is cleared.
+        // Start runs the routine up to its first yield; yielding first lets the caller store the token before it is cleared.
         yield return null;
         while (!InstanceFinder.IsServer && !InstanceFinder.IsClient)
         {

@@ -139,7 +139,8 @@ internal static class StateCuts
                 if (collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy || CollidersInUse.Contains(collider.Pointer) ||
                     (!collider.enabled && !grouped.Contains(collider.Pointer)) || !ObjectRules.Selected(collider.transform, rule)) continue;
                 if (collider.TryCast<BoxCollider>() is { } box) { if (!SubtractBox(box, area, lease)) continue; slabbed++; }
-                else if (collider.TryCast<MeshCollider>() is { } mesh && mesh.sharedMesh != null) { if (!CarveCollider(mesh, boxes, lease)) continue; carved++; }
+                // A carved collider leaves its group below, so like the slabs it stands at any distance.
+                else if (collider.TryCast<MeshCollider>() is { } mesh && mesh.sharedMesh != null) { var whole = mesh.sharedMesh; if (!CarveCollider(mesh, boxes, lease)) continue; carved++; mesh.enabled |= mesh.sharedMesh != whole; }
                 else continue;
                 detachedKeepAlive.Add(collider.Pointer);
             }

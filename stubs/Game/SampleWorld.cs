@@ -42,6 +42,8 @@ public static class SampleWorld
         var models = Path.Combine(modsDirectory, "harbour", "models");
         Directory.CreateDirectory(models);
         File.WriteAllBytes(Path.Combine(models, "buoy.glb"), CubeGlb());
+        // A prop the game ships as a resource, outside every scene.
+        HostRuntime.AddResource("Props/Barrel", HostRuntime.MakeAsset(Cube("Barrel", null, Vector3.zero, new Vector3(0.6f, 1, 0.6f), false)));
     }
 
     // ------------------------------------------------------------------ helpers
@@ -259,6 +261,7 @@ public static class SampleWorld
         d.Copies.Add(CopyDefinition.OfModel("buoy", "buoy.glb", new LocalPoint(-5, 0, 6), ModelCollider.Box));
         d.Copies.Add(CopyDefinition.OfModel("bollard", "buoy.glb", new LocalPoint(-6, 0, -6)));
         d.Copies.Add(CopyDefinition.OfPrefab("bench", "bench", new LocalPoint(2, 0, -6, 90)));
+        d.Copies.Add(new CopyDefinition { Id = "barrel", Resource = "Props/Barrel", VisualOnly = true, At = new LocalPoint(3, 0.5f, 6) });
         d.Copies.Add(new CopyDefinition("shelter", "Canopy Post", null, new LocalPoint(0, 1.5f, 0)) { OwnMesh = false }
             .Panel(new Vector3(-43, 3, 17), new Vector3(-37, 3.2f, 23), "Concrete").Block(new Vector3(-43, 3, 17), new Vector3(-37, 3.2f, 23)));
         d.Copies.Add(new CopyDefinition("lamppost", "Lamppost", null, new LocalPoint(8, 2, 0)) { LightSwitch = "Wall Switch", IndependentMesh = true });

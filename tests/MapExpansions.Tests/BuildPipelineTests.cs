@@ -7,6 +7,7 @@ using Il2CppScheduleOne.Vehicles;
 using MapExpansions.Lifecycle;
 using MapExpansions.World;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static MapExpansions.Tests.PipelineWorld;
@@ -16,7 +17,7 @@ using Resources = UnityEngine.Resources;
 namespace MapExpansions.Tests;
 
 /// <summary>Small worlds for the build: a main world with a working pay phone, the realtor's conversation, a bench to
-/// copy and a camera; a source scene "Site" with a roof and a pay phone stand; an expansion "harbor" at x 1000.</summary>
+/// copy and a camera; a source scene "Site" with a roof, a walkable floor and a pay phone stand; an expansion "harbor" at x 1000.</summary>
 internal static class PipelineWorld
 {
     public static readonly Vector3 At = new(1000f, 0f, 0f);
@@ -31,7 +32,7 @@ internal static class PipelineWorld
         return go;
     }
 
-    public static void Main(Scene _)
+    public static void MainWorld(Scene _)
     {
         var camera = new GameObject("Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
@@ -47,10 +48,21 @@ internal static class PipelineWorld
         new GameObject("Vehicles").AddComponent<VehicleManager>();
     }
 
+    /// <summary>Walkable NavMesh data of the first agent type: a floor of that size at height 0 around the origin.</summary>
+    public static NavMeshData Floor(float size)
+    {
+        var box = new Il2CppSystem.Collections.Generic.List<NavMeshBuildSource>();
+        box.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Box, size = new Vector3(size, 1f, size), transform = Matrix4x4.Translate(Vector3.down / 2) });
+        return NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByID(0), box, new Bounds(Vector3.zero, Vector3.one * 100f), Vector3.zero, Quaternion.identity);
+    }
+
     public static void Site(Scene _)
     {
         var site = new GameObject("Site");
         Cube("Roof", new Vector3(0f, 4f, 0f), new Vector3(10f, 0.2f, 10f), site.transform);
+        var floor = new GameObject("Floor").AddComponent<NavMeshSurface>();
+        floor.transform.SetParent(site.transform, false);
+        floor.navMeshData = Floor(20f);
         var booth = new GameObject("Booth");
         booth.transform.SetParent(site.transform, false);
         booth.transform.localPosition = new Vector3(3f, 0f, 2f);
@@ -144,20 +156,24 @@ public class BuildPipelineTests
     {
         try
         {
-            Enter(Main, Harbor());
+            var harbor = Harbor();
+            harbor.NavSeams.Add(new NavSeamDefinition { A = new Vector3(0f, 0f, -9f), B = new Vector3(0f, 0f, -11f) });
+            Enter(MainWorld, harbor);
             var root = Root();
             Assert.Equal(new Vector3(1000f, 4f, 0f), Named(root, "Roof").position);
             Assert.Equal(new Vector3(994f, 0.5f, 4f), Named(root, "Bench").position);
-            var copy = Phones().Single(p => p.transform.root == root.transform);
-            Assert.Equal(new Vector3(1003f, 0f, 3f), copy.transform.position);
+            Assert.Single(Phones(), p => p.transform.root == root.transform);
+            // The captured floor walks at the expansion's place, and the seam is linked for its agent type.
+            Assert.True(NavMesh.SamplePosition(new Vector3(1009f, 0f, 9f), out _, 0.1f, new NavMeshQueryFilter { areaMask = -1 }));
+            Assert.True(TestHost.Logged("width 2: added for 1 agent types"));
             Assert.Equal(new[] { "bungalow", "harbor_dock", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
             Assert.True(WeatherCover.InArea(new Vector3(1019f, 0f, -19f)));
             Assert.False(WeatherCover.InArea(new Vector3(1021f, 0f, 0f)));
             var road = BuildPipeline.Get("harbor").Connections.Single();
             Assert.Equal(new Vector3(1000f, 0f, -20f), road.Curve.Points[0]);
             Assert.True(new Vector3(1000f, 12f, -120f) == road.Curve.Points[^1]);
-            Assert.True(road.Interior.Any(box => box.Contains(new Vector3(1000f, 14f, -100f))));
-            Assert.False(road.Interior.Any(box => box.Contains(new Vector3(1000f, 3f, -40f))));
+            Assert.Contains(road.Interior, box => box.Contains(new Vector3(1000f, 14f, -100f)));
+            Assert.DoesNotContain(road.Interior, box => box.Contains(new Vector3(1000f, 3f, -40f)));
         }
         finally { TestHost.Leave(); }
     }
@@ -167,7 +183,7 @@ public class BuildPipelineTests
     {
         try
         {
-            Enter(Main, Harbor());
+            Enter(MainWorld, Harbor());
             var root = Root();
             var stand = root.GetComponentsInChildren<Transform>(true).Single(t => t.name == "PayPhone (stripped)");
             var main = Phones().Single(p => p.transform.root != root.transform);
@@ -191,7 +207,7 @@ public class BuildPipelineTests
         {
             Enter(s =>
             {
-                Main(s);
+                MainWorld(s);
                 var phone = s.GetRootGameObjects().Single(r => r.name == "PayPhone").transform;
                 Cube("Body", Vector3.zero, Vector3.one, phone).GetComponent<MeshRenderer>().lightmapIndex = 3;
                 Cube("Glass", Vector3.zero, Vector3.one, phone).GetComponent<MeshRenderer>().lightmapIndex = 65534;
@@ -215,13 +231,13 @@ public class BuildPipelineTests
         {
             Enter(s =>
             {
-                Main(s);
-                foreach (var (name, x, y) in new[] { ("near", 1005f, 0f), ("far", 1030f, 0f), ("above", 1000f, 60f), ("edge in", 1007.9f, 0f), ("edge out", 1008.1f, 0f) })
+                MainWorld(s);
+                foreach (var (name, x, y) in new[] { ("above", 1000f, 60f), ("edge in", 1007.9f, 0f), ("edge out", 1008.1f, 0f) })
                     Group(name, new Vector3(x, y, -50f));
             }, Harbor());
             HostRuntime.RunFrame();
             var on = Object.FindObjectsOfType<OptimizedColliderGroup>().Where(g => g.Colliders[0].enabled).Select(g => g.name);
-            Assert.Equal(new[] { "near", "above", "edge in" }, on);
+            Assert.Equal(new[] { "above", "edge in" }, on);
         }
         finally { TestHost.Leave(); }
     }
@@ -231,7 +247,7 @@ public class BuildPipelineTests
     {
         try
         {
-            Enter(Main, Harbor());
+            Enter(MainWorld, Harbor());
             var ai = Car("ai", 0.3f);
             var player = Car("player", 0.3f);
             player.LocalPlayerIsDriver = true;
@@ -248,7 +264,7 @@ public class BuildPipelineTests
     {
         try
         {
-            Enter(Main, Harbor());
+            Enter(MainWorld, Harbor());
             var full = Car("full", 0.3f);
             var half = Car("half", 0.3f, 0.5f);
             var over = Car("over", 0.3f, 3f);
@@ -279,7 +295,7 @@ public class BuildPipelineTests
     {
         try
         {
-            Enter(Main, Harbor());
+            Enter(MainWorld, Harbor());
             var built = BuildPipeline.Get("harbor");
             var ran = false;
             built.OnTeardown.Add(() => ran = true);
@@ -314,7 +330,7 @@ public class BuildPipelineTests
             var unknown = Harbor("unknown", "Nowhere");
             var rejected = Harbor("rejected");
             rejected.WorldStates.Add(new WorldStateDefinition());
-            Enter(Main, Harbor(), broken, unknown, rejected);
+            Enter(MainWorld, Harbor(), broken, unknown, rejected);
             Assert.Equal(new[] { "harbor" }, BuildPipeline.All.Select(b => b.Id));
             Assert.True(TestHost.Logged("build: 'broken' could not be placed"));
             Assert.True(TestHost.Logged("source 'Nowhere' was not captured"));

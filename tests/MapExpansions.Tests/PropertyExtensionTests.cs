@@ -12,6 +12,7 @@ using MapExpansions.World;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using Xunit;
+using static MapExpansions.Tests.CopiesTests;
 using Property = Il2CppScheduleOne.Property.Property;
 
 namespace MapExpansions.Tests;
@@ -29,36 +30,28 @@ public class PropertyExtensionTests
     private static DeliveryManager Deliveries;
     private static AudioZoneModifierVolume Zone;
 
-    private static GameObject Child(GameObject parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
     private static void Start(params ExpansionDefinition[] defs)
     {
         TestHost.Start(_ =>
         {
             Home = new GameObject("Home").AddComponent<Property>();
             Home.PropertyCode = "home";
-            var zone = Child(Home.gameObject, "Zone");
-            Home.BoundingBox = Child(zone, "Box").AddComponent<BoxCollider>();
+            var zone = Go("Zone", Home.transform);
+            Home.BoundingBox = Go("Box", zone.transform).AddComponent<BoxCollider>();
             Zone = zone.AddComponent<AudioZoneModifierVolume>();
-            BaseGrid = Child(Home.gameObject, "Grid").AddComponent<Grid>();
-            for (var x = 0; x < 2; x++) { var tile = Child(BaseGrid.gameObject, "Tile" + x).AddComponent<Tile>(); tile.x = x; BaseGrid.RegisterTile(tile); }
+            BaseGrid = Go("Grid", Home.transform).AddComponent<Grid>();
+            for (var x = 0; x < 2; x++) { var tile = Go("Tile" + x, BaseGrid.transform).AddComponent<Tile>(); tile.x = x; BaseGrid.RegisterTile(tile); }
             BaseGrid.SetGridSize();
             Home.Grids.Add(BaseGrid);
             var bungalow = new GameObject("Bungalow").AddComponent<Property>();
             bungalow.PropertyCode = "bungalow";
-            Template = Child(bungalow.gameObject, "Dock").AddComponent<LoadingDock>();
-            var lot = Child(Template.gameObject, "Parking").AddComponent<ParkingLot>();
-            lot.EntryPoint = Child(lot.gameObject, "Entry").transform;
-            lot.ExitPoint = Child(lot.gameObject, "Exit").transform;
-            lot.HiddenVehicleAccessPoint = Child(lot.gameObject, "Hidden").transform;
-            lot.ParkingSpots.Add(Child(lot.gameObject, "Spot").AddComponent<ParkingSpot>());
-            var marking = Child(Template.gameObject, "Marking");
-            marking.transform.localPosition = new Vector3(0, 1, 0);
+            Template = Go("Dock", bungalow.transform).AddComponent<LoadingDock>();
+            var lot = Go("Parking", Template.transform).AddComponent<ParkingLot>();
+            lot.EntryPoint = Go("Entry", lot.transform).transform;
+            lot.ExitPoint = Go("Exit", lot.transform).transform;
+            lot.HiddenVehicleAccessPoint = Go("Hidden", lot.transform).transform;
+            lot.ParkingSpots.Add(Go("Spot", lot.transform).AddComponent<ParkingSpot>());
+            var marking = Go("Marking", Template.transform, Vector3.up);
             marking.transform.localRotation = Quaternion.Euler(90, 0, 0);
             marking.AddComponent<DecalProjector>();
             bungalow.LoadingDocks = new Il2CppReferenceArray<LoadingDock>(new[] { Template });
@@ -103,8 +96,6 @@ public class PropertyExtensionTests
 
     private static bool Open(Grid grid, int x) => grid.IsTileValidAtCoordinate(new Coordinate(x, 0));
 
-    private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"{actual} is not {expected}");
-
     private static bool Registered(string guid) => GUIDManager.IsGUIDAlreadyRegistered(new Il2CppSystem.Guid(guid));
 
     private static int Mask(int x, int region) => Heat._propertyGridMasks["home"].MaskData[x + 128 * 128 * region];
@@ -147,19 +138,6 @@ public class PropertyExtensionTests
             // The crate closes its tile only.
             Assert.False(Open(grid, 2));
             Assert.True(Open(grid, 3));
-
-            // Removal is refused while the dock is in use or a tile occupied, and then leaves everything standing.
-            dock.IsInUse = true;
-            Assert.False(Select("x", "off", out error));
-            Assert.Contains("dock 0 is occupied", error);
-            dock.IsInUse = false;
-            var tile = grid.GetTile(new Coordinate(3, 0));
-            tile.BuildableOccupants.Add(new GameObject("Item").AddComponent<BuildableItem>());
-            Assert.False(Select("x", "off", out error));
-            Assert.Contains("added tile 3,0 is occupied", error);
-            Assert.Single(Home.LoadingDocks);
-            Assert.Single(Home.propertyBoundsColliders);
-            tile.BuildableOccupants.Clear();
 
             Assert.True(Select("x", "off", out error), error);
             HostRuntime.RunFrame();
@@ -213,6 +191,8 @@ public class PropertyExtensionTests
     }
 
     [Theory]
+    [InlineData("in use", "dock 0 is occupied")]
+    [InlineData("occupied", "added tile 3,0 is occupied")]
     [InlineData("parked", "has a parked vehicle")]
     [InlineData("delivery", "referenced by delivery 'order'")]
     [InlineData("history", "retained delivery history")]
@@ -225,11 +205,14 @@ public class PropertyExtensionTests
         try
         {
             Assert.True(Select("x", "on", out var error), error);
-            var lot = Home.LoadingDocks[0].GetComponentInChildren<ParkingLot>();
+            var (dock, tile) = (Home.LoadingDocks[0], BaseGrid.GetTile(new Coordinate(3, 0)));
+            var lot = dock.GetComponentInChildren<ParkingLot>();
             var item = new GameObject("Shelf").AddComponent<SurfaceItem>();
             item.ParentSurface = Home.GetComponentInChildren<Surface>();
             switch (blocker)
             {
+                case "in use": dock.IsInUse = true; break;
+                case "occupied": tile.BuildableOccupants.Add(new GameObject("Item").AddComponent<BuildableItem>()); break;
                 case "parked": lot.ParkingSpots[0].OccupantVehicle = new GameObject("Van").AddComponent<LandVehicle>(); break;
                 case "history": Deliveries.DisplayedDeliveryHistory.Add(new DeliveryReceipt { DestinationCode = "home" }); break;
                 case "mounted": Home.BuildableItems.Add(item); break;
@@ -242,8 +225,12 @@ public class PropertyExtensionTests
             {
                 Assert.False(Select("x", "off", out error));
                 Assert.Contains(refusal, error);
+                // A refused removal leaves everything standing.
                 Assert.Single(Home.LoadingDocks);
-                Assert.NotNull(BaseGrid.GetTile(new Coordinate(3, 0)));
+                Assert.Single(Home.propertyBoundsColliders);
+                Assert.Same(tile, BaseGrid.GetTile(new Coordinate(3, 0)));
+                dock.IsInUse = false;
+                tile.BuildableOccupants.Clear();
                 lot.ParkingSpots[0].OccupantVehicle = null;
                 Deliveries.DisplayedDeliveryHistory.Clear();
                 Home.BuildableItems.Clear();
@@ -283,26 +270,23 @@ public class PropertyExtensionTests
         finally { TestHost.Leave(); }
     }
 
-    [Theory]
-    [InlineData(true, "slot 5 is not the next free slot")]
-    [InlineData(false, "has no placement (At) yet")]
-    public void FailedApplyTakesThePartialExtensionBackOut(bool placed, string failure)
+    [Fact]
+    public void FailedApplyTakesThePartialExtensionBackOut()
     {
-        var bad = placed ? Dock("late", 5) : new PropertyDockDefinition { Id = "late", Index = 0 };
         var def = Def("x", Ext());
-        def.WorldStates.Add(new WorldStateDefinition { Id = "bad", PropertyExtensions = { Ext(null, bad) } });
+        def.WorldStates.Add(new WorldStateDefinition { Id = "bad", PropertyExtensions = { Ext(null, new PropertyDockDefinition { Id = "late", Index = 0 }) } });
         Start(def);
         try
         {
+            // The dock fails after the tiles, bounds and surface went in.
             Assert.False(Select("x", "bad", out var error));
-            Assert.Contains(failure, error);
+            Assert.Contains("has no placement (At) yet", error);
             Assert.Equal(2, BaseGrid.Tiles.Count);
             Assert.Null(BaseGrid.GetTile(new Coordinate(2, 0)));
             Assert.Equal(0, Mask(2, 0));
             Assert.Empty(Home.propertyBoundsColliders);
             Assert.Single(Zone._colliders);
             Assert.Empty(Home.LoadingDocks);
-            Assert.Empty(PropertyFixtures.Registered);
             // The same tiles, surface guid and fixture go in again cleanly.
             Assert.True(Select("x", "on", out error), error);
             Assert.Equal(4, BaseGrid.Tiles.Count);

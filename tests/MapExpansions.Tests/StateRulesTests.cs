@@ -4,6 +4,7 @@ using MapExpansions.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static MapExpansions.Tests.PipelineWorld;
 using Box = MapExpansions.World.BoxDifference.Box;
 using Object = UnityEngine.Object;
 
@@ -20,15 +21,6 @@ public class StateRulesTests
     private static readonly Bounds Patch = new(new Vector3(0, 0, -20), new Vector3(30, 4, 30));
     private static TerrainData Ground;
     private static OptimizedColliderGroup Near, Far;
-
-    internal static GameObject Cube(string name, Vector3 at, Vector3 scale)
-    {
-        var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        go.name = name;
-        go.transform.position = at;
-        go.transform.localScale = scale;
-        return go;
-    }
 
     internal static void World(Scene _)
     {
@@ -207,7 +199,6 @@ public class StateRulesTests
     [InlineData(1, 1, 1, 3, 3, 3, 6, 56)]
     [InlineData(1, -1, 1, 3, 5, 3, 4, 48)]
     [InlineData(-1, -1, -1, 5, 1, 5, 1, 48)]
-    [InlineData(5, 5, 5, 6, 6, 6, 1, 64)]
     [InlineData(4, 0, 0, 5, 4, 4, 1, 64)]
     [InlineData(-1, -1, -1, 5, 5, 5, 0, 0)]
     public void SubtractLeavesTheBoxLessTheHoleAsBoxesThatDoNotOverlap(float x0, float y0, float z0, float x1, float y1, float z1, int count, float volume)

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static MapExpansions.Tests.PipelineWorld;
 using static MapExpansions.Tests.StateRulesTests;
 using Object = UnityEngine.Object;
 using Property = Il2CppScheduleOne.Property.Property;
@@ -33,9 +34,7 @@ public class StateSwitchTests
         Yard = new GameObject("Yard").AddComponent<Grid>();
         Yard.transform.SetParent(home.transform, false);
         home.Grids.Add(Yard);
-        var sources = new Il2CppSystem.Collections.Generic.List<NavMeshBuildSource>();
-        sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Box, size = new Vector3(40, 1, 40), transform = Matrix4x4.Translate(new Vector3(0, -0.5f, 0)) });
-        NavMesh.AddNavMeshData(NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByID(0), sources, new Bounds(Vector3.zero, Vector3.one * 100), Vector3.zero, Quaternion.identity));
+        NavMesh.AddNavMeshData(Floor(40));
     }
 
     private static void Start(params WorldStateDefinition[] states)

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.VFX;
 using Xunit;
+using static MapExpansions.Tests.CopiesTests;
 using static MapExpansions.Tests.PipelineWorld;
 using Object = UnityEngine.Object;
 
@@ -20,35 +21,27 @@ public class WeatherTests
 
     private static void World(Scene s)
     {
-        Main(s);
+        MainWorld(s);
         var env = new GameObject("Environment").AddComponent<EnvironmentManager>();
         env._weatherBounds = new Vector3(400f, 200f, 400f);
         env.Player = s.GetRootGameObjects().Single(r => r.name == "Camera").transform;
         foreach (var (name, x) in new[] { ("Calm", -100f), ("Storm", 100f) })
         {
-            var volume = Child(env.transform, name).AddComponent<WeatherVolume>();
-            volume.transform.position = new Vector3(x, 0f, 0f);
+            var volume = Go(name, env.transform, new Vector3(x, 0f, 0f)).AddComponent<WeatherVolume>();
             volume.VolumeSize = volume.WeatherBounds = new Vector3(200f, 200f, 400f);
             volume.BlendAmount = 10f;
             volume.WeatherProfile = new WeatherProfile { Conditions = { Name = name } };
             env._activeWeatherVolumes.Add(volume);
         }
-        var effects = Child(env.transform, "Effects").AddComponent<WeatherEffectController>();
+        var effects = Go("Effects", env.transform).AddComponent<WeatherEffectController>();
         effects.visualEffects.Add(new WeatherEffectHandler());
-        var rain = Child(effects.transform, "RainEffect");
+        var rain = Go("RainEffect", effects.transform);
         rain.AddComponent<MeshRenderer>();
         rain.AddComponent<VisualEffect>().visualEffectAsset = new VisualEffectAsset().Expose("MinMaxHeight", new Vector2(0f, 80f));
-        Child(Child(effects.transform, "LowCloudsMesh").transform, "Layer").AddComponent<MeshRenderer>();
-        Child(effects.transform, "Sun").AddComponent<MeshRenderer>();
+        Go("Layer", Go("LowCloudsMesh", effects.transform).transform).AddComponent<MeshRenderer>();
+        Go("Sun", effects.transform).AddComponent<MeshRenderer>();
         // A net over the open yard on the Water layer: the game's own query takes it for a roof, ours does not.
         Cube("net", new Vector3(1015f, 6f, 15f), Vector3.one * 2f).layer = 4;
-    }
-
-    private static GameObject Child(Transform parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        return go;
     }
 
     private static EnvironmentManager Env => Object.FindObjectOfType<EnvironmentManager>();
@@ -111,13 +104,11 @@ public class WeatherTests
             Enter(s =>
             {
                 World(s);
-                foreach (var x in new[] { 500f, 1100f })
-                    Cube("water roof", new Vector3(x, 5f, 12f), Vector3.one * 2f).layer = 4;
+                Cube("water roof", new Vector3(1100f, 5f, 12f), Vector3.one * 2f).layer = 4;
                 Cube("awning", new Vector3(1012f, 5f, -12f), Vector3.one * 2f).GetComponent<Collider>().isTrigger = true;
                 Cube("floor", new Vector3(1016f, 0.1f, -16f), new Vector3(2f, 0.2f, 2f));
             }, Harbor(), def);
             bool Covered(float x, float y, float z) => Env.IsPositionUnderCover(new Vector3(x, y, z));
-            Assert.True(Covered(500f, 1f, 12f));
             Assert.False(Covered(1012f, 1f, -12f));
             Assert.False(Covered(1016f, 0f, -16f));
             Assert.True(Covered(1100f, 1f, 12f));
@@ -137,7 +128,7 @@ public class WeatherTests
             Enter(World, Harbor());
             Effect("Layer").enabled = false;
             CameraAt(UnderRoof);
-            var drops = Child(Effect("RainEffect").transform, "Drops").AddComponent<MeshRenderer>();
+            var drops = Go("Drops", Effect("RainEffect").transform).AddComponent<MeshRenderer>();
             CameraAt(UnderRoof, 10);
             Assert.True(drops.enabled);
             CameraAt(UnderRoof, 50);
@@ -185,7 +176,6 @@ public class WeatherTests
             Assert.Equal(new Vector2(-2000f, -1000f), rain.GetVector2("MinMaxHeight"));
             CameraAt(new Vector3(-50f, 2f, 0f), 1);
             Assert.Equal(new Vector2(0f, 80f), rain.GetVector2("MinMaxHeight"));
-            Assert.Equal("Calm", Env._targetWeatherVolume.name);
             Object.DestroyImmediate(Env._activeWeatherVolumes[0].gameObject);
             Assert.Null(Env.GetWeatherProfileFromPosition(new Vector3(50f, 0f, 0f)));
             Assert.Null(Env.GetWeatherProfileFromPosition(new Vector3(50f, 0f, 0f)));

@@ -46,7 +46,6 @@ namespace Il2CppFishNet.Connection
     /// <summary>A client's connection.</summary>
     public class NetworkConnection : Il2CppObjectBase
     {
-        public int ClientId;
     }
 }
 
@@ -68,16 +67,6 @@ namespace Il2CppFishNet.Managing
 
         /// <summary>The default collection, id 0.</summary>
         public PrefabObjects SpawnablePrefabs => _collections[0];
-
-        public T GetPrefabObjects<T>(ushort spawnableCollectionId, bool createIfMissing) where T : PrefabObjects
-        {
-            if (!_collections.TryGetValue(spawnableCollectionId, out var c) && createIfMissing)
-            {
-                _collections[spawnableCollectionId] = c = Activator.CreateInstance<T>();
-                c.CollectionId = spawnableCollectionId;
-            }
-            return c as T;
-        }
 
         internal NetworkObject Prefab(ushort collectionId, ushort prefabId) =>
             _collections.TryGetValue(collectionId, out var c) ? c.GetObject(true, prefabId) : null;

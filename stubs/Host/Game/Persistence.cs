@@ -55,12 +55,10 @@ namespace Il2CppScheduleOne.Persistence
     public class SaveManager : Singleton<SaveManager>
     {
         public int SavesWritten;
-        public string LastSavePath;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Save(string saveFolderPath)
         {
-            LastSavePath = saveFolderPath;
             SavesWritten++;
         }
     }

@@ -199,16 +199,8 @@ namespace Il2CppScheduleOne.Heatmap
     /// <summary>The drawn heatmap of one grid.</summary>
     public class HeatmapRegion : MonoBehaviour
     {
-        public Tiles.Grid Grid;
-        public int RegionId;
-        public Material Material;
-
-        public void Create(Tiles.Grid grid, int regionId, Material material)
-        {
-            Grid = grid;
-            RegionId = regionId;
-            Material = material;
-        }
+        /// <summary>Sets the region up to draw the grid's heat; nothing is drawn here.</summary>
+        public void Create(Tiles.Grid grid, int regionId, Material material) { }
     }
 
     /// <summary>The property heatmaps: per property a region per grid, a 128x128 tile mask per region, redrawn on dispatch.</summary>

@@ -44,7 +44,6 @@ namespace Il2CppScheduleOne.Weather
             foreach (var c in manager.GetComponentsInChildren<WeatherEffectController>(true))
             {
                 c._enclosureBlend = enclosureBlend;
-                c._enclosurePan = enclosurePan;
             }
         }
     }
@@ -61,7 +60,6 @@ namespace Il2CppScheduleOne.Weather
     public class WeatherEffectController : MonoBehaviour
     {
         public float _enclosureBlend;
-        public float _enclosurePan;
         public Il2CppSystem.Collections.Generic.List<WeatherEffectHandler> visualEffects = new();
 
         /// <summary>Sizes the effects to the volume.</summary>

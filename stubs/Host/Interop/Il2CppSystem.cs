@@ -1,5 +1,5 @@
 // Stand-in for Il2CppSystem (the game's IL2CPP corlib as the interop layer exposes it): Object, Type, Guid,
-// delegates (Action/Func, Delegate.Combine/Remove) and thin Collections.Generic wrappers over the BCL.
+// delegates (Action<T1, T2>, Delegate.Combine) and thin Collections.Generic wrappers over the BCL.
 using System.Collections;
 using Il2CppInterop.Runtime.InteropTypes;
 
@@ -41,7 +41,6 @@ namespace Il2CppSystem
                 return From(b == typeof(Il2CppObjectBase) || b == typeof(object) ? typeof(Object) : b);
             }
         }
-        public bool IsAssignableFrom(Type other) => other != null && _type.IsAssignableFrom(other._type);
         public override string ToString() => FullName;
 
         private static string Strip(string ns)
@@ -56,20 +55,16 @@ namespace Il2CppSystem
     {
         private readonly System.Guid _value;
         public Guid(string g) { _value = new System.Guid(g); }
-        public static readonly Guid Empty = default;
         public override string ToString() => _value.ToString();
         public bool Equals(Guid o) => _value.Equals(o._value);
         public override bool Equals(object o) => o is Guid g && Equals(g);
         public override int GetHashCode() => _value.GetHashCode();
-        public static bool operator ==(Guid a, Guid b) => a.Equals(b);
-        public static bool operator !=(Guid a, Guid b) => !a.Equals(b);
     }
 
-    /// <summary>An IL2CPP delegate wrapping a managed one; Combine/Remove build a new delegate of the first one's type.</summary>
+    /// <summary>An IL2CPP delegate wrapping a managed one; Combine builds a new delegate of the first one's type.</summary>
     public class Delegate : Object
     {
         internal System.Delegate _d;
-        protected Delegate() { }
         protected Delegate(System.Delegate d) { _d = d; }
         private Delegate With(System.Delegate d)
         {
@@ -84,61 +79,25 @@ namespace Il2CppSystem
             if (b is null) return a;
             return a.With(System.Delegate.Combine(a._d, b._d));
         }
-        public static Delegate Remove(Delegate source, Delegate value)
-        {
-            if (source is null || value is null) return source;
-            var d = System.Delegate.Remove(source._d, value._d);
-            return d == null ? null : source.With(d);
-        }
     }
 
     public class MulticastDelegate : Delegate
     {
-        protected MulticastDelegate() { }
         protected MulticastDelegate(System.Delegate d) : base(d) { }
-    }
-
-    public sealed class Action : MulticastDelegate
-    {
-        public Action(System.Action a) : base(a) { }
-        public void Invoke() => ((System.Action)_d)?.Invoke();
-        public static implicit operator Action(System.Action a) => a == null ? null : new Action(a);
-    }
-
-    public sealed class Action<T> : MulticastDelegate
-    {
-        public Action(System.Action<T> a) : base(a) { }
-        public void Invoke(T a) => ((System.Action<T>)_d)?.Invoke(a);
-        public static implicit operator Action<T>(System.Action<T> a) => a == null ? null : new Action<T>(a);
     }
 
     public sealed class Action<T1, T2> : MulticastDelegate
     {
         public Action(System.Action<T1, T2> a) : base(a) { }
-        public void Invoke(T1 a, T2 b) => ((System.Action<T1, T2>)_d)?.Invoke(a, b);
         public static implicit operator Action<T1, T2>(System.Action<T1, T2> a) => a == null ? null : new Action<T1, T2>(a);
-    }
-
-    public sealed class Func<TResult> : MulticastDelegate
-    {
-        public Func(System.Func<TResult> f) : base(f) { }
-        public TResult Invoke() => ((System.Func<TResult>)_d).Invoke();
-        public static implicit operator Func<TResult>(System.Func<TResult> f) => f == null ? null : new Func<TResult>(f);
-    }
-
-    public sealed class Func<T, TResult> : MulticastDelegate
-    {
-        public Func(System.Func<T, TResult> f) : base(f) { }
-        public TResult Invoke(T a) => ((System.Func<T, TResult>)_d).Invoke(a);
-        public static implicit operator Func<T, TResult>(System.Func<T, TResult> f) => f == null ? null : new Func<T, TResult>(f);
     }
 }
 
 namespace Il2CppSystem.Reflection
 {
-    public enum BindingFlags
+    /// <summary>The namespace's types are not used.</summary>
+    internal static class Anchor
     {
-        Default = 0, IgnoreCase = 1, DeclaredOnly = 2, Instance = 4, Static = 8, Public = 16, NonPublic = 32, FlattenHierarchy = 64,
     }
 }
 
@@ -153,15 +112,11 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.List<T> _items;
         public List() { _items = new(); }
-        public List(int capacity) { _items = new(capacity); }
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public void Insert(int index, T item) => _items.Insert(index, item);
         public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
-        public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public void Clear() => _items.Clear();
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
         IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
@@ -172,30 +127,13 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object, IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool Remove(TKey key) => _items.Remove(key);
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public void Clear() => _items.Clear();
-        public System.Collections.Generic.Dictionary<TKey, TValue>.KeyCollection Keys => _items.Keys;
         public System.Collections.Generic.Dictionary<TKey, TValue>.ValueCollection Values => _items.Values;
         public System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator GetEnumerator() => _items.GetEnumerator();
         IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>.GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-
-    public class HashSet<T> : Object, IEnumerable<T>
-    {
-        private readonly System.Collections.Generic.HashSet<T> _items = new();
-        public int Count => _items.Count;
-        public bool Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
-        public System.Collections.Generic.HashSet<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
-        IEnumerator<T> IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Il2CppInterop.Runtime: the IL2CPP array wrappers, Il2CppType.Of and IL2CPP's icall lookup.
 using System.Collections;
-using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppInterop.Runtime
@@ -13,21 +12,12 @@ namespace Il2CppInterop.Runtime
     public static class IL2CPP
     {
         private static readonly Dictionary<string, IntPtr> Icalls = new();
-        private static readonly List<Delegate> Pinned = new();
 
         /// <summary>The native function registered under <paramref name="name"/>, or zero.</summary>
         public static IntPtr il2cpp_resolve_icall(string name) => Icalls.TryGetValue(name, out var fn) ? fn : IntPtr.Zero;
 
         /// <summary>Host parts register the engine's native calls here.</summary>
         public static void RegisterIcall(string name, IntPtr fn) => Icalls[name] = fn;
-
-        /// <summary>Registers a managed delegate (kept alive) as the native function of an icall.</summary>
-        public static void RegisterIcall(string name, Delegate fn)
-        {
-            Pinned.Add(fn);
-            Icalls[name] = Marshal.GetFunctionPointerForDelegate(fn);
-        }
-
     }
 }
 

@@ -1,7 +1,6 @@
 // Stand-in for MelonLoader: MelonMod and its hooks, MelonInfo, MelonLogger (console), MelonPreferences (in memory),
 // MelonCoroutines (run by the host's frame loop) and MelonEnvironment.
 using System.Collections;
-using System.Reflection;
 using UnityEngine;
 
 namespace MelonLoader
@@ -15,25 +14,20 @@ namespace MelonLoader
             Name = name;
             Version = version;
             Author = author;
-            DownloadLink = downloadLink;
         }
         public System.Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public abstract class MelonBase
     {
-        public MelonInfoAttribute Info { get; internal set; }
-        public Assembly MelonAssembly { get; internal set; }
         public MelonLogger.Instance LoggerInstance { get; internal set; }
         public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
         public virtual void OnInitializeMelon() { }
         public virtual void OnUpdate() { }
         public virtual void OnFixedUpdate() { }
-        public virtual void OnLateUpdate() { }
     }
 
     public abstract class MelonMod : MelonBase
@@ -46,10 +40,6 @@ namespace MelonLoader
     /// <summary>Prints "[HH:mm:ss.fff] [Section] msg" (warnings and errors marked) to the console.</summary>
     public class MelonLogger
     {
-        public static void Msg(string txt) => HostRuntime.WriteLine("MelonLoader", null, txt);
-        public static void Warning(string txt) => HostRuntime.WriteLine("MelonLoader", "WARNING", txt);
-        public static void Error(string txt) => HostRuntime.WriteLine("MelonLoader", "ERROR", txt);
-
         public class Instance
         {
             private readonly string _name;
@@ -66,11 +56,11 @@ namespace MelonLoader
         internal static readonly List<MelonPreferences_Category> Categories = new();
         private static readonly Dictionary<(string, string), object> Saved = new();
 
-        public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null, bool is_hidden = false, bool is_inlined = false)
+        public static MelonPreferences_Category CreateCategory(string identifier)
         {
             var c = GetCategory(identifier);
             if (c != null) return c;
-            c = new MelonPreferences_Category(identifier, display_name ?? identifier, is_hidden);
+            c = new MelonPreferences_Category(identifier);
             Categories.Add(c);
             return c;
         }
@@ -91,28 +81,14 @@ namespace MelonLoader
 
     public class MelonPreferences_Category
     {
-        internal MelonPreferences_Category(string identifier, string displayName, bool isHidden)
-        {
-            Identifier = identifier;
-            DisplayName = displayName;
-            IsHidden = isHidden;
-        }
+        internal MelonPreferences_Category(string identifier) => Identifier = identifier;
         public string Identifier { get; }
-        public string DisplayName { get; set; }
-        public bool IsHidden { get; set; }
         public List<MelonPreferences_Entry> Entries { get; } = new();
 
-        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
-            string description = null, bool is_hidden = false, bool dont_save_default = false,
-            Preferences.ValueValidator validator = null, string oldIdentifier = null)
+        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             if (GetEntry(identifier) is MelonPreferences_Entry<T> existing) return existing;
-            var e = new MelonPreferences_Entry<T>
-            {
-                Identifier = identifier, DisplayName = display_name ?? identifier, Description = description, IsHidden = is_hidden,
-                DontSaveDefault = dont_save_default, Validator = validator, Category = this, DefaultValue = default_value,
-            };
-            e.Value = default_value;
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             if (MelonPreferences.TryGetSaved(Identifier, identifier, out var saved))
                 e.Value = saved is T t ? t : (T)Convert.ChangeType(saved, typeof(T));
             Entries.RemoveAll(x => x.Identifier == identifier);
@@ -126,44 +102,19 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; set; }
-        public string Description { get; set; }
-        public bool IsHidden { get; set; }
-        public bool DontSaveDefault { get; set; }
-        public Preferences.ValueValidator Validator { get; internal set; }
-        public MelonPreferences_Category Category { get; internal set; }
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        private T _value;
-        public T DefaultValue { get; set; }
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                if (Validator != null && !Validator.IsValid(value)) value = (T)Validator.EnsureValid(value);
-                _value = value;
-            }
-        }
+        public T Value { get; set; }
     }
 
     /// <summary>Coroutines on the host's frame loop: the first step runs at Start; <c>yield return null</c> waits a
-    /// frame, WaitForSeconds game time, WaitForEndOfFrame the end of the frame; a yielded IEnumerator runs nested.</summary>
+    /// frame; a yielded IEnumerator runs nested.</summary>
     public static class MelonCoroutines
     {
         public static object Start(IEnumerator routine) => HostCoroutines.Start(routine);
         public static void Stop(object coroutineToken) => HostCoroutines.Stop(coroutineToken);
-    }
-}
-
-namespace MelonLoader.Preferences
-{
-    public abstract class ValueValidator
-    {
-        public abstract bool IsValid(object value);
-        public abstract object EnsureValid(object value);
     }
 }
 
@@ -172,8 +123,7 @@ namespace MelonLoader.Utils
     public static class MelonEnvironment
     {
         private static string _mods;
-        public static string GameRootDirectory { get; set; } = AppContext.BaseDirectory;
         /// <summary>Settable by the host driver; by default a Mods folder beside the program.</summary>
-        public static string ModsDirectory { get => _mods ?? Path.Combine(GameRootDirectory, "Mods"); set => _mods = value; }
+        public static string ModsDirectory { get => _mods ?? Path.Combine(AppContext.BaseDirectory, "Mods"); set => _mods = value; }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's core statics and small types: Time, Random, Application, Debug, Resources, LayerMask,
-// YieldInstruction/Coroutine/WaitFor*/AsyncOperation, and UnityEngine.Events (UnityEvent, UnityAction).
+// Stand-in for UnityEngine's core statics and small types: Time, Debug, Resources, LayerMask,
+// YieldInstruction/Coroutine/AsyncOperation, and UnityEngine.Events (UnityEvent with persistent listeners).
 using System.Collections;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -14,7 +14,6 @@ namespace UnityEngine
         internal static bool _inFixed;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float deltaTime => _inFixed ? fixedDeltaTime : (float)_unscaledDelta;
-        public static float time => _inFixed ? (float)_fixedTime : (float)_time;
         public static float unscaledTime => (float)_unscaledTime;
         public static int frameCount => _frameCount;
 
@@ -27,30 +26,10 @@ namespace UnityEngine
         }
     }
 
-    public static class Random
-    {
-        private static System.Random _rng = new(1);
-        public static void InitState(int seed) => _rng = new System.Random(seed);
-        public static float value => (float)_rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
-    }
-
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Game_Data");
-        public static string persistentDataPath => Path.Combine(AppContext.BaseDirectory, "Persistent");
-        public static string version => "1.0";
-    }
-
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
     /// <summary>The engine's log: printed to the console beside the loader's and kept in HostRuntime.LogLines.</summary>
     public static class Debug
     {
-        public static void Log(object message) => HostRuntime.WriteLine("Unity", null, message);
         public static void LogWarning(object message) => HostRuntime.WriteLine("Unity", "WARNING", message);
         public static void LogError(object message) => HostRuntime.WriteLine("Unity", "ERROR", message);
         public static void LogException(Exception exception) => HostRuntime.WriteLine("Unity", "ERROR", exception);
@@ -81,10 +60,6 @@ namespace UnityEngine
         /// <summary>Host: names a layer as the game's project settings do.</summary>
         public static void SetLayerName(int layer, string name) => Names[layer] = name;
 
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
-        public static implicit operator LayerMask(int i) => new() { m_Mask = i };
         public static int NameToLayer(string name) => name == null ? -1 : Array.IndexOf(Names, name);
         public static int GetMask(params string[] layerNames)
         {
@@ -103,27 +78,16 @@ namespace UnityEngine
         internal Coroutine() { }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     /// <summary>A pending engine operation (scene load/unload); done after the frames the host gives it.</summary>
     public class AsyncOperation : YieldInstruction
     {
         internal bool _done;
         internal int _framesLeft;
-        internal Action _finish;
         public bool isDone => _done;
-        public float progress { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Complete()
         {
-            progress = 1;
             _done = true;
             completed?.Invoke(this);
         }
@@ -137,7 +101,6 @@ namespace UnityEngine
             internal readonly Stack<IEnumerator> Stack = new();
             internal object Wait;
             internal int WaitFrame;
-            internal double WaitUntil;
             internal IEnumerator Root;
             internal Coroutine Handle;
         }
@@ -189,26 +152,22 @@ namespace UnityEngine
                 if (cur is IEnumerator nested) { r.Stack.Push(nested); continue; }
                 r.Wait = cur;
                 r.WaitFrame = Time.frameCount;
-                r.WaitUntil = cur is WaitForSeconds w ? Time._time + w.m_Seconds : 0;
                 return;
             }
         }
 
-        private static bool Ready(Routine r, bool endOfFrame) => r.Wait switch
+        private static bool Ready(Routine r) => r.Wait switch
         {
-            WaitForEndOfFrame => endOfFrame,
-            _ when endOfFrame => false,
-            WaitForSeconds => Time._time >= r.WaitUntil,
             AsyncOperation op => op.isDone,
             Coroutine c => c._done,
             _ => Time.frameCount > r.WaitFrame,
         };
 
-        /// <summary>Resumes the routines whose wait is over: after Update, or at the end of the frame.</summary>
-        internal static void Run(bool endOfFrame)
+        /// <summary>Resumes the routines whose wait is over (after Update).</summary>
+        internal static void Run()
         {
             foreach (var r in Routines.ToArray())
-                if (!r.Handle._done && Ready(r, endOfFrame)) Step(r);
+                if (!r.Handle._done && Ready(r)) Step(r);
             Routines.RemoveAll(r => r.Handle._done);
         }
     }
@@ -216,13 +175,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
+    public enum UnityEventCallState { Off = 0, RuntimeOnly = 2 }
 
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
-
-    /// <summary>Persistent (serialized) listeners are copied by Instantiate with their targets remapped;
-    /// runtime listeners (AddListener) are not.</summary>
+    /// <summary>Persistent (serialized) listeners are copied by Instantiate with their targets remapped.</summary>
     [Serializable]
     public abstract class UnityEventBase : Il2CppSystem.Object
     {
@@ -262,20 +217,6 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
-        private UnityAction m_Calls;
-        public void AddListener(UnityAction call) => m_Calls += call;
-        public void RemoveListener(UnityAction call) => m_Calls -= call;
-        public void RemoveAllListeners() => m_Calls = null;
-        public void Invoke() { InvokePersistent(Array.Empty<object>()); m_Calls?.Invoke(); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        private UnityAction<T0> m_Calls;
-        public void AddListener(UnityAction<T0> call) => m_Calls += call;
-        public void RemoveListener(UnityAction<T0> call) => m_Calls -= call;
-        public void RemoveAllListeners() => m_Calls = null;
-        public void Invoke(T0 a) { InvokePersistent(new object[] { a }); m_Calls?.Invoke(a); }
+        public void Invoke() => InvokePersistent(Array.Empty<object>());
     }
 }

@@ -20,8 +20,6 @@ public static class HostRuntime
         var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
             ?? throw new InvalidOperationException($"{assembly.GetName().Name} has no MelonInfo attribute");
         var mod = (MelonMod)Activator.CreateInstance(info.SystemType, true);
-        mod.Info = info;
-        mod.MelonAssembly = assembly;
         mod.LoggerInstance = new MelonLogger.Instance(info.Name);
         mod.HarmonyInstance = new HarmonyLib.Harmony(assembly.FullName);
         WriteLine("MelonLoader", null, $"{info.Name} v{info.Version} by {info.Author}");
@@ -221,7 +219,6 @@ public static class HostRuntime
 
     /// <summary>Loads a registered scene at once, replacing the loaded ones; fires OnSceneWasLoaded, OnSceneWasInitialized.</summary>
     public static Scene LoadScene(string name) => new(LoadNow(name, LoadSceneMode.Single).Handle);
-    public static Scene LoadSceneAdditive(string name) => new(LoadNow(name, LoadSceneMode.Additive).Handle);
 
     /// <summary>Unloads a loaded scene at once: destroys its roots, then fires OnSceneWasUnloaded.</summary>
     public static void UnloadScene(string name) =>
@@ -294,8 +291,7 @@ public static class HostRuntime
         while (_ops.Count > 0)
         {
             var s = _ops[0];
-            if (--s.Op._framesLeft > 0) { s.Op.progress = 0.5f; return; }
-            s.Op.progress = 0.9f;
+            if (--s.Op._framesLeft > 0) return;
             if (s.Load != null && !s.Op.allowSceneActivation) return;
             _ops.RemoveAt(0);
             if (s.Load != null) LoadNow(s.Load, s.Mode);
@@ -378,7 +374,7 @@ public static class HostRuntime
     public static float FrameDeltaTime { get; set; } = 0.02f;
 
     /// <summary>One frame: Start, FixedUpdate steps (with OnFixedUpdate), Update and OnUpdate, coroutines, scene
-    /// operations, LateUpdate and OnLateUpdate, end-of-frame coroutines, then the destroys that are due.</summary>
+    /// operations, LateUpdate, then the destroys that are due.</summary>
     public static void RunFrame()
     {
         Time._frameCount++;
@@ -404,11 +400,9 @@ public static class HostRuntime
 
         SendAll(running, "Update");
         ForMods(m => m.OnUpdate());
-        HostCoroutines.Run(false);
+        HostCoroutines.Run();
         RunSceneOps();
         SendAll(running, "LateUpdate");
-        ForMods(m => m.OnLateUpdate());
-        HostCoroutines.Run(true);
 
         foreach (var (obj, due) in _pendingDestroy.ToArray())
         {
@@ -457,7 +451,6 @@ public static class HostRuntime
         _active = 0;
         _ddol = _building = null;
         Time.Reset();
-        Random.InitState(1);
         FrameDeltaTime = 0.02f;
         SceneOperationFrames = 2;
         MelonPreferences.ResetAll();

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's math: Quaternion, Matrix4x4, Bounds, Rect, RectInt, Mathf, Color, Color32, Ray
+// Stand-in for UnityEngine's math: Quaternion, Matrix4x4, Bounds, Rect, RectInt, Mathf, Color, Color32
 // (Unity's conventions: left-handed, column vectors, Euler applied Z then X then Y).
 using System.Globalization;
 
@@ -9,7 +9,6 @@ public struct Quaternion : IEquatable<Quaternion>
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
-    public Quaternion normalized => Normalize(this);
     public static Quaternion Normalize(Quaternion q) { var m = MathF.Sqrt(Dot(q, q)); return m < Mathf.Epsilon ? identity : new(q.x / m, q.y / m, q.z / m, q.w / m); }
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
@@ -25,8 +24,6 @@ public struct Quaternion : IEquatable<Quaternion>
             (xy + wz) * p.x + (1 - (xx + zz)) * p.y + (yz - wx) * p.z,
             (xz - wy) * p.x + (yz + wx) * p.y + (1 - (xx + yy)) * p.z);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static Quaternion Inverse(Quaternion q) { var n = Dot(q, q); return n < Mathf.Epsilon ? identity : new(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
@@ -87,21 +84,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return Normalize(new(c.x / s, c.y / s, c.z / s, s / 2));
     }
     public static float Angle(Quaternion a, Quaternion b) { var d = MathF.Min(MathF.Abs(Dot(a, b)), 1); return d > 0.999999f ? 0 : MathF.Acos(d) * 2 * Mathf.Rad2Deg; }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        var d = Dot(a, b);
-        if (d < 0) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        if (d > 0.9995f) return LerpUnclamped(a, b, t);
-        var th = MathF.Acos(d); var s = MathF.Sin(th); float wa = MathF.Sin((1 - t) * th) / s, wb = MathF.Sin(t * th) / s;
-        return Normalize(new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -144,23 +126,13 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
                 r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
         return r;
     }
-    public static Vector4 operator *(Matrix4x4 a, Vector4 v) => new(
-        a.m00 * v.x + a.m01 * v.y + a.m02 * v.z + a.m03 * v.w, a.m10 * v.x + a.m11 * v.y + a.m12 * v.z + a.m13 * v.w,
-        a.m20 * v.x + a.m21 * v.y + a.m22 * v.z + a.m23 * v.w, a.m30 * v.x + a.m31 * v.y + a.m32 * v.z + a.m33 * v.w);
     public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
     public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        var v = this * new Vector4(p.x, p.y, p.z, 1);
-        var w = v.w == 0 ? 1 : 1 / v.w;
-        return new(v.x * w, v.y * w, v.z * w);
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new(
         m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new(
         m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
-    public static Matrix4x4 Scale(Vector3 v) { var m = identity; m.m00 = v.x; m.m11 = v.y; m.m22 = v.z; return m; }
     public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -235,13 +207,9 @@ public struct Bounds : IEquatable<Bounds>
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-    public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
     public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
     public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
     public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
     public override bool Equals(object o) => o is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
@@ -258,9 +226,6 @@ public struct Rect : IEquatable<Rect>
     public float y { get => m_YMin; set => m_YMin = value; }
     public float width { get => m_Width; set => m_Width = value; }
     public float height { get => m_Height; set => m_Height = value; }
-    public Vector2 position { get => new(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-    public Vector2 size { get => new(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-    public Vector2 center => new(m_XMin + m_Width / 2, m_YMin + m_Height / 2);
     public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
     public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
     public float xMin { get => m_XMin; set { var m = xMax; m_XMin = value; m_Width = m - m_XMin; } }
@@ -269,11 +234,8 @@ public struct Rect : IEquatable<Rect>
     public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
     /// <summary>Min edges inclusive, max edges exclusive.</summary>
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
     /// <summary>Strict: rects that only share an edge do not overlap.</summary>
     public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => m_XMin == o.m_XMin && m_YMin == o.m_YMin && m_Width == o.m_Width && m_Height == o.m_Height;
     public override bool Equals(object o) => o is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
@@ -284,64 +246,37 @@ public struct RectInt : IEquatable<RectInt>
 {
     public int x, y, width, height;
     public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public int xMin => Math.Min(x, x + width);
-    public int yMin => Math.Min(y, y + height);
-    public int xMax => Math.Max(x, x + width);
-    public int yMax => Math.Max(y, y + height);
     public bool Equals(RectInt o) => x == o.x && y == o.y && width == o.width && height == o.height;
     public override bool Equals(object o) => o is RectInt r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
     public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
 }
 
-public struct Ray
-{
-    private Vector3 m_Origin, m_Direction;
-    public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-    public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-    public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-    public Vector3 GetPoint(float d) => m_Origin + m_Direction * d;
-    public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
-}
-
 public static class Mathf
 {
     public const float PI = MathF.PI;
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
     public static readonly float Epsilon = float.Epsilon;
-    public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static float Min(params float[] v) => v.Length == 0 ? 0 : v.Min();
     public static int Min(int a, int b) => a < b ? a : b;
-    public static int Min(params int[] v) => v.Length == 0 ? 0 : v.Min();
     public static float Max(float a, float b) => a > b ? a : b;
     public static float Max(params float[] v) => v.Length == 0 ? 0 : v.Max();
     public static int Max(int a, int b) => a > b ? a : b;
-    public static int Max(params int[] v) => v.Length == 0 ? 0 : v.Max();
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static float Floor(float f) => MathF.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
-    public static float MoveTowards(float c, float t, float maxDelta) => Abs(t - c) <= maxDelta ? t : c + Sign(t - c) * maxDelta;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0, length);
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8);
     public static float LinearToGammaSpace(float v) => v <= 0.0031308f ? v * 12.92f : 1.055f * MathF.Pow(v, 1 / 2.4f) - 0.055f;
 
     // Classic 2D gradient noise on a hashed lattice (own permutation), mapped into 0..1.
@@ -377,24 +312,9 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b) : this(r, g, b, 1) { }
     public static Color white => new(1, 1, 1, 1);
     public static Color black => new(0, 0, 0, 1);
-    public static Color red => new(1, 0, 0, 1);
-    public static Color green => new(0, 1, 0, 1);
-    public static Color blue => new(0, 0, 1, 1);
-    public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color clear => new(0, 0, 0, 0);
     public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-    public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } } }
     public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new(x.r * f, x.g * f, x.b * f, x.a * f);
-    public static Color operator *(float f, Color x) => x * f;
-    public static Color operator /(Color x, float f) => new(x.r / f, x.g / f, x.b / f, x.a / f);
-    public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);

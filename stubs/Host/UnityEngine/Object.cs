@@ -7,20 +7,12 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-[Flags]
-public enum HideFlags
-{
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16,
-    DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
-}
-
 public partial class Object : Il2CppSystem.Object
 {
     private static int _nextId;
     [NonSerialized] internal int _id;
     [NonSerialized] internal bool _destroyed;
     [NonSerialized] private string _name;
-    [NonSerialized] private HideFlags _hideFlags;
 
     public Object()
     {
@@ -29,7 +21,6 @@ public partial class Object : Il2CppSystem.Object
     }
 
     public virtual string name { get => _name ?? ""; set => _name = value; }
-    public HideFlags hideFlags { get => _hideFlags; set => _hideFlags = value; }
     public int GetInstanceID() => _id;
 
     /// <summary>Host hook: runs once when the object is destroyed (Destroy at the end of the frame, DestroyImmediate at once).</summary>
@@ -50,33 +41,20 @@ public partial class Object : Il2CppSystem.Object
 
     // ---- destruction ----
     public static void Destroy(Object obj) => HostRuntime.QueueDestroy(obj, 0);
-    public static void Destroy(Object obj, float t) => HostRuntime.QueueDestroy(obj, t);
     public static void DestroyImmediate(Object obj) => HostRuntime.DestroyNow(obj);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => HostRuntime.DestroyNow(obj);
     public static void DontDestroyOnLoad(Object target) => HostRuntime.KeepAcrossLoads(target);
 
     // ---- cloning ----
-    public static Object Instantiate(Object original) => HostClone.Instantiate(original, null, true, null, null);
-    public static Object Instantiate(Object original, Transform parent) => HostClone.Instantiate(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => HostClone.Instantiate(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => HostClone.Instantiate(original, null, true, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => HostClone.Instantiate(original, parent, true, position, rotation);
-    public static T Instantiate<T>(T original) where T : Object => (T)HostClone.Instantiate(original, null, true, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)HostClone.Instantiate(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)HostClone.Instantiate(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)HostClone.Instantiate(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)HostClone.Instantiate(original, parent, true, position, rotation);
 
     // ---- queries over the loaded scenes ----
     public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
     public static Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive) where T : Object =>
         new Il2CppReferenceArray<T>(HostRuntime.SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray());
-    public static Il2CppReferenceArray<Object> FindObjectsOfType(System.Type type) => FindObjectsOfType(type, false);
-    public static Il2CppReferenceArray<Object> FindObjectsOfType(System.Type type, bool includeInactive) =>
-        new(HostRuntime.SceneObjects(type, includeInactive).ToArray());
     public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
     public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)HostRuntime.SceneObjects(typeof(T), includeInactive).FirstOrDefault();
-    public static Object FindObjectOfType(System.Type type) => HostRuntime.SceneObjects(type, false).FirstOrDefault();
 }
 
 public partial class Component : Object
@@ -85,8 +63,6 @@ public partial class Component : Object
     public GameObject gameObject => _go;
     public Transform transform => _go?._transform;
     public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
-    public string tag { get => _go.tag; set => _go.tag = value; }
-    public bool CompareTag(string tag) => _go.CompareTag(tag);
 
     /// <summary>Host hook: runs right after the component is added to its game object (AddComponent, or a clone by Instantiate).</summary>
     protected internal virtual void OnAdded() { }
@@ -94,14 +70,11 @@ public partial class Component : Object
     protected internal virtual void OnCloned(Component source) { }
 
     public T GetComponent<T>() => _go.GetComponent<T>();
-    public Il2CppArrayBase<T> GetComponents<T>() => _go.GetComponents<T>();
     public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-    public Il2CppArrayBase<T> GetComponentsInParent<T>() => _go.GetComponentsInParent<T>(false);
     public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
 }
 
@@ -134,10 +107,6 @@ public sealed partial class GameObject : Object
 
     public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, true) { }
-    public GameObject(string name, params System.Type[] components) : this(name, true)
-    {
-        foreach (var t in components) AddComponent(t);
-    }
     internal GameObject(string name, bool inScene)
     {
         this.name = name;
@@ -147,7 +116,6 @@ public sealed partial class GameObject : Object
     }
 
     public Transform transform => _transform;
-    public GameObject gameObject => this;
     public int layer
     {
         get => _layer;
@@ -183,13 +151,10 @@ public sealed partial class GameObject : Object
 
     public T GetComponent<T>() { foreach (var c in _components) if (c is T t) return t; return default; }
     public Il2CppArrayBase<T> GetComponents<T>() => new Il2CppReferenceArray<T>(_components.OfType<T>().ToArray());
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => new Il2CppReferenceArray<T>(InChildren<T>(includeInactive).ToArray());
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => InParent<T>(includeInactive).FirstOrDefault();
-    public Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
     public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => new Il2CppReferenceArray<T>(InParent<T>(includeInactive).ToArray());
 
     /// <summary>Depth-first over the hierarchy, own components first, children in sibling order.</summary>
@@ -257,7 +222,6 @@ public partial class Transform : Component, IEnumerable
         return t;
     }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (ReferenceEquals(p, _parent)) return;
@@ -309,7 +273,6 @@ public partial class Transform : Component, IEnumerable
         get => _parent == null ? _lr : _parent.rotation * _lr;
         set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale
     {
         get { var m = Matrix4x4.Rotate(Quaternion.Inverse(rotation)) * localToWorldMatrix; return new(m.m00, m.m11, m.m22); }
@@ -322,14 +285,12 @@ public partial class Transform : Component, IEnumerable
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
     public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
 }
 
 public class UnityException : Exception
 {
-    public UnityException() { }
     public UnityException(string message) : base(message) { }
 }
 
@@ -392,7 +353,7 @@ internal static class HostClone
 
     private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map, List<(Component, Component)> clones)
     {
-        var go = new GameObject(src.name, false) { _activeSelf = src._activeSelf, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+        var go = new GameObject(src.name, false) { _activeSelf = src._activeSelf, layer = src.layer, tag = src.tag };
         var t = go._transform; var st = src._transform;
         t._lp = st._lp; t._lr = st._lr; t._ls = st._ls;
         map[src] = go;

@@ -23,13 +23,9 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public bool IsValid() => Data != null;
         public string name => Data?.Name;
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.IsLoaded ?? false;
-        public int rootCount => Data?.Roots.Count ?? 0;
         /// <summary>The root game objects in hierarchy order.</summary>
         public Il2CppReferenceArray<GameObject> GetRootGameObjects() => new(Data?.Roots.ToArray() ?? Array.Empty<GameObject>());
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -38,17 +34,10 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static int sceneCount => HostRuntime.LoadedScenes.Count;
-        public static Scene GetActiveScene() => new(HostRuntime.ActiveScene()?.Handle ?? 0);
-        public static Scene GetSceneAt(int index) => new(HostRuntime.LoadedScenes[index].Handle);
         public static Scene GetSceneByName(string name) =>
             new(HostRuntime.LoadedScenes.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))?.Handle ?? 0);
 
-        /// <summary>Like Unity, the load happens in the next frame.</summary>
-        public static void LoadScene(string sceneName) => HostRuntime.QueueLoad(sceneName, LoadSceneMode.Single, 1);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => HostRuntime.QueueLoad(sceneName, mode, 1);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        /// <summary>Completes after HostRuntime.SceneOperationFrames frames (at 0.9 until allowSceneActivation).</summary>
+        /// <summary>Completes after HostRuntime.SceneOperationFrames frames (held there until allowSceneActivation).</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => HostRuntime.QueueLoad(sceneName, mode, HostRuntime.SceneOperationFrames);
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => HostRuntime.QueueUnload(scene.Data);

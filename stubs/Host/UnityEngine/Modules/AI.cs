@@ -10,10 +10,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -25,13 +21,10 @@ namespace UnityEngine.AI
     public struct NavMeshBuildSettings
     {
         public int agentTypeID { get; set; }
-        public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
         public float agentSlope { get; set; }
-        public float agentClimb { get; set; }
     }
 
-    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
+    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, ModifierBox = 5 }
     public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
 
     public struct NavMeshBuildSource
@@ -41,15 +34,10 @@ namespace UnityEngine.AI
         public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
         public Object sourceObject { get; set; }
-        public Component component { get; set; }
     }
 
     public struct NavMeshBuildMarkup
     {
-        public bool overrideArea { get; set; }
-        public int area { get; set; }
-        public bool ignoreFromBuild { get; set; }
-        public Transform root { get; set; }
     }
 
     public class NavMeshData : Object
@@ -63,14 +51,12 @@ namespace UnityEngine.AI
         internal int AgentTypeID;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Bounds sourceBounds { get; internal set; }
     }
 
     public struct NavMeshDataInstance
     {
         internal int id;
         public bool valid => id != 0 && NavMesh.Data.ContainsKey(id);
-        public Object owner { get; set; }
         public void Remove() => NavMesh.Data.Remove(id);
     }
 
@@ -89,7 +75,6 @@ namespace UnityEngine.AI
     {
         internal int id;
         public bool valid => id != 0 && NavMesh.Links.ContainsKey(id);
-        public Object owner { get; set; }
         /// <summary>Takes the link out; harmless for a link already removed.</summary>
         public void Remove() => NavMesh.Links.Remove(id);
         public bool Equals(NavMeshLinkInstance other) => id == other.id;
@@ -97,13 +82,8 @@ namespace UnityEngine.AI
         public override int GetHashCode() => id;
     }
 
-    public enum OffMeshLinkType { LinkTypeManual = 0, LinkTypeDropDown = 1, LinkTypeJumpAcross = 2 }
-
     public struct OffMeshLinkData
     {
-        public bool valid { get; internal set; }
-        public bool activated { get; internal set; }
-        public OffMeshLinkType linkType { get; internal set; }
         public Vector3 startPos { get; internal set; }
         public Vector3 endPos { get; internal set; }
         /// <summary>The link component, or null for a link added with NavMesh.AddLink.</summary>
@@ -116,13 +96,10 @@ namespace UnityEngine.AI
         public Transform endTransform { get; set; }
         public bool biDirectional { get; set; } = true;
         public bool activated { get; set; } = true;
-        public float costOverride { get; set; } = -1f;
-        public int area { get; set; }
     }
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
         internal static readonly Dictionary<int, (NavMeshData data, Matrix4x4 pose)> Data = new();
         internal static readonly Dictionary<int, NavMeshLinkData> Links = new();
         private static readonly List<(NavMeshBuildSettings settings, string name)> Agents = new();
@@ -133,28 +110,24 @@ namespace UnityEngine.AI
         internal static void Reset()
         {
             Data.Clear(); Links.Clear(); Agents.Clear();
-            Agents.Add((new NavMeshBuildSettings { agentTypeID = 0, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f }, "Humanoid"));
+            Agents.Add((new NavMeshBuildSettings { agentTypeID = 0, agentSlope = 45f }, "Humanoid"));
         }
 
         // ---- agent types ----
         /// <summary>Host only: adds a named agent type and returns its settings (its id is new).</summary>
-        public static NavMeshBuildSettings AddAgentType(string name, float radius = 0.5f, float height = 2f)
+        public static NavMeshBuildSettings AddAgentType(string name)
         {
-            var s = new NavMeshBuildSettings { agentTypeID = 1000 + (++_next), agentRadius = radius, agentHeight = height, agentSlope = 45f, agentClimb = 0.75f };
+            var s = new NavMeshBuildSettings { agentTypeID = 1000 + (++_next), agentSlope = 45f };
             Agents.Add((s, name));
             return s;
         }
 
-        public static NavMeshBuildSettings CreateSettings() => AddAgentType("New Agent");
-        public static void RemoveSettings(int agentTypeID) => Agents.RemoveAll(a => a.settings.agentTypeID == agentTypeID && agentTypeID != 0);
         public static int GetSettingsCount() => Agents.Count;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => Agents[index].settings;
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) =>
             Known(agentTypeID) ? Agents.First(a => a.settings.agentTypeID == agentTypeID).settings : new NavMeshBuildSettings { agentTypeID = -1 };
         public static string GetSettingsNameFromID(int agentTypeID) => Agents.FirstOrDefault(a => a.settings.agentTypeID == agentTypeID).name;
         private static bool Known(int agentTypeID) => Agents.Any(a => a.settings.agentTypeID == agentTypeID);
-
-        public static int GetAreaFromName(string areaName) => areaName switch { "Walkable" => 0, "Not Walkable" => 1, "Jump" => 2, _ => -1 };
 
         // ---- data ----
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData) =>
@@ -168,9 +141,6 @@ namespace UnityEngine.AI
             return new NavMeshDataInstance { id = id };
         }
 
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) => handle.Remove();
-        public static void RemoveAllNavMeshData() => Data.Clear();
-
         // ---- links ----
         /// <summary>Fails (an invalid instance) for an unknown agent type.</summary>
         public static NavMeshLinkInstance AddLink(NavMeshLinkData link)
@@ -181,24 +151,11 @@ namespace UnityEngine.AI
             return new NavMeshLinkInstance { id = id };
         }
 
-        public static NavMeshLinkInstance AddLink(NavMeshLinkData link, Vector3 position, Quaternion rotation)
-        {
-            link.startPosition = position + rotation * link.startPosition;
-            link.endPosition = position + rotation * link.endPosition;
-            return AddLink(link);
-        }
-
-        public static void RemoveLink(NavMeshLinkInstance handle) => handle.Remove();
-
         // ---- queries ----
-        /// <summary>Without a filter the default agent type (0) is sampled.</summary>
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) =>
-            SamplePosition(sourcePosition, out hit, maxDistance, new NavMeshQueryFilter { agentTypeID = 0, areaMask = areaMask });
-
         /// <summary>The nearest point, within maxDistance, on the added data of the filter's agent type and areas.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
         {
-            hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
+            hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity) };
             float best = maxDistance; bool found = false;
             foreach (var (data, pose) in Data.Values)
             {
@@ -211,8 +168,7 @@ namespace UnityEngine.AI
                     float dist = Vector3.Distance(p, sourcePosition);
                     if (dist > best) continue;
                     best = dist; found = true;
-                    var n = Vector3.Cross(wb - wa, wc - wa).normalized;
-                    hit = new NavMeshHit { position = p, normal = n.y < 0 ? -n : n, distance = dist, mask = 1 << area, hit = true };
+                    hit = new NavMeshHit { position = p };
                 }
             }
             return found;
@@ -253,18 +209,9 @@ namespace UnityEngine.AI
             return data;
         }
 
-        public static bool UpdateNavMeshData(NavMeshData data, NavMeshBuildSettings buildSettings, IlList.List<NavMeshBuildSource> sources, Bounds localBounds)
-        {
-            if (data == null) return false;
-            data.AgentTypeID = buildSettings.agentTypeID;
-            Fill(data, buildSettings, sources, localBounds);
-            return true;
-        }
-
         private static void Fill(NavMeshData data, NavMeshBuildSettings settings, IlList.List<NavMeshBuildSource> sources, Bounds localBounds)
         {
             data.Triangles.Clear();
-            data.sourceBounds = localBounds;
             var toData = Matrix4x4.TRS(data.position, data.rotation, Vector3.one).inverse;
             float minUp = Mathf.Cos((settings.agentSlope > 0 ? settings.agentSlope : 45f) * Mathf.Deg2Rad);
             var excluded = new List<(Matrix4x4 toLocal, Vector3 half)>();
@@ -349,10 +296,6 @@ namespace UnityEngine.AI
             Collect(root != null ? root.GetComponentsInChildren<Component>(false) : Object.FindObjectsOfType<Component>(), null,
                 includedLayerMask, geometry, defaultArea, results);
 
-        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea,
-            IlList.List<NavMeshBuildMarkup> markups, IlList.List<NavMeshBuildSource> results) =>
-            Collect(Object.FindObjectsOfType<Component>(), includedWorldBounds, includedLayerMask, geometry, defaultArea, results);
-
         private static void Collect(IEnumerable<Component> all, Bounds? within, int mask, NavMeshCollectGeometry geometry, int area,
             IlList.List<NavMeshBuildSource> results)
         {
@@ -360,7 +303,7 @@ namespace UnityEngine.AI
             foreach (var c in all)
             {
                 if (c == null || (mask & (1 << c.gameObject.layer)) == 0) continue;
-                var src = new NavMeshBuildSource { area = area, component = c, transform = c.transform.localToWorldMatrix };
+                var src = new NavMeshBuildSource { area = area, transform = c.transform.localToWorldMatrix };
                 Bounds world;
                 if (geometry == NavMeshCollectGeometry.PhysicsColliders && c is Collider col && col.Live && !col.isTrigger)
                 {
@@ -390,8 +333,6 @@ namespace UnityEngine.AI
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Capsule;
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = new Vector3(1f, 1f, 1f);
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
     }
@@ -405,28 +346,13 @@ namespace UnityEngine.AI
         public float baseOffset { get; set; }
         public float speed { get; set; } = 3.5f;
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float stoppingDistance { get; set; }
-        public bool isStopped { get; set; }
-        public bool autoTraverseOffMeshLink { get; set; } = true;
 
         /// <summary>The agent's point on the mesh: its transform less baseOffset.</summary>
         public Vector3 nextPosition => transform.position - Vector3.up * baseOffset;
-        public bool hasPath => _destination.HasValue;
         public Vector3 destination { get => _destination ?? nextPosition; set => _destination = value; }
         public bool SetDestination(Vector3 target) { _destination = target; return isOnNavMesh; }
-        public void ResetPath() => _destination = null;
 
         public bool isOnNavMesh => enabled && NavMesh.SamplePosition(nextPosition, out _, Mathf.Max(radius, 0.1f), new NavMeshQueryFilter { agentTypeID = agentTypeID, areaMask = -1 });
-
-        /// <summary>Places the agent on the nearest mesh point within its radius, or fails and stays.</summary>
-        public bool Warp(Vector3 newPosition)
-        {
-            if (!NavMesh.SamplePosition(newPosition, out var hit, Mathf.Max(radius, 0.1f) * 2f, new NavMeshQueryFilter { agentTypeID = agentTypeID, areaMask = -1 })) return false;
-            transform.position = hit.position + Vector3.up * baseOffset;
-            _link = null;
-            return true;
-        }
 
         /// <summary>
         /// On a link once it stands at one end (within half the link's width, at least its radius) while its
@@ -457,7 +383,7 @@ namespace UnityEngine.AI
 
         /// <summary>The link being crossed, start and end in the direction of travel.</summary>
         public OffMeshLinkData currentOffMeshLinkData => isOnOffMeshLink && _link is { } l
-            ? new OffMeshLinkData { valid = true, activated = true, startPos = l.start, endPos = l.end, offMeshLink = l.component }
+            ? new OffMeshLinkData { startPos = l.start, endPos = l.end, offMeshLink = l.component }
             : default;
 
         /// <summary>Puts the agent at the link's far end, on the mesh.</summary>

@@ -4,13 +4,6 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
     }
 
     public class AudioSource : Behaviour
@@ -19,18 +12,11 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
 
         /// <summary>Playing since Play() with a clip, while enabled on an active object.</summary>
         public bool isPlaying => _playing && clip != null && enabled && gameObject.activeInHierarchy;
 
         public void Play() => _playing = clip != null;
-        public void Stop() => _playing = false;
-        public void Pause() => _playing = false;
     }
 }
 
@@ -59,12 +45,5 @@ namespace UnityEngine.VFX
         public bool HasVector2(string name) => Has<Vector2>(name);
         public Vector2 GetVector2(string name) => Get<Vector2>(name);
         public void SetVector2(string name, Vector2 v) => Set(name, v);
-        public bool HasVector3(string name) => Has<Vector3>(name);
-        public Vector3 GetVector3(string name) => Get<Vector3>(name);
-        public void SetVector3(string name, Vector3 v) => Set(name, v);
-        public bool HasFloat(string name) => Has<float>(name);
-        public float GetFloat(string name) => Get<float>(name);
-        public void SetFloat(string name, float f) => Set(name, f);
-        public void ResetOverride(string name) => _overrides.Remove(name);
     }
 }

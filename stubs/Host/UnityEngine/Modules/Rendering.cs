@@ -78,8 +78,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public sealed class Mesh : Object
     {
         private Vector3[] _v = Array.Empty<Vector3>(), _n = Array.Empty<Vector3>();
@@ -119,7 +117,6 @@ namespace UnityEngine
         }
 
         public Il2CppStructArray<int> GetTriangles(int submesh) => Get(Subs[submesh]);
-        public Il2CppStructArray<int> GetIndices(int submesh) => Get(Subs[submesh]);
 
         public void SetTriangles(Il2CppStructArray<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -129,25 +126,6 @@ namespace UnityEngine
             Subs[submesh] = t;
             if (calculateBounds) RecalculateBounds();
         }
-
-        public SubMeshDescriptor GetSubMesh(int index)
-        {
-            int start = 0;
-            for (int s = 0; s < index; s++) start += Subs[s].Length;
-            var t = Subs[index];
-            int lo = t.Length > 0 ? t.Min() : 0, hi = t.Length > 0 ? t.Max() : -1;
-            Bounds b = default; bool any = false;
-            foreach (var i in t) Grow(ref b, ref any, _v[i]);
-            return new SubMeshDescriptor { indexStart = start, indexCount = t.Length, firstVertex = lo, vertexCount = hi - lo + 1, bounds = b };
-        }
-
-        public void Clear()
-        {
-            _v = _n = Array.Empty<Vector3>(); _t = Array.Empty<Vector4>(); _uv = _uv2 = Array.Empty<Vector2>(); _c = Array.Empty<Color>();
-            Subs = new() { Array.Empty<int>() }; bounds = default;
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         public void RecalculateBounds()
         {
@@ -236,7 +214,7 @@ namespace UnityEngine
         }
     }
 
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
     public class Shader : Object
     {
@@ -270,21 +248,11 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
 
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            globalIlluminationFlags = source.globalIlluminationFlags;
-            _values = new(source._values); _keywords = new(source._keywords);
-        }
-
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
-        public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = new(value ?? Array.Empty<string>()); }
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID) || (shader != null && shader.Properties.Contains(nameID));
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -294,8 +262,6 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Read<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Read<Texture>(nameID);
@@ -311,24 +277,14 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Il2CppReferenceArray<Renderer> renderers;
 
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            fadeTransitionWidth = 0f;
-            this.renderers = renderers;
-        }
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) => this.renderers = renderers;
     }
 
     public class LODGroup : Component
     {
         internal LOD[] Lods = Array.Empty<LOD>();
-
-        public bool enabled { get; set; } = true;
-        public int lodCount => Lods.Length;
 
         /// <summary>A copy: the entries and their renderer lists are the caller's to change.</summary>
         public LOD[] GetLODs() => Lods.Select(l => { var c = l; if (l.renderers is not null) c.renderers = (Renderer[])((Renderer[])l.renderers).Clone(); return c; }).ToArray();
@@ -337,27 +293,16 @@ namespace UnityEngine
         {
             var c = l; if (l.renderers is not null) c.renderers = (Renderer[])((Renderer[])l.renderers).Clone(); return c;
         }).ToArray();
-
-        public void RecalculateBounds() { }
     }
-
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
     }
 
     public class Camera : Behaviour
     {
-        public int cullingMask { get; set; } = -1;
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-
         /// <summary>The first enabled camera tagged "MainCamera", or null.</summary>
         public static Camera main =>
             FindObjectsOfType<Camera>().FirstOrDefault(c => c != null && c.enabled && c.gameObject.CompareTag("MainCamera"));
@@ -365,14 +310,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Cube = 3 }
 
     public sealed partial class GameObject
     {
@@ -438,17 +378,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ShadowCastingMode { On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { BlendProbes = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-
-    public struct SubMeshDescriptor
-    {
-        public int indexStart, indexCount, baseVertex, firstVertex, vertexCount;
-        public MeshTopology topology;
-        public Bounds bounds;
-    }
 }
 
 namespace UnityEngine.Rendering.Universal
@@ -458,7 +391,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public Vector3 size { get; set; } = new Vector3(1f, 1f, 1f);
         public Vector3 pivot { get; set; } = new Vector3(0f, 0f, 0.5f);
-        public Material material { get; set; }
     }
 }
 

@@ -9,22 +9,10 @@ namespace UnityEngine
 {
     public class TerrainLayer : Object
     {
-        public Texture2D diffuseTexture { get; set; }
-        public Vector2 tileSize { get; set; } = new Vector2(15f, 15f);
     }
-
-    public enum DetailRenderMode { GrassBillboard = 0, VertexLit = 1, Grass = 2 }
 
     public class DetailPrototype : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
-        public GameObject prototype { get; set; }
-        public Texture2D prototypeTexture { get; set; }
-        public DetailRenderMode renderMode { get; set; } = DetailRenderMode.Grass;
-        public bool usePrototypeMesh { get; set; }
-        public float minWidth { get; set; } = 1f;
-        public float maxWidth { get; set; } = 2f;
-        public float minHeight { get; set; } = 1f;
-        public float maxHeight { get; set; } = 2f;
     }
 
     public sealed class TerrainData : Object
@@ -61,15 +49,6 @@ namespace UnityEngine
         }
 
         public Vector3 size { get => _size; set => _size = value; }
-        public Vector3 heightmapScale => new Vector3(_size.x / (_hres - 1), _size.y, _size.z / (_hres - 1));
-
-        public float[,] GetHeights(int xBase, int yBase, int width, int height)
-        {
-            Area(xBase, yBase, width, height, _hres);
-            var h = new float[height, width];
-            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) h[y, x] = _heights[(yBase + y) * _hres + xBase + x];
-            return h;
-        }
 
         public void SetHeights(int xBase, int yBase, float[,] heights)
         {
@@ -77,8 +56,6 @@ namespace UnityEngine
             Area(xBase, yBase, width, height, _hres);
             for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) _heights[(yBase + y) * _hres + xBase + x] = Mathf.Clamp01(heights[y, x]);
         }
-
-        public float GetHeight(int x, int y) => _heights[Mathf.Clamp(y, 0, _hres - 1) * _hres + Mathf.Clamp(x, 0, _hres - 1)] * _size.y;
 
         /// <summary>Bilinear height in metres at normalised (x, y) = (along size.x, along size.z).</summary>
         public float GetInterpolatedHeight(float x, float y)
@@ -91,14 +68,6 @@ namespace UnityEngine
             return Mathf.Lerp(h0, h1, ty) * _size.y;
         }
 
-        internal Vector3 Normal(float nx, float nz)
-        {
-            float ex = 1f / (_hres - 1), ez = ex;
-            float dx = (GetInterpolatedHeight(nx + ex, nz) - GetInterpolatedHeight(nx - ex, nz)) / (2 * ex * _size.x);
-            float dz = (GetInterpolatedHeight(nx, nz + ez) - GetInterpolatedHeight(nx, nz - ez)) / (2 * ez * _size.z);
-            return new Vector3(-dx, 1f, -dz).normalized;
-        }
-
         // ---- splat alphamaps: four layers to an RGBA32 texture ----
         public int alphamapResolution
         {
@@ -106,9 +75,6 @@ namespace UnityEngine
             set { _ares = Mathf.Clamp(value, 16, 4096); _splats.Clear(); Splats(); }
         }
 
-        public int alphamapWidth => _ares;
-        public int alphamapHeight => _ares;
-        public int alphamapLayers => _layers.Length;
         public int alphamapTextureCount => _splats.Count;
 
         /// <summary>Setting the layers keeps the maps; textures are added for more layers, the first fully weighted to layer 0.</summary>
@@ -132,32 +98,6 @@ namespace UnityEngine
         }
 
         public Texture2D GetAlphamapTexture(int index) => _splats[index];
-
-        /// <summary>Weights [y, x, layer] from the CPU copy of the splat textures.</summary>
-        public float[,,] GetAlphamaps(int x, int y, int width, int height)
-        {
-            Area(x, y, width, height, _ares);
-            var a = new float[height, width, _layers.Length];
-            for (int l = 0; l < _layers.Length; l++)
-                for (int j = 0; j < height; j++)
-                    for (int i = 0; i < width; i++) a[j, i, l] = _splats[l / 4].GetPixel(x + i, y + j)[l % 4];
-            return a;
-        }
-
-        public void SetAlphamaps(int x, int y, float[,,] map)
-        {
-            int height = map.GetLength(0), width = map.GetLength(1), layers = map.GetLength(2);
-            Area(x, y, width, height, _ares);
-            for (int j = 0; j < height; j++)
-                for (int i = 0; i < width; i++)
-                    for (int t = 0; t * 4 < layers; t++)
-                    {
-                        var c = _splats[t].GetPixel(x + i, y + j);
-                        for (int k = 0; k < 4 && t * 4 + k < layers; k++) c[k] = map[j, i, t * 4 + k];
-                        _splats[t].SetPixel(x + i, y + j, c);
-                    }
-            foreach (var s in _splats) s.Apply(false);
-        }
 
         /// <summary>
         /// Copies sourceRect of RenderTexture.active into the named texture at dest on the GPU side; without
@@ -196,14 +136,12 @@ namespace UnityEngine
             }
         }
 
-        public int detailResolution => _dres;
-        public int detailResolutionPerPatch { get; private set; } = 8;
         public int detailWidth => _dres;
         public int detailHeight => _dres;
 
         public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
         {
-            _dres = Mathf.Clamp(detailResolution, 0, 4048); detailResolutionPerPatch = Mathf.Clamp(resolutionPerPatch, 8, 128);
+            _dres = Mathf.Clamp(detailResolution, 0, 4048);
             for (int i = 0; i < _detail.Count; i++) _detail[i] = new int[_dres * _dres];
         }
 
@@ -332,13 +270,10 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
-        public bool drawTreesAndFoliage { get; set; } = true;
 
         /// <summary>The enabled terrains on active objects.</summary>
         public static Il2CppReferenceArray<Terrain> activeTerrains =>
             FindObjectsOfType<Terrain>().Where(t => t != null && t.enabled && t.terrainData != null).ToArray();
-
-        public static Terrain activeTerrain => activeTerrains.FirstOrDefault();
 
         public Vector3 GetPosition() => transform.position;
 
@@ -373,9 +308,9 @@ namespace UnityEngine
         }
 
         /// <summary>Marches the ray over the heightfield (half a cell a step) and refines the crossing; hit from above only.</summary>
-        internal override bool Cast(Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
+        internal override bool Cast(Vector3 o, Vector3 d, float max, out float t)
         {
-            t = 0; normal = default;
+            t = 0;
             var data = terrainData;
             if (data == null) return false;
             var pos = transform.position; var size = data.size;
@@ -404,8 +339,6 @@ namespace UnityEngine
                     float lo = at - step, hi = at;
                     for (int i = 0; i < 30; i++) { float mid = (lo + hi) / 2; if (Above(mid) > 0) lo = mid; else hi = mid; }
                     t = hi;
-                    var p = o + d * t - pos;
-                    normal = data.Normal(p.x / size.x, p.z / size.z);
                     return true;
                 }
                 prev = now;

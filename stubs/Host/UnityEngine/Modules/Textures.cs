@@ -5,11 +5,11 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, RHalf = 15, RFloat = 18, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, RGBAFloat = 20 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBFloat = 11, R8 = 16 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
 
     public class Texture : Object
     {
@@ -76,7 +76,6 @@ namespace UnityEngine
 
         private int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Mathf.Clamp(i, 0, n - 1);
         public Color GetPixel(int x, int y) => Cpu[Wrap(y, height) * width + Wrap(x, width)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Cpu[y * width + x] = Store(color); }
 
         /// <summary>Uploads the CPU copy; makeNoLongerReadable then drops it.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -112,9 +111,6 @@ namespace UnityEngine
         private static readonly List<RenderTexture> Pool = new();
         private bool _temporaryInUse;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             Size(width, height);
@@ -125,9 +121,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; }
         public RenderTextureFormat format { get; }
-        public bool Create() => true;
-        public bool IsCreated() => true;
-        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
