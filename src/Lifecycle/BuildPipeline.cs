@@ -77,8 +77,10 @@ internal static class BuildPipeline
                 b.Connections.Add(new BuiltConnection(c, b.Frame));
             MainCopies.Build(b, def.Copies, DefinitionOwner, DefinitionOwner);
             PayPhones.Build(b);
-            foreach (var property in def.Properties.Where(p => p.SoldByRealtor))
-                RealtorListings.Add(def.Id, property);
+            // A property stands in Main before the realtor offers it; one that cannot be placed is not offered.
+            foreach (var property in def.Properties)
+                if (Properties.Place(b, property) && property.SoldByRealtor)
+                    RealtorListings.Add(def.Id, property);
             foreach (var c in b.Connections)
             {
                 SlopeAssist.Add(c);

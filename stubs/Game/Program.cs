@@ -43,6 +43,8 @@ InstanceFinder.IsServer = InstanceFinder.IsClient = true;
 var env = NetworkSingleton<EnvironmentManager>.Instance;
 env.GetComponentInChildren<WeatherEffectController>().Initialise(env._activeWeatherVolumes[0]);
 HostRuntime.RunFrames(30);
+foreach (var property in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
+    Step($"property '{property.PropertyCode}' stands at {property.transform.position}, price {property.Price}, owned {property.IsOwned}");
 
 Step("evening: every switch goes on; the game re-dresses the dock worker");
 foreach (var s in Object.FindObjectsOfType<ModularSwitch>()) s.SetIsOn(true);

@@ -277,7 +277,7 @@ public static class SampleWorld
         ground.Polygon.AddRange(new[] { new Vector2(-10, -10), new Vector2(10, -10), new Vector2(10, 10), new Vector2(-10, 10) });
         d.Regions.Add(ground);
         d.NavSeams.Add(new NavSeamDefinition { A = new Vector3(-12, 0, 0), B = new Vector3(-8, 0, 0) });
-        d.Properties.Add(new PropertyDefinition { Id = "loft", Code = "harbour_loft", Name = "Harbour Loft", Price = 25000, Template = "bungalow" });
+        d.Properties.Add(new PropertyDefinition { Id = "loft", Code = "harbour_loft", Name = "Harbour Loft", Price = 25000, Template = "bungalow", Root = new LocalPoint(12, 0, 8, 180) });
         return d;
     }
 

@@ -2,6 +2,7 @@ using Il2CppScheduleOne.Calling;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.Misc;
+using Il2CppScheduleOne.Tiles;
 using Il2CppScheduleOne.Tools;
 using Il2CppScheduleOne.Vehicles;
 using MapExpansions.Lifecycle;
@@ -12,6 +13,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using static MapExpansions.Tests.PipelineWorld;
 using Object = UnityEngine.Object;
+using Property = Il2CppScheduleOne.Property.Property;
 using Resources = UnityEngine.Resources;
 
 namespace MapExpansions.Tests;
@@ -46,6 +48,9 @@ internal static class PipelineWorld
         new GameObject("Calls").AddComponent<CallManager>().QueuedCallData = new PhoneCallData { name = "Intro call" };
         Cube("Bench", new Vector3(5f, 0.5f, 5f), new Vector3(2f, 1f, 0.5f));
         new GameObject("Vehicles").AddComponent<VehicleManager>();
+        var bungalow = new GameObject("Bungalow").AddComponent<Property>();
+        (bungalow.PropertyCode, bungalow.Price, bungalow.IsOwned) = ("bungalow", 5000f, true);
+        new GameObject("Grid").AddComponent<Grid>().transform.SetParent(bungalow.transform, false);
     }
 
     /// <summary>Walkable NavMesh data of the first agent type: a floor of that size at height 0 around the origin.</summary>
@@ -81,7 +86,7 @@ internal static class PipelineWorld
     {
         var def = new ExpansionDefinition { Id = id, At = new LocalPoint(At), Source = source };
         def.Copies.Add(new CopyDefinition("bench", "Bench", null, new LocalPoint(new Vector3(-6f, 0.5f, 4f))));
-        def.Properties.Add(new PropertyDefinition { Id = "dock", Code = id + "_dock", Name = "Dock" });
+        def.Properties.Add(new PropertyDefinition { Id = "dock", Code = id + "_dock", Name = "Dock", Price = 25000, Root = new LocalPoint(8f, 0f, 6f, 90f) });
         var region = new RegionDefinition { Name = "yard" };
         region.Polygon.AddRange(new[] { new Vector2(-20f, -20f), new Vector2(20f, -20f), new Vector2(20f, 20f), new Vector2(-20f, 20f) });
         def.Regions.Add(region);
@@ -167,6 +172,10 @@ public class BuildPipelineTests
             Assert.True(NavMesh.SamplePosition(new Vector3(1009f, 0f, 9f), out _, 0.1f, new NavMeshQueryFilter { areaMask = -1 }));
             Assert.True(TestHost.Logged("width 2: added for 1 agent types"));
             Assert.Equal(new[] { "bungalow", "harbor_dock", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
+            // The listed property stands at its Root, unowned, with its price, and its grid under a GUID of its own.
+            var dock = Object.FindObjectsOfType<Property>().Single(p => p.PropertyCode == "harbor_dock");
+            Assert.Equal((new Vector3(1008f, 0f, 6f), 25000f, false), (dock.transform.position, dock.Price, dock.IsOwned));
+            Assert.Equal(Places.StableGuid("harbor", "property-grid", "dock/0").ToString(), dock.GetComponentInChildren<Grid>()._guid);
             Assert.True(WeatherCover.InArea(new Vector3(1019f, 0f, -19f)));
             Assert.False(WeatherCover.InArea(new Vector3(1021f, 0f, 0f)));
             var road = BuildPipeline.Get("harbor").Connections.Single();
@@ -338,9 +347,14 @@ public class BuildPipelineTests
             HostRuntime.RunFrame();
             Assert.Null(Root("broken"));
             var first = Root();
-            MapExpansionsApi.Register(Harbor("pier", null));
+            // A property whose template stands nowhere is left out and not listed; the rest of the expansion stands.
+            var pier = Harbor("pier", null);
+            pier.Properties[0].Template = "castle";
+            MapExpansionsApi.Register(pier);
             BuildPipeline.OnMainInitialized();
             Assert.True(TestHost.Logged("build: 1/3 expansions placed, 2 stand in the world"));
+            Assert.True(TestHost.Logged("property 'pier_dock': no property 'castle' stands to copy"));
+            Assert.DoesNotContain("pier_dock", Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
             Assert.Same(first, Root());
             Assert.NotNull(Root("pier"));
         }

@@ -14,6 +14,9 @@ namespace Il2CppScheduleOne.Property
     public class Property : MonoBehaviour
     {
         public string PropertyCode;
+        public string PropertyName;
+        public float Price;
+        public int EmployeeCapacity;
         public bool IsOwned;
         public Il2CppSystem.Collections.Generic.List<Grid> Grids = new();
         public Il2CppSystem.Collections.Generic.List<BuildableItem> BuildableItems = new();
