@@ -24,15 +24,14 @@ public sealed partial class SourceCharacter
     };
 
     /// <summary>
-    /// Dresses this character's NPC in the placed content (the first NPC of its object name) in the
-    /// captured look, and keeps it dressed so from then on.
+    /// Dresses this character's NPC in the placed content (the NPC with its id, else the first of its object
+    /// name) in the captured look, and keeps it dressed so from then on.
     /// </summary>
     internal void DressPlaced(GameObject content)
     {
-        NPC npc = null;
-        foreach (var n in content.GetComponentsInChildren<NPC>(true))
-            if (n.gameObject.name == ObjectName) { npc = n; break; }
-        var missing = npc == null ? "no NPC of that name in the placed content"
+        var npcs = content.GetComponentsInChildren<NPC>(true);
+        var npc = npcs.FirstOrDefault(n => n.ID == Id) ?? npcs.FirstOrDefault(n => n.gameObject.name == ObjectName);
+        var missing = npc == null ? "no NPC of that id or name in the placed content"
             : npc.Avatar == null || npc.Avatar.Appearance == null ? "its NPC has no avatar appearance"
             : Look == null ? "no look was captured" : null;
         if (missing != null)

@@ -46,7 +46,7 @@ internal static class ObjectRules
         var what = $"'{b.Id}' rule '{rule.Key}'";
         if (index == null) throw new InvalidOperationException($"{what}: object rules need a scene index");
         var hasArea = rule.Area.size != Vector3.zero;
-        if (!hasArea && string.IsNullOrEmpty(rule.Name)) throw new InvalidOperationException($"{what}: an object rule needs a name or an area");
+        if (!hasArea && string.IsNullOrEmpty(rule.Name) && string.IsNullOrEmpty(rule.Parent)) throw new InvalidOperationException($"{what}: an object rule needs a name, a parent or an area");
         var main = index.Of(WorldSide.Main, b);
         var candidates = hasArea
             ? (snapshot ?? new SceneIndex.AreaSnapshot(main)).In(rule.Area)
@@ -57,18 +57,21 @@ internal static class ObjectRules
         var instanced = new List<Vector3>();
         foreach (var item in candidates.Where(c => c != null && Selected(c.transform, rule)).ToList())
         {
+            // What another rule holds off counts as on, and this rule holds it too.
             if (item.TryCast<Renderer>() is { } renderer)
             {
-                applied.Renderers.Add((renderer, renderer.Pointer, renderer.enabled));
-                if (renderer.enabled) Hold(renderer.Pointer);
+                var on = renderer.enabled || HoldsOff(renderer.Pointer);
+                applied.Renderers.Add((renderer, renderer.Pointer, on));
+                if (on) Hold(renderer.Pointer);
                 renderer.enabled = false;
                 if (InstancedObjects.IsInstanced(renderer)) instanced.Add(renderer.transform.position);
             }
             // The ground is never taken away.
             else if (rule.Effect == ObjectEffect.Remove && item.TryCast<Collider>() is { } collider && collider.TryCast<TerrainCollider>() == null)
             {
-                applied.Colliders.Add((collider, collider.Pointer, collider.enabled));
-                if (collider.enabled) Hold(collider.Pointer);
+                var on = collider.enabled || HoldsOff(collider.Pointer);
+                applied.Colliders.Add((collider, collider.Pointer, on));
+                if (on) Hold(collider.Pointer);
                 collider.enabled = false;
                 detachedKeepAlive.Add(collider.Pointer);
             }
@@ -81,8 +84,8 @@ internal static class ObjectRules
         Rules.TryGetValue((expansionId, rule.Key), out var applied) ? applied.Renderers.Count + applied.Colliders.Count : 0;
 
     /// <summary>
-    /// Puts back what the rule switched off, newest first, and returns how many components came back;
-    /// -1 when the rule was never applied.
+    /// Puts back what the rule switched off, newest first, except what another rule still holds off, and
+    /// returns how many components came back; -1 when the rule was never applied.
     /// </summary>
     internal static int Revert(BuiltExpansion b, ObjectRule rule)
     {
@@ -91,9 +94,9 @@ internal static class ObjectRules
         InstancedObjects.Release(applied.Held);
         var back = 0;
         for (var i = applied.Colliders.Count - 1; i >= 0; i--)
-            if (applied.Colliders[i].Collider != null) { applied.Colliders[i].Collider.enabled = applied.Colliders[i].WasEnabled; back++; }
+            if (applied.Colliders[i].Collider != null && !HoldsOff(applied.Colliders[i].Pointer)) { applied.Colliders[i].Collider.enabled = applied.Colliders[i].WasEnabled; back++; }
         for (var i = applied.Renderers.Count - 1; i >= 0; i--)
-            if (applied.Renderers[i].Renderer != null) { applied.Renderers[i].Renderer.enabled = applied.Renderers[i].WasEnabled; back++; }
+            if (applied.Renderers[i].Renderer != null && !HoldsOff(applied.Renderers[i].Pointer)) { applied.Renderers[i].Renderer.enabled = applied.Renderers[i].WasEnabled; back++; }
         Core.Log.Msg($"object rules: '{b.Id}' rule '{rule.Key}' reverted, {back} of {applied.Renderers.Count + applied.Colliders.Count} components back");
         return back;
     }

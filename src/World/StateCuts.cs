@@ -163,9 +163,10 @@ internal static class StateCuts
     }
 
     /// <summary>
-    /// Cuts the boxes out of every main-world mesh collider and mesh renderer reaching into them, as a tunnel's interior
-    /// is kept clear for as long as its expansion stands; the lease goes with the expansion's teardown. Triggers, pieces
-    /// another lease holds and colliders off in vanilla are left alone. Returns the colliders left with nothing, now off.
+    /// Cuts the boxes out of every main-world collider and mesh renderer reaching into them, as a tunnel's interior is
+    /// kept clear for as long as its expansion stands: box colliders become slabs around the boxes they reach into, mesh
+    /// colliders get a carved mesh. The lease goes with the expansion's teardown. Triggers, pieces another lease holds and
+    /// colliders off in vanilla are left alone. Returns the colliders now off: boxes made slabs and meshes left with nothing.
     /// </summary>
     internal static HashSet<nint> Hollow(BuiltExpansion owner, SceneIndex index, OrientedBox[] boxes, string what)
     {
@@ -174,9 +175,23 @@ internal static class StateCuts
         var lease = new Lease { Owner = owner };
         owner.OnTeardown.Add(lease.Dispose);
         var off = new HashSet<nint>();
-        int carved = 0, patched = 0;
+        int slabbed = 0, carved = 0, patched = 0;
         foreach (var collider in main.Colliders)
         {
+            if (collider != null && !collider.isTrigger && collider.gameObject.activeInHierarchy && collider.TryCast<BoxCollider>() is { } box &&
+                !CollidersInUse.Contains(box.Pointer) && (box.enabled || grouped.Contains(box.Pointer)))
+            {
+                // Like a mesh's, a box's reach is taken from its own size; it is cut by what the boxes it reaches into span.
+                var bt = box.transform;
+                var extent = new OrientedBox(bt.TransformPoint(box.center), bt.rotation, Vector3.Scale(box.size * 0.5f, bt.lossyScale)).WorldBounds;
+                var into = boxes.Where(x => x.Intersects(extent)).Select(x => x.WorldBounds).ToList();
+                if (into.Count == 0)
+                    continue;
+                var area = into[0];
+                foreach (var b in into) area.Encapsulate(b);
+                if (SubtractBox(box, area, lease)) { slabbed++; off.Add(box.Pointer); }
+                continue;
+            }
             var mesh = collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy ? null : collider.TryCast<MeshCollider>();
             if (mesh == null || mesh.sharedMesh == null || CollidersInUse.Contains(mesh.Pointer) || (!mesh.enabled && !grouped.Contains(mesh.Pointer)))
                 continue;
@@ -196,7 +211,7 @@ internal static class StateCuts
             if (source != null && source.enabled && source.gameObject.activeInHierarchy && !RenderersInUse.Contains(source.Pointer) &&
                 boxes.Any(box => box.Intersects(source.bounds)) && Patch(source, boxes, lease)) patched++;
         }
-        Core.Log.Msg($"tunnel: {what} interior of {boxes.Length} boxes cut out of the main world: {carved} mesh colliders carved ({off.Count} left with nothing), {patched} renderers patched");
+        Core.Log.Msg($"tunnel: {what} interior of {boxes.Length} boxes cut out of the main world: {slabbed} boxes into slabs, {carved} mesh colliders carved ({off.Count} left with nothing), {patched} renderers patched");
         return off;
     }
 

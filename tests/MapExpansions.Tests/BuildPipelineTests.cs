@@ -1,5 +1,6 @@
 using Il2CppScheduleOne.Calling;
 using Il2CppScheduleOne.Dialogue;
+using Il2CppScheduleOne.Instancing;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.Misc;
 using Il2CppScheduleOne.Tiles;
@@ -119,6 +120,19 @@ internal static class PipelineWorld
         TestHost.EnterMain();
     }
 
+    /// <summary>Instanced cubes drawn from one baked position texture of the instancing manager, a texel each in their order.</summary>
+    public static InstanceObjectData Instanced(params (string Name, Vector3 At)[] objects)
+    {
+        var texture = new Texture2D(objects.Length, 1, TextureFormat.RGBAFloat, false, true);
+        texture.SetPixels(objects.Select(o => new Color(o.At.x, o.At.y, o.At.z, 1f)).ToArray());
+        texture.Apply();
+        foreach (var (name, at) in objects)
+            Cube(name, at, Vector3.one).AddComponent<InstanceWorldObject>();
+        var data = new InstanceObjectData { Id = 1, PositionData = texture };
+        new GameObject("Instancing").AddComponent<InstancingManager>().BackedInstanceObjects.Add(data);
+        return data;
+    }
+
     public static OptimizedColliderGroup Group(string name, Vector3 p)
     {
         var group = new GameObject(name).AddComponent<OptimizedColliderGroup>();
@@ -163,7 +177,17 @@ public class BuildPipelineTests
         {
             var harbor = Harbor();
             harbor.NavSeams.Add(new NavSeamDefinition { A = new Vector3(0f, 0f, -9f), B = new Vector3(0f, 0f, -11f) });
-            Enter(MainWorld, harbor);
+            InstanceObjectData bushes = null;
+            Enter(s =>
+            {
+                MainWorld(s);
+                // In the tunnel's way a rock (a box collider) and a cliff (a mesh collider); instanced bushes on the road and beside it.
+                Cube("Rock", new Vector3(1000f, 14f, -95f), Vector3.one * 2f);
+                var cliff = Cube("Cliff", new Vector3(1000f, 14f, -110f), Vector3.one * 2f);
+                Object.DestroyImmediate(cliff.GetComponent<BoxCollider>());
+                cliff.AddComponent<MeshCollider>().sharedMesh = cliff.GetComponent<MeshFilter>().sharedMesh;
+                bushes = Instanced(("Bush", new Vector3(1000f, 2f, -30f)), ("Bush beside", new Vector3(1015f, 2f, -30f)));
+            }, harbor);
             var root = Root();
             Assert.Equal(new Vector3(1000f, 4f, 0f), Named(root, "Roof").position);
             Assert.Equal(new Vector3(994f, 0.5f, 4f), Named(root, "Bench").position);
@@ -183,6 +207,10 @@ public class BuildPipelineTests
             Assert.True(new Vector3(1000f, 12f, -120f) == road.Curve.Points[^1]);
             Assert.Contains(road.Interior, box => box.Contains(new Vector3(1000f, 14f, -100f)));
             Assert.DoesNotContain(road.Interior, box => box.Contains(new Vector3(1000f, 3f, -40f)));
+            // The road leg is driven on, the tunnel's interior is clear, the bush on the road is out of the draw and the one beside it is not.
+            Assert.True(Physics.Raycast(new Vector3(1000f, 30f, -50f), Vector3.down, 50f) && !Physics.Raycast(new Vector3(1020f, 30f, -50f), Vector3.down, 50f));
+            Assert.False(Physics.Raycast(new Vector3(1000f, 14f, -85f), Vector3.back, 30f));
+            Assert.Equal(new[] { -100000f, 2f }, bushes.PositionData.GetPixels().Select(t => t.g));
         }
         finally { TestHost.Leave(); }
     }
@@ -251,22 +279,6 @@ public class BuildPipelineTests
         finally { TestHost.Leave(); }
     }
 
-    [Fact]
-    public void AnAiCarDrivingUphillOnAConnectionIsPushedAPlayersCarIsNot()
-    {
-        try
-        {
-            Enter(MainWorld, Harbor());
-            var ai = Car("ai", 0.3f);
-            var player = Car("player", 0.3f);
-            player.LocalPlayerIsDriver = true;
-            HostRuntime.RunFrame();
-            Assert.True(Vector3.Dot(ai.Rb.velocity, ai.transform.forward) > 0.02f);
-            Assert.Equal(Vector3.zero, player.Rb.velocity);
-        }
-        finally { TestHost.Leave(); }
-    }
-
     /// <summary>Each car differs from a pushed one in one point: then it gets no push.</summary>
     [Fact]
     public void SlopeAssistHelpsOnlyAiDrivenUphillCarsOnTheRouteInProportionToTheThrottle()
@@ -285,13 +297,14 @@ public class BuildPipelineTests
             Car("aside", 0.3f).transform.position += new Vector3(9f, 0f, 0f);
             Car("below", 0.3f).transform.position += new Vector3(0f, -6f, 0f);
             Car("flat", 0.9f);
+            Car("player", 0.3f).LocalPlayerIsDriver = true;
             HostRuntime.RunFrame();
             var push = full.Rb.velocity.magnitude;
             // One physics step of the gravity along the heading: 9.81 * sin(slope) * 0.02 s.
             Assert.Equal(9.81f * full.transform.forward.y * 0.02f, push, 3);
             Assert.Equal(push * 0.5f, half.Rb.velocity.magnitude, 4);
             Assert.Equal(push, over.Rb.velocity.magnitude, 4);
-            Assert.Equal(new[] { "idle", "down", "kinematic", "parked", "aside", "below", "flat" },
+            Assert.Equal(new[] { "idle", "down", "kinematic", "parked", "aside", "below", "flat", "player" },
                 Object.FindObjectsOfType<LandVehicle>().Where(v => v.Rb.velocity == Vector3.zero).Select(v => v.name));
             Assert.Contains(HostRuntime.LogLines, l => l.Contains("AI car 'idle' on a connection slope"));
             Assert.DoesNotContain(HostRuntime.LogLines, l => l.Contains("AI car 'down'"));

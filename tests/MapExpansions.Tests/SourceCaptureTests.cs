@@ -164,32 +164,34 @@ public class SourceCaptureTests
     }
 
     [Fact]
-    public void DressPlacedDressesOnlyTheFirstNpcOfItsNameSkipsWhatItCannotDressAndForgetsDestroyedNpcs()
+    public void DressPlacedFindsItsNpcByIdThenByNameSkipsWhatItCannotDressAndForgetsDestroyedNpcs()
     {
         TestHost.Start();
         try
         {
-            var look = Look();
+            var (look, other) = (Look(), Look());
             var content = new GameObject("Content").transform;
-            var first = Character("Vendor", null, content);
-            var second = Character("Vendor", null, content);
+            var (first, second, vendor) = (Character("Porter", null, content), Character("Porter", null, content), Character("Vendor", null, content));
+            (first.ID, second.ID, vendor.ID) = ("porter-1", "porter-2", "stall");
             Character("Mute", null, content, avatar: false);
-            var characters = new[] { Character("Vendor", look), Character("Mute", look), Character("Blank", null), Character("Gone", look) }
-                .Select(SourceCharacter.Of).ToList();
+            var sources = new[] { Character("Porter", look), Character("Porter", other), Character("Vendor", look), Character("Mute", look), Character("Blank", null), Character("Gone", look) };
+            (sources[0].ID, sources[1].ID) = ("porter-2", "porter-1");
+            var characters = sources.Select(SourceCharacter.Of).ToList();
             Character("Blank", null, content);
             foreach (var c in characters) c.DressPlaced(content.gameObject);
 
-            Assert.Same(look.DefaultAppearance.Appearance, first.Avatar.Appearance.Naked);
-            Assert.Null(second.Avatar.Appearance.Naked);
+            // Each porter wears the look of its own id; the vendor, whose id matches none, that of its name.
+            Assert.Equal([other.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance],
+                new[] { first, second, vendor }.Select(n => n.Avatar.Appearance.Naked));
             Assert.True(TestHost.Logged("character 'mute' ('Mute') is not dressed: its NPC has no avatar appearance"));
             Assert.True(TestHost.Logged("character 'blank' ('Blank') is not dressed: no look was captured"));
-            Assert.True(TestHost.Logged("character 'gone' ('Gone') is not dressed: no NPC of that name in the placed content"));
+            Assert.True(TestHost.Logged("character 'gone' ('Gone') is not dressed: no NPC of that id or name in the placed content"));
 
             var appearance = first.Avatar.Appearance;
             Object.DestroyImmediate(first);
-            var other = new NakedAppearance();
-            appearance.ApplyNakedAppearance(other);
-            Assert.Same(other, appearance.Naked);
+            var given = new NakedAppearance();
+            appearance.ApplyNakedAppearance(given);
+            Assert.Same(given, appearance.Naked);
         }
         finally { TestHost.Leave(); }
     }

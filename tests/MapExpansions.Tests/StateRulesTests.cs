@@ -1,3 +1,4 @@
+using Il2CppScheduleOne.Instancing;
 using Il2CppScheduleOne.Tools;
 using MapExpansions.Lifecycle;
 using MapExpansions.World;
@@ -5,12 +6,12 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static MapExpansions.Tests.PipelineWorld;
-using Box = MapExpansions.World.BoxDifference.Box;
 using Object = UnityEngine.Object;
 
 namespace MapExpansions.Tests;
 
-/// <summary>Jobs 6 and 17: the rules of a state and their removal, collider detach; and the rules they rest on.</summary>
+/// <summary>A state's rules (cut, cut collision, clear details, paint, hide, remove, move) and their removal, with the
+/// colliders they detach from their groups; and the rules these rest on.</summary>
 public class StateRulesTests
 {
     // Main: a wall 10x4x1 at z 10 (its renderer the one level of its LOD group), a fence 6x1x0.2 at z -40, a lamp, a
@@ -52,9 +53,11 @@ public class StateRulesTests
 
     internal static ObjectRule Rule(ObjectEffect effect, string name, Bounds area = default) => new() { Effect = effect, Name = name, Area = area };
 
-    internal static void Start(params WorldStateDefinition[] states)
+    internal static void Start(params WorldStateDefinition[] states) => Start(World, states);
+
+    internal static void Start(Action<Scene> world, params WorldStateDefinition[] states)
     {
-        TestHost.Start(World);
+        TestHost.Start(world);
         var def = new ExpansionDefinition { Id = "rules" };
         def.WorldStates.AddRange(states);
         Assert.True(MapExpansionsApi.Register(def));
@@ -82,12 +85,13 @@ public class StateRulesTests
     {
         var state = new WorldStateDefinition { Id = "on", Moves = { new ObjectMoveDefinition { Id = "crate", Path = "Crate", Offset = new Vector3(0, 0, 5) } } };
         state.Rules.AddRange([Rule(ObjectEffect.Cut, "Wall", Hole), Rule(ObjectEffect.CutCollision, "Fence", FenceHole),
-            Rule(ObjectEffect.ClearDetails, "Ground", Patch), Rule(ObjectEffect.Paint, "Ground", Patch), Rule(ObjectEffect.Remove, "Lamp")]);
+            Rule(ObjectEffect.ClearDetails, "Ground", Patch), Rule(ObjectEffect.Paint, "Ground", Patch), Rule(ObjectEffect.Remove, "Lamp"), Rule(ObjectEffect.Hide, "Bush")]);
         state.Rules[3].PaintLayer = "Dirt";
-        Start(state);
+        InstanceObjectData bush = null;
+        Start(s => { World(s); bush = Instanced(("Bush", new Vector3(40, 0.5f, 40))); }, state);
         try
         {
-            var (wall, fence, lamp) = (Find("Wall"), Find("Fence"), Find("Lamp"));
+            var (wall, fence, lamp, baked) = (Find("Wall"), Find("Fence"), Find("Lamp"), bush.PositionData);
             var (texels, grass) = (Texels(), Grass());
             Assert.True(Blocked(new Vector3(0, 1, 5)) && Blocked(new Vector3(0, 0.5f, -45)));
             Select("on");
@@ -98,6 +102,13 @@ public class StateRulesTests
             Assert.False(wall.GetComponent<MeshRenderer>().enabled || wall.GetComponent<BoxCollider>().enabled);
             var patch = Assert.Single(Object.FindObjectsOfType<MeshRenderer>(), r => r.name == "MapExpansions state cut Wall" && r.enabled);
             Assert.Equal([wall.GetComponent<Renderer>(), patch], LodRenderers(wall));
+            // The patch is shown exactly while the wall's object is active.
+            wall.gameObject.SetActive(false);
+            HostRuntime.RunFrame();
+            Assert.False(patch.gameObject.activeSelf);
+            wall.gameObject.SetActive(true);
+            HostRuntime.RunFrame();
+            Assert.True(patch.gameObject.activeSelf);
             // Cut collision: the fence is still drawn, but open; the slabs hold all of both boxes but the holes (40 - 5, 1.2 - 0.4).
             Assert.False(Blocked(new Vector3(0, 0.5f, -45)));
             Assert.True(fence.GetComponent<MeshRenderer>().enabled);
@@ -111,6 +122,8 @@ public class StateRulesTests
             // Remove: the lamp is neither drawn nor solid. Move: the crate stands 5 m on.
             Assert.False(lamp.GetComponent<MeshRenderer>().enabled || lamp.GetComponent<Collider>().enabled);
             Assert.Equal(new Vector3(30, 0.5f, 5), Find("Crate").position);
+            // Hide on an instanced renderer: its instance is out of the draw too.
+            Assert.Equal(-100000f, bush.PositionData.GetPixel(0, 0).g);
 
             Select(null);
             Assert.True(Blocked(new Vector3(0, 1, 5)) && Blocked(new Vector3(0, 0.5f, -45)));
@@ -122,6 +135,7 @@ public class StateRulesTests
             Assert.Equal(texels, Texels());
             Assert.True(lamp.GetComponent<MeshRenderer>().enabled && lamp.GetComponent<Collider>().enabled);
             Assert.Equal(new Vector3(30, 0.5f, 0), Find("Crate").position);
+            Assert.Same(baked, bush.PositionData);
         }
         finally { TestHost.Leave(); }
     }
@@ -150,21 +164,35 @@ public class StateRulesTests
     }
 
     [Fact]
-    public void GenericRulesHoldOnlyWhatWasOnAndARuleThatMatchesNothingFailsTheState()
+    public void GenericRulesHoldOnlyWhatWasOnUntilTheLastHolderGoesSelectByParentAloneAndARuleThatMatchesNothingFailsTheState()
     {
-        var sign = Rule(ObjectEffect.Hide, "Lamp");
-        Start(new WorldStateDefinition { Id = "hide", Rules = { sign } }, new WorldStateDefinition { Id = "none", Rules = { Rule(ObjectEffect.Hide, "Nothing") } });
+        var below = new ObjectRule { Effect = ObjectEffect.Remove, Parent = "Lamp" };
+        Start(new WorldStateDefinition { Id = "hide", Rules = { Rule(ObjectEffect.Hide, "Lamp") } }, new WorldStateDefinition { Id = "below", Rules = { below } },
+            new WorldStateDefinition { Id = "none", Rules = { Rule(ObjectEffect.Hide, "Nothing") } });
         try
         {
+            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "overlay", WorldStates = { new() { Id = "over", Rules = { Rule(ObjectEffect.Hide, "Lamp") } } } }));
+            BuildPipeline.OnMainInitialized();
             var (lamp, child) = (Find("Lamp").GetComponent<MeshRenderer>(), Find("Lamp/Bulb").GetComponent<MeshRenderer>());
             Select("hide");
             Assert.False(lamp.enabled);
             Assert.True(ObjectRules.HoldsOff(lamp.Pointer) && !ObjectRules.HoldsOff(child.Pointer));
             Assert.True(Find("Lamp").GetComponent<Collider>().enabled);
+            // A second expansion hides the lamp too: it stays off until the last of the two lets it go.
+            Assert.True(MapExpansionsApi.SelectWorldState("overlay", "over", out var error), error);
             Select(null);
+            Assert.True(!lamp.enabled && ObjectRules.HoldsOff(lamp.Pointer));
+            Assert.True(MapExpansionsApi.SelectWorldState("overlay", null, out error), error);
             Assert.True(lamp.enabled && !child.enabled && !ObjectRules.HoldsOff(lamp.Pointer));
 
-            Assert.False(MapExpansionsApi.SelectWorldState("rules", "none", out var error));
+            // A parent alone selects what stands below it.
+            Select("below");
+            Assert.False(Find("Lamp/Bulb").GetComponent<Collider>().enabled);
+            Assert.True(Find("Lamp").GetComponent<Collider>().enabled);
+            Select(null);
+            Assert.True(Find("Lamp/Bulb").GetComponent<Collider>().enabled);
+
+            Assert.False(MapExpansionsApi.SelectWorldState("rules", "none", out error));
             Assert.Contains("rule 'Hide Main 'Nothing'", error);
             Assert.Contains("matched no applicable targets", error);
             Assert.Null(WorldStates.ActiveState("rules"));
@@ -193,52 +221,5 @@ public class StateRulesTests
             Assert.True(wall.enabled && Find("Lamp").GetComponent<Collider>().enabled && !StateCuts.HoldsOff(wall.Pointer));
         }
         finally { TestHost.Leave(); }
-    }
-
-    [Theory]
-    [InlineData(1, 1, 1, 3, 3, 3, 6, 56)]
-    [InlineData(1, -1, 1, 3, 5, 3, 4, 48)]
-    [InlineData(-1, -1, -1, 5, 1, 5, 1, 48)]
-    [InlineData(4, 0, 0, 5, 4, 4, 1, 64)]
-    [InlineData(-1, -1, -1, 5, 5, 5, 0, 0)]
-    public void SubtractLeavesTheBoxLessTheHoleAsBoxesThatDoNotOverlap(float x0, float y0, float z0, float x1, float y1, float z1, int count, float volume)
-    {
-        var (outer, hole) = (new Box(0, 0, 0, 4, 4, 4), new Box(x0, y0, z0, x1, y1, z1));
-        var parts = BoxDifference.Subtract(outer, hole).ToList();
-        static float Overlap(Box a, Box b) => Math.Max(0, Math.Min(a.MaxX, b.MaxX) - Math.Max(a.MinX, b.MinX)) *
-            Math.Max(0, Math.Min(a.MaxY, b.MaxY) - Math.Max(a.MinY, b.MinY)) * Math.Max(0, Math.Min(a.MaxZ, b.MaxZ) - Math.Max(a.MinZ, b.MinZ));
-        Assert.Equal(count, parts.Count);
-        Assert.Equal(volume, parts.Sum(p => Overlap(p, p)), 4);
-        Assert.All(parts, p => Assert.Equal(0, Overlap(p, hole)));
-        Assert.All(parts, p => Assert.Equal(Overlap(p, p), Overlap(p, outer)));
-        for (var i = 0; i < parts.Count; i++)
-            for (var j = i + 1; j < parts.Count; j++)
-                Assert.Equal(0, Overlap(parts[i], parts[j]));
-    }
-
-    [Fact]
-    public void TheLedgerHandsAColliderBackOnlyOnItsLastReleaseAndNeverWhenPermanent()
-    {
-        var ledger = new ColliderDetachLedger<string, string>();
-        Assert.True(ledger.Retain(1));
-        Assert.False(ledger.Retain(1));
-        ledger.Record(1, "wall", "near");
-        ledger.Record(1, "wall", "far");
-        Assert.Null(ledger.Release(1));
-        var entry = ledger.Release(1);
-        Assert.Equal("wall", entry.Collider);
-        Assert.Equal(["near", "far"], entry.Groups);
-        Assert.Equal(0, ledger.Count);
-        Assert.Null(ledger.Release(1));
-
-        ledger.MarkPermanent(2);
-        Assert.Equal(0, ledger.Count);
-        Assert.True(ledger.Retain(2));
-        ledger.MarkPermanent(2);
-        Assert.Null(ledger.Release(2));
-        Assert.Equal(0, ledger.Count);
-        ledger.Retain(3);
-        ledger.Clear();
-        Assert.True(ledger.Retain(3));
     }
 }

@@ -17,7 +17,7 @@ using Property = Il2CppScheduleOne.Property.Property;
 
 namespace MapExpansions.Tests;
 
-/// <summary>Job 5's removal side (carry, reverse removal, recovery) and job 11 (NPCs on the mod's nav links).</summary>
+/// <summary>Switching world states (carry, reverse removal, recovery, the save and property-load blocks) and NPCs on the mod's nav links.</summary>
 public class StateSwitchTests
 {
     private static Grid Yard;
@@ -37,14 +37,7 @@ public class StateSwitchTests
         NavMesh.AddNavMeshData(Floor(40));
     }
 
-    private static void Start(params WorldStateDefinition[] states)
-    {
-        TestHost.Start(World);
-        var def = new ExpansionDefinition { Id = "rules" };
-        def.WorldStates.AddRange(states);
-        Assert.True(MapExpansionsApi.Register(def));
-        TestHost.EnterMain();
-    }
+    private static void Start(params WorldStateDefinition[] states) => StateRulesTests.Start(World, states);
 
     private static WorldStateDefinition Built(string id, params string[] copies)
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MapExpansions.Tests;
 
-/// <summary>Jobs 2, 5 (selection) and 19: registering, selecting world states, layers; and the rules they rest on.</summary>
+/// <summary>Registering expansions, selecting their world states and the applied event, and layers; and the rules they rest on.</summary>
 public class WorldStateSelectionTests
 {
     private static Transform crate;
@@ -26,22 +26,22 @@ public class WorldStateSelectionTests
         StartWithCrate();
         try
         {
-            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "j2.good", WorldStates = { Lift("s", Vector3.up) } }));
-            var bad = new ExpansionDefinition { Id = "j2.bad", WorldStates = { Lift("s", Vector3.up), new() { Id = "t", Moves = { new() { Id = "m" } } } } };
+            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "good", WorldStates = { Lift("s", Vector3.up) } }));
+            var bad = new ExpansionDefinition { Id = "bad", WorldStates = { Lift("s", Vector3.up), new() { Id = "t", Moves = { new() { Id = "m" } } } } };
             Assert.False(MapExpansionsApi.Register(bad));
-            Assert.True(TestHost.Logged("'j2.bad' rejected: state 't' move 'm' needs a path"));
-            Assert.False(MapExpansionsApi.Register(new ExpansionDefinition { Id = "j2.good" }));
+            Assert.True(TestHost.Logged("'bad' rejected: state 't' move 'm' needs a path"));
+            Assert.False(MapExpansionsApi.Register(new ExpansionDefinition { Id = "good" }));
             Assert.False(MapExpansionsApi.Register(new ExpansionDefinition()));
 
-            Assert.False(MapExpansionsApi.SelectWorldState("j2.bad", "s", out var error));
+            Assert.False(MapExpansionsApi.SelectWorldState("bad", "s", out var error));
             Assert.Contains("unknown or rejected", error);
-            Assert.False(MapExpansionsApi.SelectWorldState("j2.none", "s", out error));
+            Assert.False(MapExpansionsApi.SelectWorldState("none", "s", out error));
             Assert.Contains("unknown or rejected", error);
-            Assert.False(MapExpansionsApi.SelectWorldState("j2.good", "t", out error));
+            Assert.False(MapExpansionsApi.SelectWorldState("good", "t", out error));
             Assert.Contains("has no state 't'", error);
             TestHost.EnterMain();
-            Assert.Null(BuildPipeline.Get("j2.bad"));
-            Assert.True(MapExpansionsApi.SelectWorldState("j2.good", "s", out error), error);
+            Assert.Null(BuildPipeline.Get("bad"));
+            Assert.True(MapExpansionsApi.SelectWorldState("good", "s", out error), error);
             At(1, 1, 0);
         }
         finally { TestHost.Leave(); }
@@ -58,22 +58,22 @@ public class WorldStateSelectionTests
         StartWithCrate();
         try
         {
-            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "j5", WorldStates = { Lift("open", new Vector3(0, 3, 0)) } }));
+            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "gate", WorldStates = { Lift("open", new Vector3(0, 3, 0)) } }));
             HostRuntime.LoadScene("Menu");
-            Assert.True(MapExpansionsApi.SelectWorldState("j5", "open", out var error), error);
-            Assert.True(TestHost.Logged("'j5' selected 'open', waiting for world placement"));
+            Assert.True(MapExpansionsApi.SelectWorldState("gate", "open", out var error), error);
+            Assert.True(TestHost.Logged("'gate' selected 'open', waiting for world placement"));
             Assert.Empty(heard);
 
             TestHost.EnterMain();
             At(1, 3, 0);
-            Assert.Equal([("j5", "open")], heard);
-            Assert.True(WorldStates.IsApplied("j5"));
-            Assert.True(TestHost.Logged("a WorldStateApplied subscriber failed for 'j5/open'"));
+            Assert.Equal([("gate", "open")], heard);
+            Assert.True(WorldStates.IsApplied("gate"));
+            Assert.True(TestHost.Logged("a WorldStateApplied subscriber failed for 'gate/open'"));
 
-            Assert.True(MapExpansionsApi.SelectWorldState("j5", null, out error), error);
+            Assert.True(MapExpansionsApi.SelectWorldState("gate", null, out error), error);
             At(1, 0, 0);
-            Assert.Null(WorldStates.ActiveState("j5"));
-            Assert.Equal(("j5", null), heard[^1]);
+            Assert.Null(WorldStates.ActiveState("gate"));
+            Assert.Equal(("gate", null), heard[^1]);
         }
         finally
         {
@@ -90,14 +90,14 @@ public class WorldStateSelectionTests
         try
         {
             var open = Lift("open", Vector3.up).UseLayer(typeof(WorldStateSelectionTests).Assembly, "selection.layer.json");
-            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "j19", WorldStates = { open, Lift("shut", new Vector3(0, 0, 2)) } }));
+            Assert.True(MapExpansionsApi.Register(new ExpansionDefinition { Id = "layered", WorldStates = { open, Lift("shut", new Vector3(0, 0, 2)) } }));
             HostRuntime.LoadScene("Menu");
-            Assert.True(MapExpansionsApi.SelectWorldState("j19", "open", out var error), error);
+            Assert.True(MapExpansionsApi.SelectWorldState("layered", "open", out var error), error);
             TestHost.EnterMain();
             At(1, 7, 0);
-            Assert.True(TestHost.Logged("'j19' state 'shut' with its layer section breaks the rules of a state, so it keeps its previous form: state 'shut' move 'pathless' needs a path"));
-            Assert.True(TestHost.Logged("'j19' states resolved, 1 with a layer section, 1 kept their previous form"));
-            Assert.True(MapExpansionsApi.SelectWorldState("j19", "shut", out error), error);
+            Assert.True(TestHost.Logged("'layered' state 'shut' with its layer section breaks the rules of a state, so it keeps its previous form: state 'shut' move 'pathless' needs a path"));
+            Assert.True(TestHost.Logged("'layered' states resolved, 1 with a layer section, 1 kept their previous form"));
+            Assert.True(MapExpansionsApi.SelectWorldState("layered", "shut", out error), error);
             At(1, 0, 2);
         }
         finally { TestHost.Leave(); }
