@@ -15,8 +15,6 @@ namespace Il2CppScheduleOne.Persistence
     /// <summary>Starts a host or client load from the menu; the host program hears of it through LoadStarted and loads the world.</summary>
     public class LoadManager : Singleton<LoadManager>
     {
-        /// <summary>True from a started load until the host program has finished it.</summary>
-        public bool IsLoading;
         /// <summary>The save a host load runs; null for a client load.</summary>
         public SaveInfo ActiveSaveInfo;
         /// <summary>The host a client load joins; null for a host load.</summary>
@@ -29,7 +27,6 @@ namespace Il2CppScheduleOne.Persistence
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartGame(SaveInfo info, bool allowLoadStacking, bool allowSaveBackup)
         {
-            if (IsLoading && !allowLoadStacking) return;
             ActiveSaveInfo = info;
             ClientHostId = null;
             Begin();
@@ -45,7 +42,6 @@ namespace Il2CppScheduleOne.Persistence
 
         private void Begin()
         {
-            IsLoading = true;
             LoadsStarted++;
             LoadStarted?.Invoke(this);
         }

@@ -88,9 +88,6 @@ namespace Il2CppScheduleOne.Weather
         public int _targetWeatherVolumeIndex = -1;
         public WeatherVolume _targetWeatherVolume;
         public WeatherConditions _currentWeatherConditions;
-        /// <summary>The game's own enclosure at the player (inside one of its buildings).</summary>
-        public float EnclosureBlend;
-        public float EnclosurePan;
 
         private bool WithinBounds(Vector3 position)
         {
@@ -140,7 +137,7 @@ namespace Il2CppScheduleOne.Weather
         public void Update()
         {
             DetermineWeatherVolumeWithTarget();
-            if (_targetWeatherVolume != null) _targetWeatherVolume.UpdateVolume(EnclosureBlend, EnclosurePan);
+            if (_targetWeatherVolume != null) _targetWeatherVolume.UpdateVolume(0f, 0f);
         }
     }
 }

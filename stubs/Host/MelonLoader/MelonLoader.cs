@@ -50,11 +50,10 @@ namespace MelonLoader
         }
     }
 
-    /// <summary>Preferences kept in memory. A value "saved in the file" can be given with SetSaved before the entry is created.</summary>
+    /// <summary>Preferences kept in memory.</summary>
     public static class MelonPreferences
     {
         internal static readonly List<MelonPreferences_Category> Categories = new();
-        private static readonly Dictionary<(string, string), object> Saved = new();
 
         public static MelonPreferences_Category CreateCategory(string identifier)
         {
@@ -68,14 +67,9 @@ namespace MelonLoader
         public static MelonPreferences_Entry<T> GetEntry<T>(string category_identifier, string entry_identifier) =>
             GetCategory(category_identifier)?.GetEntry<T>(entry_identifier);
 
-        /// <summary>Host: the value the preferences file holds for an entry (applied when the entry is created).</summary>
-        public static void SetSaved(string category, string identifier, object value) => Saved[(category, identifier)] = value;
-        internal static bool TryGetSaved(string category, string identifier, out object value) => Saved.TryGetValue((category, identifier), out value);
-
         internal static void ResetAll()
         {
             Categories.Clear();
-            Saved.Clear();
         }
     }
 
@@ -89,8 +83,6 @@ namespace MelonLoader
         {
             if (GetEntry(identifier) is MelonPreferences_Entry<T> existing) return existing;
             var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
-            if (MelonPreferences.TryGetSaved(Identifier, identifier, out var saved))
-                e.Value = saved is T t ? t : (T)Convert.ChangeType(saved, typeof(T));
             Entries.RemoveAll(x => x.Identifier == identifier);
             Entries.Add(e);
             return e;

@@ -57,9 +57,6 @@ namespace UnityEngine
             Array.Clear(Names);
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI";
         }
-        /// <summary>Host: names a layer as the game's project settings do.</summary>
-        public static void SetLayerName(int layer, string name) => Names[layer] = name;
-
         public static int NameToLayer(string name) => name == null ? -1 : Array.IndexOf(Names, name);
         public static int GetMask(params string[] layerNames)
         {
@@ -84,12 +81,9 @@ namespace UnityEngine
         internal bool _done;
         internal int _framesLeft;
         public bool isDone => _done;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
         internal void Complete()
         {
             _done = true;
-            completed?.Invoke(this);
         }
     }
 

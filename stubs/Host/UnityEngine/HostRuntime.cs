@@ -292,7 +292,6 @@ public static class HostRuntime
         {
             var s = _ops[0];
             if (--s.Op._framesLeft > 0) return;
-            if (s.Load != null && !s.Op.allowSceneActivation) return;
             _ops.RemoveAt(0);
             if (s.Load != null) LoadNow(s.Load, s.Mode);
             else if (LoadedScenes.Contains(s.Unload)) UnloadNow(s.Unload);

@@ -64,11 +64,6 @@ public partial class Component : Object
     public Transform transform => _go?._transform;
     public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
 
-    /// <summary>Host hook: runs right after the component is added to its game object (AddComponent, or a clone by Instantiate).</summary>
-    protected internal virtual void OnAdded() { }
-    /// <summary>Host hook: runs on a clone made by Instantiate after its fields were copied and remapped, before OnAdded.</summary>
-    protected internal virtual void OnCloned(Component source) { }
-
     public T GetComponent<T>() => _go.GetComponent<T>();
     public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
@@ -144,7 +139,6 @@ public sealed partial class GameObject : Object
         var c = (Component)Activator.CreateInstance(type, true);
         c._go = this;
         _components.Add(c);
-        c.OnAdded();
         if (c is MonoBehaviour mb) HostRuntime.Activate(mb);
         return c;
     }
@@ -185,7 +179,7 @@ public sealed partial class GameObject : Object
 
 }
 
-public partial class Transform : Component, IEnumerable
+public partial class Transform : Component
 {
     [NonSerialized] internal Transform _parent;
     [NonSerialized] internal readonly List<Transform> _children = new();
@@ -200,7 +194,6 @@ public partial class Transform : Component, IEnumerable
     public int childCount => _children.Count;
     public Transform GetChild(int index) =>
         index >= 0 && index < _children.Count ? _children[index] : throw new UnityException("Transform child out of bounds");
-    public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     public bool IsChildOf(Transform parent)
     {
         if (parent is null) return false;
@@ -345,8 +338,6 @@ internal static class HostClone
             var m = Matrix4x4.Rotate(Quaternion.Inverse(t._lr)) * (parent is null ? world : parent.worldToLocalMatrix * world);
             t._ls = new Vector3(m.m00, m.m11, m.m22);
         }
-        foreach (var (s, d) in clones) d.OnCloned(s);
-        foreach (var (_, d) in clones) d.OnAdded();
         HostRuntime.ActivateTree(go);
         return go;
     }

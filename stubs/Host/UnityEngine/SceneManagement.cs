@@ -37,7 +37,7 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name) =>
             new(HostRuntime.LoadedScenes.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))?.Handle ?? 0);
 
-        /// <summary>Completes after HostRuntime.SceneOperationFrames frames (held there until allowSceneActivation).</summary>
+        /// <summary>Completes after HostRuntime.SceneOperationFrames frames.</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => HostRuntime.QueueLoad(sceneName, mode, HostRuntime.SceneOperationFrames);
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => HostRuntime.QueueUnload(scene.Data);

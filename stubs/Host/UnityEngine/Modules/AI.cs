@@ -24,7 +24,7 @@ namespace UnityEngine.AI
         public float agentSlope { get; set; }
     }
 
-    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, ModifierBox = 5 }
+    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2 }
     public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
 
     public struct NavMeshBuildSource
@@ -92,10 +92,6 @@ namespace UnityEngine.AI
 
     public class OffMeshLink : Behaviour
     {
-        public Transform startTransform { get; set; }
-        public Transform endTransform { get; set; }
-        public bool biDirectional { get; set; } = true;
-        public bool activated { get; set; } = true;
     }
 
     public static class NavMesh
@@ -214,10 +210,6 @@ namespace UnityEngine.AI
             data.Triangles.Clear();
             var toData = Matrix4x4.TRS(data.position, data.rotation, Vector3.one).inverse;
             float minUp = Mathf.Cos((settings.agentSlope > 0 ? settings.agentSlope : 45f) * Mathf.Deg2Rad);
-            var excluded = new List<(Matrix4x4 toLocal, Vector3 half)>();
-            for (int i = 0; i < sources.Count; i++)
-                if (sources[i].shape == NavMeshBuildSourceShape.ModifierBox && sources[i].area == 1)
-                    excluded.Add((sources[i].transform.inverse, sources[i].size * 0.5f));
             for (int i = 0; i < sources.Count; i++)
             {
                 var s = sources[i];
@@ -225,8 +217,7 @@ namespace UnityEngine.AI
                 {
                     Vector3 da = toData.MultiplyPoint3x4(a), db = toData.MultiplyPoint3x4(b), dc = toData.MultiplyPoint3x4(c);
                     var n = Vector3.Cross(db - da, dc - da).normalized;
-                    var wmid = (a + b + c) / 3f;
-                    if (n.y < minUp || excluded.Any(e => Inside(e.toLocal.MultiplyPoint3x4(wmid), e.half))) continue;
+                    if (n.y < minUp) continue;
                     var poly = Clip(new List<Vector3> { da, db, dc }, localBounds);
                     for (int k = 2; k < poly.Count; k++) data.Triangles.Add((poly[0], poly[k - 1], poly[k], s.area));
                 }
@@ -251,8 +242,6 @@ namespace UnityEngine.AI
                 }
             return poly;
         }
-
-        private static bool Inside(Vector3 p, Vector3 half) => Mathf.Abs(p.x) <= half.x && Mathf.Abs(p.y) <= half.y && Mathf.Abs(p.z) <= half.z;
 
         // World-space triangles of one source, in the clockwise front-face order.
         private static IEnumerable<(Vector3, Vector3, Vector3)> Triangles(NavMeshBuildSource s)
@@ -340,7 +329,7 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         private Vector3? _destination;
-        private (Vector3 start, Vector3 end, OffMeshLink component)? _link;
+        private (Vector3 start, Vector3 end)? _link;
 
         public int agentTypeID { get; set; }
         public float baseOffset { get; set; }
@@ -365,25 +354,22 @@ namespace UnityEngine.AI
                 if (!enabled || !_destination.HasValue) return false;
                 if (_link != null) return true;
                 var at = nextPosition; var dest = _destination.Value;
-                bool Enter(Vector3 a, Vector3 b, float width, bool both, OffMeshLink c)
+                bool Enter(Vector3 a, Vector3 b, float width, bool both)
                 {
                     float reach = Mathf.Max(width * 0.5f, radius);
                     foreach (var (s, e) in both ? new[] { (a, b), (b, a) } : new[] { (a, b) })
-                        if (Vector3.Distance(at, s) <= reach && Vector3.Distance(e, dest) < Vector3.Distance(s, dest)) { _link = (s, e, c); return true; }
+                        if (Vector3.Distance(at, s) <= reach && Vector3.Distance(e, dest) < Vector3.Distance(s, dest)) { _link = (s, e); return true; }
                     return false;
                 }
                 foreach (var l in NavMesh.Links.Values)
-                    if (l.agentTypeID == agentTypeID && Enter(l.startPosition, l.endPosition, l.width, l.bidirectional, null)) return true;
-                foreach (var c in FindObjectsOfType<OffMeshLink>())
-                    if (c != null && c.enabled && c.activated && c.startTransform != null && c.endTransform != null &&
-                        Enter(c.startTransform.position, c.endTransform.position, 0f, c.biDirectional, c)) return true;
+                    if (l.agentTypeID == agentTypeID && Enter(l.startPosition, l.endPosition, l.width, l.bidirectional)) return true;
                 return false;
             }
         }
 
         /// <summary>The link being crossed, start and end in the direction of travel.</summary>
         public OffMeshLinkData currentOffMeshLinkData => isOnOffMeshLink && _link is { } l
-            ? new OffMeshLinkData { startPos = l.start, endPos = l.end, offMeshLink = l.component }
+            ? new OffMeshLinkData { startPos = l.start, endPos = l.end }
             : default;
 
         /// <summary>Puts the agent at the link's far end, on the mesh.</summary>

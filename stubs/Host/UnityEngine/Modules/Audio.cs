@@ -2,21 +2,12 @@
 // with the exposed properties of its asset). Nothing is heard or drawn; the state is what is read back.
 namespace UnityEngine
 {
-    public sealed class AudioClip : Object
-    {
-    }
-
     public class AudioSource : Behaviour
     {
-        private bool _playing;
-
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
 
-        /// <summary>Playing since Play() with a clip, while enabled on an active object.</summary>
-        public bool isPlaying => _playing && clip != null && enabled && gameObject.activeInHierarchy;
-
-        public void Play() => _playing = clip != null;
+        /// <summary>Nothing here starts a source, so none is playing.</summary>
+        public bool isPlaying => false;
     }
 }
 

@@ -3,8 +3,8 @@
 // There is no simulation: bodies keep their velocity, nothing moves by itself.
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
+    public enum ForceMode { Force = 0, Acceleration = 5 }
 
     public class PhysicMaterial : Object
     {
@@ -110,7 +110,6 @@ namespace UnityEngine
             {
                 ForceMode.Force => force * (dt / mass),
                 ForceMode.Acceleration => force * dt,
-                ForceMode.Impulse => force / mass,
                 _ => force,
             };
         }
@@ -134,7 +133,7 @@ namespace UnityEngine
         {
             if (direction.sqrMagnitude < 1e-12f) return false;
             var d = direction.normalized;
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
             float best = max; bool any = false;
             foreach (var c in Object.FindObjectsOfType<Collider>())
             {

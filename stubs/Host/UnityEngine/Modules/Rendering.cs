@@ -69,8 +69,6 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh DrawnMesh => sharedMesh;
     }
 
     public class MeshFilter : Component

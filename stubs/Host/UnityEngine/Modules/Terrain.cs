@@ -50,13 +50,6 @@ namespace UnityEngine
 
         public Vector3 size { get => _size; set => _size = value; }
 
-        public void SetHeights(int xBase, int yBase, float[,] heights)
-        {
-            int height = heights.GetLength(0), width = heights.GetLength(1);
-            Area(xBase, yBase, width, height, _hres);
-            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) _heights[(yBase + y) * _hres + xBase + x] = Mathf.Clamp01(heights[y, x]);
-        }
-
         /// <summary>Bilinear height in metres at normalised (x, y) = (along size.x, along size.z).</summary>
         public float GetInterpolatedHeight(float x, float y)
         {

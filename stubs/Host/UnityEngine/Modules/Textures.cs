@@ -5,10 +5,10 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, RGBAFloat = 20 }
+    public enum TextureFormat { RGBA32 = 4, RGBAFloat = 20 }
     public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat = 0 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBFloat = 11, R8 = 16 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBFloat = 11 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
 
     public class Texture : Object
@@ -48,7 +48,7 @@ namespace UnityEngine
         {
             Size(width, height);
             format = textureFormat;
-            Bytes = textureFormat is TextureFormat.Alpha8 or TextureFormat.RGB24 or TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.R8;
+            Bytes = textureFormat is TextureFormat.RGBA32;
             _cpu = new Color[width * height];
         }
 
@@ -115,7 +115,7 @@ namespace UnityEngine
         {
             Size(width, height);
             this.depth = depth; this.format = format;
-            Bytes = format is RenderTextureFormat.ARGB32 or RenderTextureFormat.R8 or RenderTextureFormat.Default;
+            Bytes = format is RenderTextureFormat.ARGB32 or RenderTextureFormat.Default;
         }
 
         public static RenderTexture active { get; set; }
