@@ -1,4 +1,4 @@
-// Stand-in for Unity's audio module (AudioSource, AudioClip) and the visual effect graph (UnityEngine.VFX.VisualEffect
+// Stand-in for Unity's audio module (AudioSource) and the visual effect graph (UnityEngine.VFX.VisualEffect
 // with the exposed properties of its asset). Nothing is heard or drawn; the state is what is read back.
 namespace UnityEngine
 {
