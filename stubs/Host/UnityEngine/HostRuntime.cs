@@ -263,7 +263,7 @@ public static class HostRuntime
     private static readonly List<SceneOp> _ops = new();
 
     /// <summary>Frames a scene operation takes before it completes.</summary>
-    public static int SceneOperationFrames { get; set; } = 2;
+    public const int SceneOperationFrames = 2;
 
     internal static AsyncOperation QueueLoad(string name, LoadSceneMode mode, int frames)
     {
@@ -370,7 +370,7 @@ public static class HostRuntime
 
     // ---------------------------------------------------------------- the frame loop
     /// <summary>Real time one frame takes (Time.unscaledDeltaTime).</summary>
-    public static float FrameDeltaTime { get; set; } = 0.02f;
+    public const float FrameDeltaTime = 0.02f;
 
     /// <summary>One frame: Start, FixedUpdate steps (with OnFixedUpdate), Update and OnUpdate, coroutines, scene
     /// operations, LateUpdate, then the destroys that are due.</summary>
@@ -450,8 +450,6 @@ public static class HostRuntime
         _active = 0;
         _ddol = _building = null;
         Time.Reset();
-        FrameDeltaTime = 0.02f;
-        SceneOperationFrames = 2;
         MelonPreferences.ResetAll();
         OnReset?.Invoke();
         lock (LogLines) LogLines.Clear();

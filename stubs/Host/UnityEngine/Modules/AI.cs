@@ -388,9 +388,7 @@ namespace UnityEngine.AI
 
         public int agentTypeID { get; set; }
         public NavMeshData navMeshData { get; set; }
-        public int layerMask { get; set; } = -1;
         public NavMeshCollectGeometry useGeometry { get; set; } = NavMeshCollectGeometry.RenderMeshes;
-        public int defaultArea { get; set; }
 
         private void OnEnable() => AddData();
         private void OnDisable() => RemoveData();
@@ -406,7 +404,7 @@ namespace UnityEngine.AI
         public void BuildNavMesh()
         {
             var sources = new IlList.List<NavMeshBuildSource>();
-            NavMeshBuilder.CollectSources(transform, layerMask, useGeometry, defaultArea, new IlList.List<NavMeshBuildMarkup>(), sources);
+            NavMeshBuilder.CollectSources(transform, -1, useGeometry, 0, new IlList.List<NavMeshBuildMarkup>(), sources);
             var data = NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByID(agentTypeID), sources, new Bounds(Vector3.zero, Vector3.one * 1e6f),
                 transform.position, transform.rotation);
             data.name = name;

@@ -94,7 +94,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
@@ -108,7 +107,7 @@ namespace UnityEngine
             float dt = Time.fixedDeltaTime;
             velocity += mode switch
             {
-                ForceMode.Force => force * (dt / mass),
+                ForceMode.Force => force * dt,
                 ForceMode.Acceleration => force * dt,
                 _ => force,
             };
@@ -119,7 +118,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         /// <summary>Queries read the transforms as they are, so there is never anything pending to push.</summary>
         public static void SyncTransforms() { }
@@ -133,7 +131,7 @@ namespace UnityEngine
         {
             if (direction.sqrMagnitude < 1e-12f) return false;
             var d = direction.normalized;
-            bool triggers = q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            bool triggers = q == QueryTriggerInteraction.UseGlobal;
             float best = max; bool any = false;
             foreach (var c in Object.FindObjectsOfType<Collider>())
             {
