@@ -211,7 +211,7 @@ internal static class StateCuts
             if (source != null && source.enabled && source.gameObject.activeInHierarchy && !RenderersInUse.Contains(source.Pointer) &&
                 boxes.Any(box => box.Intersects(source.bounds)) && Patch(source, boxes, lease)) patched++;
         }
-        Core.Log.Msg($"tunnel: {what} interior of {boxes.Length} boxes cut out of the main world: {slabbed} boxes into slabs, {carved} mesh colliders carved ({off.Count} left with nothing), {patched} renderers patched");
+        Core.Log.Msg($"tunnel: {what} interior of {boxes.Length} boxes cut out of the main world: {slabbed} boxes into slabs, {carved} mesh colliders carved ({off.Count - slabbed} left with nothing), {patched} renderers patched");
         return off;
     }
 
