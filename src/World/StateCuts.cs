@@ -178,8 +178,10 @@ internal static class StateCuts
         int slabbed = 0, carved = 0, patched = 0;
         foreach (var collider in main.Colliders)
         {
-            if (collider != null && !collider.isTrigger && collider.gameObject.activeInHierarchy && collider.TryCast<BoxCollider>() is { } box &&
-                !CollidersInUse.Contains(box.Pointer) && (box.enabled || grouped.Contains(box.Pointer)))
+            if (collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy || CollidersInUse.Contains(collider.Pointer) ||
+                (!collider.enabled && !grouped.Contains(collider.Pointer)))
+                continue;
+            if (collider.TryCast<BoxCollider>() is { } box)
             {
                 // Like a mesh's, a box's reach is taken from its own size; it is cut by what the boxes it reaches into span.
                 var bt = box.transform;
@@ -192,8 +194,8 @@ internal static class StateCuts
                 if (SubtractBox(box, area, lease)) { slabbed++; off.Add(box.Pointer); }
                 continue;
             }
-            var mesh = collider == null || collider.isTrigger || !collider.gameObject.activeInHierarchy ? null : collider.TryCast<MeshCollider>();
-            if (mesh == null || mesh.sharedMesh == null || CollidersInUse.Contains(mesh.Pointer) || (!mesh.enabled && !grouped.Contains(mesh.Pointer)))
+            var mesh = collider.TryCast<MeshCollider>();
+            if (mesh == null || mesh.sharedMesh == null)
                 continue;
             // A collider switched off by its group's distance has no bounds, so its mesh's are taken into the world.
             var t = mesh.transform;
