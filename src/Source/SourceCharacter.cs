@@ -24,13 +24,13 @@ public sealed partial class SourceCharacter
     };
 
     /// <summary>
-    /// Dresses this character's NPC in the placed content (the NPC with its id, else the first of its object
-    /// name) in the captured look, and keeps it dressed so from then on.
+    /// Dresses this character's NPC in the placed content (the NPC with its id where it has one, else the first
+    /// of its object name) in the captured look, and keeps it dressed so from then on.
     /// </summary>
     internal void DressPlaced(GameObject content)
     {
         var npcs = content.GetComponentsInChildren<NPC>(true);
-        var npc = npcs.FirstOrDefault(n => n.ID == Id) ?? npcs.FirstOrDefault(n => n.gameObject.name == ObjectName);
+        var npc = (string.IsNullOrEmpty(Id) ? null : npcs.FirstOrDefault(n => n.ID == Id)) ?? npcs.FirstOrDefault(n => n.gameObject.name == ObjectName);
         var missing = npc == null ? "no NPC of that id or name in the placed content"
             : npc.Avatar == null || npc.Avatar.Appearance == null ? "its NPC has no avatar appearance"
             : Look == null ? "no look was captured" : null;

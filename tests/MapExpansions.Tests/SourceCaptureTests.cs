@@ -164,7 +164,7 @@ public class SourceCaptureTests
     }
 
     [Fact]
-    public void DressPlacedFindsItsNpcByIdThenByNameSkipsWhatItCannotDressAndForgetsDestroyedNpcs()
+    public void DressPlacedFindsItsNpcByIdWhereItHasOneThenByNameSkipsWhatItCannotDressAndForgetsDestroyedNpcs()
     {
         TestHost.Start();
         try
@@ -172,17 +172,19 @@ public class SourceCaptureTests
             var (look, other) = (Look(), Look());
             var content = new GameObject("Content").transform;
             var (first, second, vendor) = (Character("Porter", null, content), Character("Porter", null, content), Character("Vendor", null, content));
-            (first.ID, second.ID, vendor.ID) = ("porter-1", "porter-2", "stall");
+            var (guard, sweeper) = (Character("Guard", null, content), Character("Sweeper", null, content));
+            (first.ID, second.ID, vendor.ID, guard.ID, sweeper.ID) = ("porter-1", "porter-2", "stall", "", "");
             Character("Mute", null, content, avatar: false);
-            var sources = new[] { Character("Porter", look), Character("Porter", other), Character("Vendor", look), Character("Mute", look), Character("Blank", null), Character("Gone", look) };
-            (sources[0].ID, sources[1].ID) = ("porter-2", "porter-1");
+            var sources = new[] { Character("Porter", look), Character("Porter", other), Character("Vendor", look), Character("Guard", look), Character("Sweeper", other),
+                Character("Mute", look), Character("Blank", null), Character("Gone", look) };
+            (sources[0].ID, sources[1].ID, sources[3].ID, sources[4].ID) = ("porter-2", "porter-1", "", "");
             var characters = sources.Select(SourceCharacter.Of).ToList();
             Character("Blank", null, content);
             foreach (var c in characters) c.DressPlaced(content.gameObject);
 
-            // Each porter wears the look of its own id; the vendor, whose id matches none, that of its name.
-            Assert.Equal([other.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance],
-                new[] { first, second, vendor }.Select(n => n.Avatar.Appearance.Naked));
+            // Each porter wears the look of its own id; the vendor, whose id matches none, and the guard and sweeper, who have none, that of their names.
+            Assert.Equal([other.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance, look.DefaultAppearance.Appearance, other.DefaultAppearance.Appearance],
+                new[] { first, second, vendor, guard, sweeper }.Select(n => n.Avatar.Appearance.Naked));
             Assert.True(TestHost.Logged("character 'mute' ('Mute') is not dressed: its NPC has no avatar appearance"));
             Assert.True(TestHost.Logged("character 'blank' ('Blank') is not dressed: no look was captured"));
             Assert.True(TestHost.Logged("character 'gone' ('Gone') is not dressed: no NPC of that id or name in the placed content"));
