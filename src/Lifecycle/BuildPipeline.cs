@@ -76,18 +76,21 @@ internal static class BuildPipeline
             foreach (var c in def.Connections)
                 b.Connections.Add(new BuiltConnection(c, b.Frame));
             MainCopies.Build(b, def.Copies, DefinitionOwner, DefinitionOwner);
+            // The properties and roads can still throw, so they come before anything is handed to systems that
+            // only the Main teardown clears; what they did themselves the expansion's teardown takes back.
+            var placed = def.Properties.Where(property => Properties.Place(b, property)).ToList();
+            foreach (var c in b.Connections)
+                RoadSurface.Build(b, c, Index);
             PayPhones.Build(b);
             // A property stands in Main before the realtor offers it; one that cannot be placed is not offered.
-            foreach (var property in def.Properties)
-                if (Properties.Place(b, property) && property.SoldByRealtor)
-                    RealtorListings.Add(def.Id, property);
+            foreach (var property in placed.Where(p => p.SoldByRealtor))
+                RealtorListings.Add(def.Id, property);
             foreach (var c in b.Connections)
             {
                 SlopeAssist.Add(c);
                 // Collider groups within a road width of the route stay on, so cars on it never
                 // meet switched-off ground however far the player is.
                 ColliderKeepAlive.KeepNear(c.Curve.Points, c.Curve.MaxRoadWidth, $"'{def.Id}' connection {c.Name}");
-                RoadSurface.Build(b, c, Index);
             }
             WeatherCover.Add(b);
             Seams(b);
@@ -99,6 +102,8 @@ internal static class BuildPipeline
                 MainCopies.Revert(p);
             root.SetActive(false);
             Dispose(b);
+            // At once, so no lookup later in this frame finds its property copies.
+            Object.DestroyImmediate(root);
             return null;
         }
         Core.Log.Msg($"build: '{def.Id}' placed at {b.Frame.Position} yaw {b.Frame.Yaw:0}, {b.Connections.Count} connections");

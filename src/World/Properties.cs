@@ -76,7 +76,8 @@ internal static class Properties
                 copy.transform.localScale = Vector3.Scale(copy.transform.localScale, new Vector3(-1f, 1f, 1f));
             Core.Log.Msg($"property: '{b.Id}' places '{d.Code}' (\"{copy.PropertyName}\", price {copy.Price}, {copy.EmployeeCapacity} employees) copied from '{d.Template}' at {copy.transform.position}{(d.Mirrored ? " mirrored" : "")}, {leased.Count} GUIDs");
         }
-        finally { Object.Destroy(holder); }
+        // At once, so a copy left in it by a GUID clash is not found by a later lookup.
+        finally { Object.DestroyImmediate(holder); }
         return true;
     }
 }

@@ -370,6 +370,26 @@ public class BuildPipelineTests
             Assert.DoesNotContain("pier_dock", Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
             Assert.Same(first, Root());
             Assert.NotNull(Root("pier"));
+            // One that fails at its road, a box turned 45° in its tunnel, leaves none of its property, route or kept-on groups behind.
+            var slant = Harbor("slant", null);
+            slant.At = new LocalPoint(At + new Vector3(1000f, 0f, 0f));
+            Cube("Slant", new Vector3(2000f, 14f, -95f), Vector3.one * 2f).transform.rotation = Quaternion.Euler(0f, 45f, 0f);
+            var wall = Group("wall", new Vector3(2000f, 0f, -50f));
+            // Nor does one whose second property clashes with the GUIDs of its first.
+            var quarry = Harbor("quarry", null);
+            quarry.Properties.Add(new PropertyDefinition { Id = "dock", Code = "quarry_shed" });
+            MapExpansionsApi.Register(slant);
+            MapExpansionsApi.Register(quarry);
+            BuildPipeline.OnMainInitialized();
+            Assert.True(TestHost.Logged("build: 'slant' could not be placed"));
+            Assert.True(TestHost.Logged("property 'quarry_shed' grid 'Grid' GUID"));
+            Assert.DoesNotContain(Object.FindObjectsOfType<Property>(true), p => p.PropertyCode.StartsWith("slant") || p.PropertyCode.StartsWith("quarry"));
+            Assert.Equal(new[] { "bungalow", "harbor_dock", "EXIT" }, Node("PROPERTY_CHOICE").choices.Select(c => c.ChoiceLabel));
+            var car = Car("car", 0.3f);
+            car.transform.position += new Vector3(1000f, 0f, 0f);
+            HostRuntime.RunFrame();
+            Assert.Equal(Vector3.zero, car.Rb.velocity);
+            Assert.False(wall.Colliders[0].enabled);
         }
         finally { TestHost.Leave(); }
     }
