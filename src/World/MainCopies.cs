@@ -1185,14 +1185,7 @@ internal static class MainCopies
     /// colliders, renderer and mesh filter.</summary>
     static void Trim(BuiltExpansion b, CopyDefinition d, string owner, GameObject go)
     {
-        foreach (var path in d.Exclude)
-        {
-            var t = string.IsNullOrEmpty(path) ? null : go.transform.Find(path);
-            if (t == null)
-                Core.Log.Warning($"copies: '{b.Id}' {owner} copy '{d.Id}': '{path}' to leave out is not below '{d.Template}'");
-            else
-                Object.DestroyImmediate(t.gameObject);
-        }
+        LeaveOut(go.transform, d.Exclude, $"copies: '{b.Id}' {owner} copy '{d.Id}'", d.Template);
         if (d.OwnMesh)
             return;
         int removed = 0;
@@ -1203,6 +1196,19 @@ internal static class MainCopies
         var filter = go.GetComponent<MeshFilter>();
         if (filter != null) { Object.DestroyImmediate(filter); removed++; }
         Core.Log.Msg($"copies: '{b.Id}' {owner} copy '{d.Id}' leaves the template's own mesh behind ({removed} components)");
+    }
+
+    /// <summary>Destroys the children of a copy at the given slash paths; a path that names nothing is warned about.</summary>
+    internal static void LeaveOut(Transform copy, IEnumerable<string> paths, string what, string template)
+    {
+        foreach (var path in paths)
+        {
+            var t = string.IsNullOrEmpty(path) ? null : copy.Find(path);
+            if (t == null)
+                Core.Log.Warning($"{what}: '{path}' to leave out is not below '{template}'");
+            else
+                Object.DestroyImmediate(t.gameObject);
+        }
     }
 
     /// <summary>

@@ -37,14 +37,7 @@ internal static class Properties
         {
             var copy = Object.Instantiate(template, holder.transform);
             copy.name = $"MapExpansions.{b.Id}.{d.Id}.Property";
-            foreach (var path in d.Exclude)
-            {
-                var t = string.IsNullOrEmpty(path) ? null : copy.transform.Find(path);
-                if (t == null)
-                    Core.Log.Warning($"property: '{b.Id}' property '{d.Code}': '{path}' to leave out is not below '{d.Template}'");
-                else
-                    Object.DestroyImmediate(t.gameObject);
-            }
+            MainCopies.LeaveOut(copy.transform, d.Exclude, $"property: '{b.Id}' property '{d.Code}'", d.Template);
             (copy.PropertyCode, copy.PropertyName, copy.IsOwned) = (d.Code, d.Name, false);
             // Null keeps the template's value.
             if (d.Price.HasValue) copy.Price = d.Price.Value;
