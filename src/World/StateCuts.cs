@@ -338,17 +338,19 @@ internal static class StateCuts
                 if (go != null) { go.SetActive(false); UnityEngine.Object.Destroy(go); }
             Objects.Clear();
             foreach (var (renderer, wasEnabled) in Renderers)
-                if (renderer != null) { renderer.enabled = wasEnabled; RenderersInUse.Remove(renderer.Pointer); }
+                // A destroyed renderer's pointer goes too, so no later component at that address reads as held.
+                if (renderer is not null) { RenderersInUse.Remove(renderer.Pointer); if (renderer != null) renderer.enabled = wasEnabled; }
             Renderers.Clear();
             foreach (var (collider, wasEnabled, sharedMesh, convex) in Colliders)
             {
-                if (collider == null) continue;
+                if (collider is null) continue;
                 // The pointer outlives the UnityEngine handle: a leftover pointer
                 // lets a new collider read as disabled, or Unity may hand that
-                // address to another component.
+                // address to another component. It goes even for a destroyed collider.
+                CollidersInUse.Remove(collider.Pointer); CutOff.Remove(collider.Pointer);
+                if (collider == null) continue;
                 if (collider.TryCast<MeshCollider>() is { } mc) { mc.sharedMesh = sharedMesh; mc.convex = convex; }
                 collider.enabled = wasEnabled;
-                CollidersInUse.Remove(collider.Pointer); CutOff.Remove(collider.Pointer);
             }
             Colliders.Clear();
             foreach (var asset in Assets)

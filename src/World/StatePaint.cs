@@ -52,7 +52,7 @@ internal static class StatePaint
                 var painted = Painted[i];
                 try
                 {
-                    if (painted.Terrain == null || painted.Terrain.terrainData == null) { Core.Log.Msg($"terrain paint: {Owner}: '{painted.TerrainName}' is gone; nothing to put back"); continue; }
+                    if (painted.Terrain == null || painted.Terrain.terrainData == null) { Core.Log.Msg($"terrain paint: {Owner}: '{painted.TerrainName}' is gone; nothing to put back"); Painted.RemoveAt(i); continue; }
                     var now = Read(painted.Terrain.terrainData, painted.Texture, painted.Region);
                     // Only flagged texels get their old bytes back. The rest keep what is there
                     // now, so another lease's paint outside this cover survives.
@@ -151,11 +151,11 @@ internal static class StatePaint
     private static Rect PaintRect(ObjectRule rule)
     {
         if (rule.PaintPath.Count == 0) return Rect.MinMaxRect(rule.Area.min.x, rule.Area.min.z, rule.Area.max.x, rule.Area.max.z);
-        // Width 4 gives up = 2.5, so a path from (0,0) to (10,0) needs x from −2.5 to 12.5 and z
-        // from −2.5 to 2.5.
-        float up = rule.PaintWidth * .5f + .5f; // half the stroke plus half a metre for the sample edges
+        // Cover's stroke reaches up to 0.6 of the width, and its noisy edge up to 0.6 of the fade width more. Width 4
+        // gives up = 2.4 + 0.96 + 0.5 = 3.86 around the smoothed curve, which may swing outside the stamp points.
+        float up = rule.PaintWidth * .6f + .6f * Mathf.Max(rule.PaintWidth * .4f, .25f) + .5f; // plus half a metre for the sample edges
         float minX = float.MaxValue, minZ = float.MaxValue, maxX = float.MinValue, maxZ = float.MinValue;
-        foreach (Vector2 point in rule.PaintPath)
+        foreach (Vector2 point in Smooth(rule.PaintPath))
         { minX = Mathf.Min(minX, point.x - up); maxX = Mathf.Max(maxX, point.x + up); minZ = Mathf.Min(minZ, point.y - up); maxZ = Mathf.Max(maxZ, point.y + up); }
         return Rect.MinMaxRect(minX, minZ, maxX, maxZ);
     }

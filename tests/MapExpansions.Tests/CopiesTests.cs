@@ -53,6 +53,8 @@ public class CopiesTests
         // Two colliders off on the original: one held off by its collider group, one off in vanilla.
         var (rail, vent) = (Go("Rail", shop.transform, Vector3.up / 2).AddComponent<BoxCollider>(), Go("Vent", shop.transform).AddComponent<BoxCollider>());
         rail.enabled = vent.enabled = false;
+        // An inactive collider reports empty bounds at the world origin.
+        Go("Awning", shop.transform, Vector3.up * 3).AddComponent<MeshCollider>().gameObject.SetActive(false);
         Go("Group").AddComponent<Il2CppScheduleOne.Tools.OptimizedColliderGroup>().Colliders = new Collider[] { rail };
         Go("Zone").AddComponent<AccessZone>().Lights = new[] { lamp.AddComponent<ToggleableLight>() };
         new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Brick" };
