@@ -77,7 +77,7 @@ internal sealed class RouteCurve
                 var p = CatmullRom(p0, p1, p2, p3, t);
                 p.y = Mathf.Clamp(p.y, minY, maxY);
                 float step = Vector3.Distance(p, last);
-                if (step < 0.5f && i < steps) continue;
+                if (step < Step && i < steps) continue;
                 dist += step;
                 last = p;
                 Add(p, dist, s, t);
@@ -182,12 +182,11 @@ internal sealed class RouteCurve
     public float DistanceOfControl(int control)
     {
         if (control <= 0) return 0f;
-        float end = Length;
         // The last sample of the previous leg is that segment's end, which is the control point
         // itself.
         for (int i = Count - 1; i >= 0; i--)
             if (Leg[i] == control - 1) return Distance[i];
-        return end;
+        return Length;
     }
 
     // Stretches of one style in order along the curve, cut where the style changes

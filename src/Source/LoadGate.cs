@@ -47,7 +47,7 @@ internal static class LoadGate
     }
 }
 
-[HarmonyLib.HarmonyPatch(typeof(Il2CppScheduleOne.Persistence.LoadManager), nameof(Il2CppScheduleOne.Persistence.LoadManager.StartGame))]
+[HarmonyPatch(typeof(LoadManager), nameof(LoadManager.StartGame))]
 internal static class StartGamePatch
 {
     private static bool Prefix(LoadManager __instance, SaveInfo info, bool allowLoadStacking, bool allowSaveBackup)
@@ -61,7 +61,7 @@ internal static class StartGamePatch
 /// <summary>
 /// Client load is deferred the same way as a host load.
 /// </summary>
-[HarmonyLib.HarmonyPatch(typeof(Il2CppScheduleOne.Persistence.LoadManager), nameof(Il2CppScheduleOne.Persistence.LoadManager.LoadAsClient))]
+[HarmonyPatch(typeof(LoadManager), nameof(LoadManager.LoadAsClient))]
 internal static class LoadAsClientPatch
 {
     private static bool Prefix(LoadManager __instance, string steamId64)
