@@ -1,4 +1,14 @@
-using System; using System.Collections.Generic; using System.Linq; using MelonLoader; using UnityEngine; using Il2CppInterop.Runtime; using Il2CppScheduleOne.DevUtilities; using Il2CppScheduleOne.Instancing; namespace MapExpansions.World {
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelonLoader;
+using UnityEngine;
+using Il2CppInterop.Runtime;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Instancing;
+
+namespace MapExpansions.World;
+
 /// <summary>
 /// Objects the game places through the instancing pipeline are not GameObjects that can be toggled.
 /// They are taken out of the draw by moving their entry in the position texture far below the map,
@@ -379,4 +389,4 @@ internal static class InstancedObjects
             if (copy != null) UnityEngine.Object.Destroy(copy);
         }
     }
-} }
+}

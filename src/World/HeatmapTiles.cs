@@ -5,7 +5,7 @@ using Il2CppTiles = Il2CppScheduleOne.Tiles;
 
 namespace MapExpansions.World
 {
-    using Il2Cpp = Il2CppScheduleOne.Heatmap;
+    using Il2CppHeatmap = Il2CppScheduleOne.Heatmap;
     /// <summary>
     /// The property heatmap keeps a per-region mask of the tiles a property's grids held when it was
     /// laid out. A tile laid afterwards lies outside the mask and stays uncoloured.
@@ -37,7 +37,7 @@ namespace MapExpansions.World
             if (tiles.Count == 0) return;
             try
             {
-                Il2Cpp.HeatmapManager instance = Il2CppScheduleOne.DevUtilities.Singleton<Il2Cpp.HeatmapManager>.Instance;
+                Il2CppHeatmap.HeatmapManager instance = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppHeatmap.HeatmapManager>.Instance;
                 if (instance == null || instance._propertyGridMasks == null
                     || !instance._propertyGridMasks.ContainsKey(property.PropertyCode))
                 {
@@ -55,7 +55,7 @@ namespace MapExpansions.World
                         $"'{property.PropertyCode}' (index {region})");
                     return;
                 }
-                Il2Cpp.HeatmapManager.PropertyData data = instance._propertyGridMasks[property.PropertyCode];
+                Il2CppHeatmap.HeatmapManager.PropertyData data = instance._propertyGridMasks[property.PropertyCode];
                 // The grid has a slot in Grids but no laid-out region or mask slab yet. For
                 // example, region 2 needs at least 128 * 128 * 3 = 49152 entries. Relayout reads
                 // every tile of every grid, these included, so nothing is left to write
@@ -101,7 +101,7 @@ namespace MapExpansions.World
         /// </summary>
         internal static void Relayout(Il2CppScheduleOne.Property.Property property, string why)
         {
-            Il2Cpp.HeatmapManager instance = Il2CppScheduleOne.DevUtilities.Singleton<Il2Cpp.HeatmapManager>.Instance;
+            Il2CppHeatmap.HeatmapManager instance = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppHeatmap.HeatmapManager>.Instance;
             if (instance == null || instance._propertyGridMasks == null
                 || !instance._propertyGridMasks.ContainsKey(property.PropertyCode))
             {
@@ -121,7 +121,7 @@ namespace MapExpansions.World
                         + "' has no region reference; it keeps its old layout");
                     return;
                 }
-                Il2Cpp.HeatmapManager.PropertyData data = instance._propertyGridMasks[property.PropertyCode];
+                Il2CppHeatmap.HeatmapManager.PropertyData data = instance._propertyGridMasks[property.PropertyCode];
                 var grids = property.Grids;
                 // Only the first 16 grids get a region. Later grids are not laid out.
                 int regionAmount = System.Math.Min(grids.Count, MaxRegions);
@@ -130,14 +130,14 @@ namespace MapExpansions.World
                 // region they start hidden.
                 bool active = old != null && old.Count > 0 && old[0] != null && old[0].gameObject.activeSelf;
 
-                var regions = new Il2CppSystem.Collections.Generic.List<Il2Cpp.HeatmapRegion>();
+                var regions = new Il2CppSystem.Collections.Generic.List<Il2CppHeatmap.HeatmapRegion>();
                 var masks = new int[TextureSize * TextureSize * grids.Count];
                 var matrices = new UnityEngine.Matrix4x4[grids.Count];
                 int kept = 0, built = 0, dropped = 0;
                 for (int region = 0; region < regionAmount; region++)
                 {
                     Il2CppTiles.Grid g = grids[region];
-                    Il2Cpp.HeatmapRegion slot = old != null && region < old.Count ? old[region] : null;
+                    Il2CppHeatmap.HeatmapRegion slot = old != null && region < old.Count ? old[region] : null;
                     // This compares native pointers rather than interop wrappers. A slot is kept
                     // only when it already sits under the grid at the same index.
                     if (slot != null && slot.transform.parent != null
@@ -154,7 +154,7 @@ namespace MapExpansions.World
                             Object.Destroy(slot.gameObject);
                             dropped++;
                         }
-                        slot = Object.Instantiate<Il2Cpp.HeatmapRegion>(instance._heatmapRegionPrefab, g.transform);
+                        slot = Object.Instantiate(instance._heatmapRegionPrefab, g.transform);
                         slot.Create(g, refIndex * MaxRegions + region, instance._heatmapMat);
                         slot.gameObject.SetActive(active);
                         // Only newly built regions subscribe the grid here. A kept region's grid
@@ -200,7 +200,7 @@ namespace MapExpansions.World
         }
 
         /// <summary>Redraw the heatmap whenever the new grid's temperature emitters change.</summary>
-        private static void Subscribe(Il2Cpp.HeatmapManager manager, Il2CppTiles.Grid grid)
+        private static void Subscribe(Il2CppHeatmap.HeatmapManager manager, Il2CppTiles.Grid grid)
         {
             // The managed lambda converts to the interop delegate type. The redraw goes through
             // the manager captured here.

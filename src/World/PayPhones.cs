@@ -293,10 +293,10 @@ internal static class PayPhones
                     continue;
                 }
 
-                var autonomous = surface.transform.Find(IndependentVisual);
-                if (autonomous != null)
+                var visual = surface.transform.Find(IndependentVisual);
+                if (visual != null)
                 {
-                    var copy = autonomous.GetComponent<MeshRenderer>();
+                    var copy = visual.GetComponent<MeshRenderer>();
                     if (copy != null)
                     {
                         surfaces[i] = copy;

@@ -14,7 +14,7 @@ internal static class RealtorListings
 {
 	private const string ConversationName = "Realtor_SellProperty";
 
-	private static readonly string[] ChoiceNodes = new string[2] { "PROPERTY_CHOICE", "BUSINESS_CHOICE" };
+	private static readonly string[] ChoiceNodes = { "PROPERTY_CHOICE", "BUSINESS_CHOICE" };
 
 	/// <summary>
 	/// Remembers each added choice so Clear can remove the choice and its link.
@@ -45,8 +45,7 @@ internal static class RealtorListings
 		}
 		DialogueNodeData templateNode = null;
 		DialogueChoiceData templateChoice = null;
-		string[] choiceNodes = ChoiceNodes;
-		foreach (string label in choiceNodes)
+		foreach (string label in ChoiceNodes)
 		{
 			DialogueNodeData node = conversation.GetDialogueNodeByLabel(label);
 			if (node?.choices == null)
@@ -71,7 +70,7 @@ internal static class RealtorListings
 			}
 		}
 		// The copy reuses the template's link ends, so choosing it leads where the template does.
-		NodeLinkData templateLink = ((templateChoice != null) ? conversation.GetLink(templateChoice.Guid) : null);
+		NodeLinkData templateLink = templateChoice != null ? conversation.GetLink(templateChoice.Guid) : null;
 		if (templateLink == null)
 		{
 			Core.Log.Error($"realtor: Ray has no '{d.Template}' choice with a link; he does not offer '{d.Code}'");
@@ -83,7 +82,7 @@ internal static class RealtorListings
 		// is added.
 		choice.Guid = Places.StableGuid(expansionId, "realtor-choice", d.Id).ToString();
 		choice.ChoiceLabel = d.Code;
-		choice.ChoiceText = (string.IsNullOrEmpty(d.RealtorText) ? (d.Name + " (<PRICE>)") : d.RealtorText);
+		choice.ChoiceText = string.IsNullOrEmpty(d.RealtorText) ? d.Name + " (<PRICE>)" : d.RealtorText;
 		// Goes in before the last choice. Four choices become five, with the new one fourth and
 		// the old last one fifth.
 		int insertAt = Math.Max(0, choices.Length - 1);
@@ -91,7 +90,7 @@ internal static class RealtorListings
 		int source = 0;
 		for (int k = 0; k < extended.Length; k++)
 		{
-			extended[k] = ((k != insertAt) ? choices[source++] : choice);
+			extended[k] = k != insertAt ? choices[source++] : choice;
 		}
 		templateNode.choices = extended;
 		conversation.NodeLinks.Add(new NodeLinkData
@@ -106,17 +105,13 @@ internal static class RealtorListings
 
 	public static void Clear()
 	{
-		foreach (var entry in Added)
+		foreach (var (conversation, code, choiceGuid) in Added)
 		{
-			Conversation conversation = entry.conversation;
-			string code = entry.code;
-			string choiceGuid = entry.choiceGuid;
 			if (conversation == null)
 			{
 				continue;
 			}
-			string[] choiceNodes = ChoiceNodes;
-			foreach (string label in choiceNodes)
+			foreach (string label in ChoiceNodes)
 			{
 				DialogueNodeData node = conversation.GetDialogueNodeByLabel(label);
 				if (node?.choices == null)
