@@ -30,8 +30,8 @@ namespace MapExpansions.World;
 /// </summary>
 internal static class MainCopies
 {
-    internal static readonly System.Collections.Generic.List<Placed> All = new();
-    static readonly System.Collections.Generic.List<Part> Parts = new();
+    internal static readonly List<Placed> All = new();
+    static readonly List<Part> Parts = new();
     static readonly Dictionary<nint, Dictionary<Vector3Int, Transform>> AnchorCells = new();
     static float _nextFind;
     static object? _spawnRoutine;
@@ -304,14 +304,14 @@ internal static class MainCopies
         }
         p.Built.Local = null;
         All.Remove(p);
-        int leases = p.Built.Assets.Count;
+        int assetCount = p.Built.Assets.Count;
         // Assets are destroyed only for copies without networked parts. Otherwise the registered
         // part templates may still draw them, so they stay until teardown.
         if (p.Built.Parts.Count == 0)
             ReleaseAssets(p.Expansion, p.Built.Assets);
-        else if (leases > 0)
-            Core.Log.Msg($"copies: revert '{p.Expansion.Id}' {p.LayerOwner} '{d.Id}': {leases} assets stay until teardown; the registered part templates may still draw them");
-        Core.Log.Msg($"copies: revert '{p.Expansion.Id}' {p.LayerOwner} '{d.Id}': taken out, {despawned} networked parts removed ({untouched} left to the host's despawn), {released} batch parts released, {leases - p.Built.Assets.Count} assets released");
+        else if (assetCount > 0)
+            Core.Log.Msg($"copies: revert '{p.Expansion.Id}' {p.LayerOwner} '{d.Id}': {assetCount} assets stay until teardown; the registered part templates may still draw them");
+        Core.Log.Msg($"copies: revert '{p.Expansion.Id}' {p.LayerOwner} '{d.Id}': taken out, {despawned} networked parts removed ({untouched} left to the host's despawn), {released} batch parts released, {assetCount - p.Built.Assets.Count} assets released");
     }
 
     /// <summary>Drops an expansion's ownership of released copy assets and destroys them.</summary>
@@ -414,7 +414,7 @@ internal static class MainCopies
         // The inverse of the move maps a point of the copy back to where the same point stands in
         // the main world. Probe anchors and networked parts rely on it.
         var toMain = move.inverse;
-        var mainTemplate = global ? AnchorHolder(b) : null;
+        var anchorHolder = global ? AnchorHolder(b) : null;
         var built = new Built { Def = d, Move = move };
         // With an Onto target, that expansion object's renderers are also anchored to the main
         // world, through this copy's inverse move and under the same holder as the copy's own
@@ -422,7 +422,7 @@ internal static class MainCopies
         if (global && !string.IsNullOrEmpty(d.Onto))
         {
             var under = FindInExpansion(b, d.Onto);
-            var (anchored, cells) = AnchorProbes(mainTemplate!, under!.gameObject, toMain);
+            var (anchored, cells) = AnchorProbes(anchorHolder!, under!.gameObject, toMain);
             if (anchored > 0)
                 Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}': {anchored} renderers of '{d.Onto}' take their light probes in the main world at {cells} points");
         }
@@ -461,7 +461,7 @@ internal static class MainCopies
                 Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}': {natives.Length} native lights {(lightsOn ? "on" : "off")}");
             }
             // This block runs when either a range or an intensity is set.
-            if ((d.LightRange ?? d.LightIntensity) is { } || false)
+            if ((d.LightRange ?? d.LightIntensity) is { })
             {
                 var natives = go.GetComponentsInChildren<Light>(true);
                 if (natives.Length == 0)
@@ -535,10 +535,10 @@ internal static class MainCopies
             // The pose is read while the part is still below the copy, so it is the part's pose
             // after the move.
             var part = new Part { Key = key, Expansion = b.Id, Owner = owner, CopyId = d.Id, Template = np.gameObject,
-                Position = t.position, Rotation = t.rotation, Scale = t.lossyScale, ToMain = toMain, Anchors = mainTemplate,
+                Position = t.position, Rotation = t.rotation, Scale = t.lossyScale, ToMain = toMain, Anchors = anchorHolder,
                 Independent = d.IndependentMesh };
             t.SetParent(templates, true);           // the part keeps its world pose below the inactive templates
-            var fished = SpawnablePrefabs.Detach(np);
+            var nested = SpawnablePrefabs.Detach(np);
             SpawnablePrefabs.OpenObserver(np.GetComponent<NetworkObserver>());
             // A part that fails to register is dropped, but k still advances, so the keys of later
             // parts do not shift.
@@ -547,7 +547,7 @@ internal static class MainCopies
                 Object.Destroy(np.gameObject);
                 continue;
             }
-            Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}' networked part '{np.name}' ({fished} nested) stands at {part.Position}");
+            Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}' networked part '{np.name}' ({nested} nested) stands at {part.Position}");
             built.Parts.Add(part);
             Parts.Add(part);
         }
@@ -570,10 +570,10 @@ internal static class MainCopies
 
         var (shared, roots, _) = StaticBatches.Follow(go.transform, move, $"{owner} {d.Id}", d.IndependentMesh);
         int anchors, probeCells;
-        if (mainTemplate == null)
+        if (anchorHolder == null)
             (anchors, probeCells) = (0, 0);
         else
-            (anchors, probeCells) = AnchorProbes(mainTemplate, go, toMain);
+            (anchors, probeCells) = AnchorProbes(anchorHolder, go, toMain);
         built.Local = go;
         Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}' from {d.Source} stands at {go.transform.position}, {go.GetComponentsInChildren<Renderer>(true).Length} renderers, {shared} batched over {roots} roots, {anchors} take their light probes at {probeCells} points of the main world, {built.ZoneLights.Count} lamps follow opening hours");
         return built;
@@ -1219,7 +1219,7 @@ internal static class MainCopies
     {
         foreach (var sw in go.GetComponentsInChildren<ModularSwitch>(true))
         {
-            int cut = 0, kept = 0;
+            int cut = 0, unlinked = 0;
             if (sw.LightsToControl is { } lights)
             {
                 var own = new List<ToggleableLight>();
@@ -1237,12 +1237,12 @@ internal static class MainCopies
                     if (peers[i] == null || !peers[i].transform.IsChildOf(go.transform))
                     {
                         peers.RemoveAt(i);
-                        kept++;
+                        unlinked++;
                     }
             var named = new List<string>();
             named.AddRange(OutsideListenersOff(sw.switchedOn, go.transform, "on"));
             named.AddRange(OutsideListenersOff(sw.switchedOff, go.transform, "off"));
-            Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}': switch '{sw.name}' lets go of {cut} lamps, {kept} linked switches and {named.Count} saved listeners outside the copy{(named.Count > 0 ? " (" + string.Join(", ", named) + ")" : "")}");
+            Core.Log.Msg($"copies: '{b.Id}' {owner} '{d.Id}': switch '{sw.name}' lets go of {cut} lamps, {unlinked} linked switches and {named.Count} saved listeners outside the copy{(named.Count > 0 ? " (" + string.Join(", ", named) + ")" : "")}");
         }
     }
 
@@ -1270,7 +1270,7 @@ internal static class MainCopies
     /// </summary>
     static void HoldWhileSourceOff(BuiltExpansion b, CopyDefinition d, string owner, Transform src, GameObject go)
     {
-        var root = ((Component)src.root).gameObject;
+        var root = src.root.gameObject;
         if (root.activeInHierarchy) return;
         var held = new List<Rigidbody>();
         foreach (var rb in go.GetComponentsInChildren<Rigidbody>(true))
@@ -1471,11 +1471,11 @@ internal static class MainCopies
         UnlockOwnedDoors(p);
         if (p.ObstacleOf != null)
         {
-            var holder = $"networked part '{p.Key}'";
+            var what = $"networked part '{p.Key}'";
             if (Obstacles.Wanted(p.ObstacleOf))
-                Obstacles.Fit(p.Instance!.gameObject, holder);
+                Obstacles.Fit(p.Instance!.gameObject, what);
             else
-                Obstacles.Remove(p.Instance!.gameObject, holder);
+                Obstacles.Remove(p.Instance!.gameObject, what);
         }
         if (p.Fresh)
         {
@@ -1483,9 +1483,9 @@ internal static class MainCopies
             return;
         }
         // The inverse of ToMain is the copy's move again.
-        var (shared, roots, nokey) = StaticBatches.Follow(p.Instance!.transform, p.ToMain.inverse, p.Key, p.Independent);
-        if (shared + nokey > 0)
-            Core.Log.Msg($"copies: networked part '{p.Key}': {shared} batched renderers draw where the part stands, over {roots} roots; {nokey} had their root in the part");
+        var (shared, roots, foreign) = StaticBatches.Follow(p.Instance!.transform, p.ToMain.inverse, p.Key, p.Independent);
+        if (shared + foreign > 0)
+            Core.Log.Msg($"copies: networked part '{p.Key}': {shared} batched renderers draw where the part stands, over {roots} roots; {foreign} had their root in the part");
         if (p.Anchors == null)
         {
             Core.Log.Warning($"copies: networked part '{p.Key}' has no probe anchors; it lights like the open air");

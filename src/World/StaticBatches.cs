@@ -19,7 +19,7 @@ internal static class StaticBatches
     /// over it: the static batch keeps one transform per submesh. A copy takes over a submesh another copy of the same rule took, and warns on anything
     /// else: it names both rules and leaves the first claim alone.
     /// </summary>
-    private static readonly Dictionary<(IntPtr, int), (Transform, string)> Drawn = [];
+    private static readonly Dictionary<(IntPtr, int), (Transform Copy, string Rule)> Drawn = [];
 
     /// <summary>
     /// Hangs every statically batched renderer under the copy onto a root of its own under the
@@ -67,7 +67,7 @@ internal static class StaticBatches
     {
         if (copy == null) return 0;
         // Matching is by native pointer. An entry whose copy reads as null is not matched here.
-        var own = Drawn.Where(x => x.Value.Item1 != null && x.Value.Item1.Pointer == copy.Pointer).Select(x => x.Key).ToList();
+        var own = Drawn.Where(x => x.Value.Copy != null && x.Value.Copy.Pointer == copy.Pointer).Select(x => x.Key).ToList();
         foreach (var key in own) Drawn.Remove(key);
         return own.Count;
     }
@@ -80,12 +80,12 @@ internal static class StaticBatches
         var key = (mesh.Pointer, mr.subMeshStartIndex);
         // Only another live copy with the same rule name is taken over. It logs, then the claim
         // below overwrites.
-        if (Drawn.TryGetValue(key, out var holder) && holder.Item1 != null && holder.Item1 != copy && holder.Item2 == name)
+        if (Drawn.TryGetValue(key, out var holder) && holder.Copy != null && holder.Copy != copy && holder.Rule == name)
             Core.Log.Msg($"copies: '{name}' takes over its part of '{mesh.name}' (renderer '{mr.name}', submesh {mr.subMeshStartIndex}) from its previous instance");
-        else if (Drawn.TryGetValue(key, out holder) && holder.Item1 != null && holder.Item1 != copy)
+        else if (Drawn.TryGetValue(key, out holder) && holder.Copy != null && holder.Copy != copy)
         {
             // A different rule keeps its claim, and the return leaves Drawn untouched.
-            Core.Log.Warning($"copies: '{name}' and '{holder.Item2}' draw the same part of '{mesh.name}' (renderer '{mr.name}', " +
+            Core.Log.Warning($"copies: '{name}' and '{holder.Rule}' draw the same part of '{mesh.name}' (renderer '{mr.name}', " +
                              $"submesh {mr.subMeshStartIndex}); while both are in view one of them is missing. Copy them from different originals.");
             return;
         }
