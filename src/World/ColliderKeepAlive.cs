@@ -166,7 +166,7 @@ internal static class ColliderKeepAlive
     /// </summary>
     private static int TakeOut(HashSet<IntPtr> colliders, Action<Collider, OptimizedColliderGroup> taken)
     {
-        var taken0 = 0;
+        var takenOut = 0;
         foreach (var group in UnityEngine.Object.FindObjectsOfType<OptimizedColliderGroup>(true))
         {
             var all = group?.Colliders;
@@ -177,23 +177,23 @@ internal static class ColliderKeepAlive
 
             // Counts the entries that stay (null slots and colliders outside the set); this sizes
             // the new array.
-            var drop = 0;
+            var keptCount = 0;
             for (var i = 0; i < all.Length; i++)
             {
                 if (all[i] == null || !colliders.Contains(all[i].Pointer))
                 {
-                    drop++;
+                    keptCount++;
                 }
             }
 
             // Nothing in this group is in the set, so its array is left as it is.
-            if (drop == all.Length)
+            if (keptCount == all.Length)
             {
                 continue;
             }
 
             // Example: 5 slots with 2 in the set gives a new array of 3. Null slots are kept.
-            var kept = new IlColl(drop);
+            var kept = new IlColl(keptCount);
             var k = 0;
             var removed = 0;
             for (var i = 0; i < all.Length; i++)
@@ -210,12 +210,12 @@ internal static class ColliderKeepAlive
             }
 
             // Counts memberships, so a collider in two groups counts twice.
-            taken0 += removed;
+            takenOut += removed;
             // The group gets a new array; the old one is not edited.
             group.Colliders = kept;
         }
 
-        return taken0;
+        return takenOut;
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ namespace MapExpansions.World
                 // Renderers outside a static batch already draw their own mesh. The copy's root
                 // renderer is handled only when ownMesh is set.
                 if (!old.isPartOfStaticBatch || (!ownMesh && mapped.transform == copy.transform)) continue;
-                Mesh mesh = MeshCarver.BuildForward(old, "MapExpansions." + b.Id + "." + old.name + ".Independent");
+                Mesh mesh = MeshCarver.Carve(old, "MapExpansions." + b.Id + "." + old.name + ".Independent");
                 // A throw here stops the loop. Renderers handled earlier in this call stay
                 // extracted.
                 if (mesh == null) throw new InvalidOperationException(

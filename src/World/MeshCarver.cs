@@ -18,7 +18,7 @@ internal static class MeshCarver
     /// renderer's local space, so a child at local identity draws it where the renderer drew its part.
     /// Null when nothing can be taken: no readable mesh, or a submesh range outside it.
     /// </summary>
-    internal static Mesh BuildForward(MeshRenderer source, string name)
+    internal static Mesh Carve(MeshRenderer source, string name)
     {
         var batch = source.GetComponent<MeshFilter>()?.sharedMesh;
         int first = source.subMeshStartIndex, count = source.sharedMaterials.Length;

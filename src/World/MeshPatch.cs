@@ -89,7 +89,7 @@ internal sealed class MeshPatch
                 if (Pieces >= MaxPieces) { Capped = true; return; }
                 // The cross product's length is twice the triangle's area, so this drops pieces
                 // whose area is below about 5e-7.
-                if (Vector3.Cross(poly[k].P - poly[0].P, poly[k + 1].P - poly[0].P).sqrMagnitude < 1e-12f)
+                if (Vector3.Cross(poly[k].P - poly[0].P, poly[k + 1].P - poly[0].P).sqrMagnitude < MinArea2 * MinArea2)
                     continue; // a split can leave slivers Unity refuses to index; nothing is lost
                 Emit(sub, poly[0], poly[k], poly[k + 1]);
             }
@@ -228,11 +228,11 @@ internal sealed class MeshPatch
             for (int k = 0; k < level.Length; k++)
                 if (level[k] != null && level[k].Pointer == source.Pointer) here = true;
             if (!here) continue;
-            var joined2 = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Renderer>(level.Length + 1);
-            for (int k = 0; k < level.Length; k++) joined2[k] = level[k];
-            joined2[level.Length] = made;
+            var extended = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Renderer>(level.Length + 1);
+            for (int k = 0; k < level.Length; k++) extended[k] = level[k];
+            extended[level.Length] = made;
             var one = lods[i];
-            one.renderers = joined2;
+            one.renderers = extended;
             // LOD is a struct, so the changed copy must be written back into the array before
             // SetLODs.
             lods[i] = one;

@@ -247,7 +247,7 @@ internal static class StateCuts
         var name = "MapExpansions state cut " + source.name;
         // A batched renderer draws from the scene's combined mesh, so its own part is taken out first.
         var batched = source.isPartOfStaticBatch;
-        var mesh = batched ? MeshCarver.BuildForward(source, name) : source.GetComponent<MeshFilter>()?.sharedMesh;
+        var mesh = batched ? MeshCarver.Carve(source, name) : source.GetComponent<MeshFilter>()?.sharedMesh;
         if (mesh == null) return false;
         try
         {
