@@ -22,7 +22,7 @@ internal static partial class DetailLayers
         int x1 = Mathf.Clamp(Mathf.RoundToInt((area.xMax - p.x) / size.x * data.detailWidth), 0, data.detailWidth);
         int y0 = Mathf.Clamp(Mathf.RoundToInt((area.yMin - p.z) / size.z * data.detailHeight), 0, data.detailHeight);
         int y1 = Mathf.Clamp(Mathf.RoundToInt((area.yMax - p.z) / size.z * data.detailHeight), 0, data.detailHeight);
-        var cleared = new Cleared { Data = data, Terrain = terrain.name, X = x0, Y = y0, Width = x1 - x0, Height = y1 - y0 };
+        var cleared = new Cleared { Data = data, TerrainName = terrain.name, X = x0, Y = y0, Width = x1 - x0, Height = y1 - y0 };
         if (cleared.Width <= 0 || cleared.Height <= 0) { why = "no detail cells under the area"; return cleared; }
         try
         {

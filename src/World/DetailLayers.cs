@@ -34,7 +34,7 @@ internal static partial class DetailLayers
     internal sealed class Cleared
     {
         internal TerrainData Data = null!;
-        internal string Terrain = null!;
+        internal string TerrainName = null!;
         internal int X;
         internal int Y;
         internal int Width;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Tiles;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace MapExpansions.World;
 
@@ -89,10 +87,8 @@ internal static class PropertyFixtures
         {
             ByGrid[grid.Pointer] = byTile = new Dictionary<long, List<Fixture>>();
         }
-        foreach (var tile in fixture.Tiles)
+        foreach (var (x, y) in fixture.Tiles)
         {
-            int x = tile.x;
-            int y = tile.y;
             if (!byTile.TryGetValue(Key(x, y), out var fixtures))
             {
                 byTile[Key(x, y)] = fixtures = new List<Fixture>();
@@ -115,10 +111,8 @@ internal static class PropertyFixtures
             return;
         }
         // Anything already built on these tiles is only reported, never removed.
-        foreach (var tile in fixture.Tiles)
+        foreach (var (x, y) in fixture.Tiles)
         {
-            int x = tile.x;
-            int y = tile.y;
             Tile gridTile = grid.GetTile(new Coordinate(x, y));
             if (gridTile != null && ((gridTile.BuildableOccupants?.Count ?? 0) > 0 || (gridTile.OccupantTiles?.Count ?? 0) > 0))
             {
@@ -136,10 +130,8 @@ internal static class PropertyFixtures
     {
         if (ByGrid.TryGetValue(fixture.GridPointer, out var byTile))
         {
-            foreach (var tile in fixture.Tiles)
+            foreach (var (x, y) in fixture.Tiles)
             {
-                int x = tile.x;
-                int y = tile.y;
                 if (byTile.TryGetValue(Key(x, y), out var fixtures))
                 {
                     fixtures.Remove(fixture);
@@ -229,7 +221,7 @@ internal static class PropertyFixtures
 
     internal static Fixture Find(GameObject obj)
     {
-        if ((Object)obj == (Object)null)
+        if (obj == null)
         {
             return null;
         }
@@ -237,7 +229,7 @@ internal static class PropertyFixtures
         {
             // Matched by native pointer, since two wrappers of one game object are different
             // managed references.
-            if ((Object)item.Target != (Object)null && ((Il2CppObjectBase)((Component)item.Target).gameObject).Pointer == ((Il2CppObjectBase)obj).Pointer)
+            if (item.Target != null && item.Target.gameObject.Pointer == obj.Pointer)
             {
                 return item;
             }
@@ -252,7 +244,7 @@ internal static class PropertyFixtures
         {
             // Every fixture on this object is changed, not just the first. Clearing the cache
             // makes the change count within the same frame.
-            if (!((Object)item.Target == (Object)null) && !((Object)obj == (Object)null) && ((Il2CppObjectBase)((Component)item.Target).gameObject).Pointer == ((Il2CppObjectBase)obj).Pointer)
+            if (item.Target != null && obj != null && item.Target.gameObject.Pointer == obj.Pointer)
             {
                 item.Released = released;
                 item.CachedFrame = -1;

@@ -95,9 +95,9 @@ internal static class StateDetails
             {
                 var c = Cleared[i];
                 if (DetailLayers.Restore(c, out var why))
-                    Core.Log.Msg($"terrain details: {Owner}: {c.Tufts} tufts back on '{c.Terrain}'");
+                    Core.Log.Msg($"terrain details: {Owner}: {c.Tufts} tufts back on '{c.TerrainName}'");
                 else
-                    failed.Add($"'{c.Terrain}': {why}");
+                    failed.Add($"'{c.TerrainName}': {why}");
                 Cleared.RemoveAt(i);
             }
             // Taken off the active list either way: an unrestorable terrain must

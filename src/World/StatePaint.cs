@@ -206,10 +206,10 @@ internal static class StatePaint
         noise = (Mathf.PerlinNoise(x * 1.7f + 31.3f, z * 1.7f + 17.9f) - .5f) * .5f;
         // A box fades over a quarter of the paint width, or 0.4 m when the width is 0, and never
         // over less than 0.2 m.
-        float reachTie = Mathf.Max(rule.PaintWidth > 0 ? rule.PaintWidth * .25f : .4f, .2f);
-        float tie = Mathf.Clamp01((along + noise * reachTie) / reachTie);
-        float dought = .8f + .2f * Mathf.PerlinNoise(x * 3.1f + 5.1f, z * 3.1f + 9.7f);
-        return tie * dought * Mathf.Clamp01(rule.PaintStrength);
+        float fadeWidth = Mathf.Max(rule.PaintWidth > 0 ? rule.PaintWidth * .25f : .4f, .2f);
+        float fade = Mathf.Clamp01((along + noise * fadeWidth) / fadeWidth);
+        float mottle = .8f + .2f * Mathf.PerlinNoise(x * 3.1f + 5.1f, z * 3.1f + 9.7f);
+        return fade * mottle * Mathf.Clamp01(rule.PaintStrength);
     }
 
     private static Painted Paint(Terrain t, ObjectRule rule, Rect rect, string owner)
@@ -252,12 +252,12 @@ internal static class StatePaint
                 var w = new float[] { now.r / 255f, now.g / 255f, now.b / 255f, now.a / 255f };
                 for (int c = 0; c < 4; c++) w[c] = Mathf.Lerp(w[c], c == channel ? 1f : 0f, cover);
                 // Whatever the other three weights leave is the wanted layer's; this keeps the weights summing to 255.
-                var hex = new byte[4]; int taken = 0;
-                for (int c = 0; c < 4; c++) if (c != channel) { hex[c] = (byte)Mathf.RoundToInt(w[c] * 255f); taken += hex[c]; }
+                var bytes = new byte[4]; int taken = 0;
+                for (int c = 0; c < 4; c++) if (c != channel) { bytes[c] = (byte)Mathf.RoundToInt(w[c] * 255f); taken += bytes[c]; }
                 // Painting into r with g, b and a rounded to 100, 60 and 0 leaves r = 95. The
                 // clamp stops the byte wrapping when the rounded others pass 255.
-                hex[channel] = (byte)Mathf.Clamp(255 - taken, 0, 255);
-                pixels[i] = new Color32(hex[0], hex[1], hex[2], hex[3]);
+                bytes[channel] = (byte)Mathf.Clamp(255 - taken, 0, 255);
+                pixels[i] = new Color32(bytes[0], bytes[1], bytes[2], bytes[3]);
             }
         }
         Write(td, texture, region, pixels);
