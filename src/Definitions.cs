@@ -76,7 +76,7 @@ public sealed class ObjectRule
     internal string Key { get; set; }
 
     /// <summary>The id of a rule without one, made from its content, so it is the same on every resolve.</summary>
-    public string MadeId() => WorldStateSignatures.OfCut(this);
+    public string MadeId() => WorldStateSignatures.OfRule(this);
 }
 
 public enum ObjectEffect

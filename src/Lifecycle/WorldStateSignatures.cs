@@ -21,7 +21,7 @@ internal static class WorldStateSignatures
         p.Surfaces.Where(s => !string.IsNullOrEmpty(s?.CopyId)).Select(s => s.CopyId).Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>The content of a rule, readable, as it also serves as the made id of a rule without one.</summary>
-    internal static string OfCut(ObjectRule r) =>
+    internal static string OfRule(ObjectRule r) =>
         $"{r.Effect} {r.Side} {Text(r.Name)} under {Text(r.Parent)} in {Text(r.Area)}" +
         (r.Effect == ObjectEffect.Paint ? $" paint {Text(r.PaintLayer)} width {Text(r.PaintWidth)} strength {Text(r.PaintStrength)} path {Text(r.PaintPath)}" : "");
 

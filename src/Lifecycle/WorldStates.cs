@@ -178,21 +178,21 @@ internal static class WorldStates
     internal static bool Restate(string id, string json, string from, string why, out string error)
     {
         error = null;
-        var def = BuildPipeline.Get(id);
-        if (def == null)
+        var expansion = BuildPipeline.Get(id);
+        if (expansion == null)
         {
             error = $"world state ({why}): '{id}' is not built";
             Core.Log.Error(error);
             return false;
         }
-        var root = Layers.Parse(def.Definition, json, from);
+        var root = Layers.Parse(expansion.Definition, json, from);
         if (root == null)
         {
             error = $"world state ({why}): the layer of '{id}' from {from} cannot be read; the states stay as they are";
             Core.Log.Error(error);
             return false;
         }
-        var kept = Reresolve(def.Definition, root, Layers.StateOf(id), why, true);
+        var kept = Reresolve(expansion.Definition, root, Layers.StateOf(id), why, true);
         var message = kept > 0 ? $"{kept} states kept their previous form, see the error above" : null;
         // A broken record still counts as present here and is rebuilt through Reapply.
         if (!Active.ContainsKey(id))
@@ -330,9 +330,9 @@ internal static class WorldStates
                 if (string.IsNullOrEmpty(surface.CopyId) && !ValidBounds(surface.Bounds))
                     errors.Add($"state '{state.Id}' standalone surface '{surface.Id}' has invalid bounds");
                 // A copy-scoped binding is checked against the box kinds of the state's and the definition's copies.
-                var caption = WorldStatePlan.SurfaceBindingError(surface.Id, surface.CopyId, surface.BoxId, templateBoxKinds);
-                if (caption != null)
-                    errors.Add($"state '{state.Id}' {caption}");
+                var bindingError = WorldStatePlan.SurfaceBindingError(surface.Id, surface.CopyId, surface.BoxId, templateBoxKinds);
+                if (bindingError != null)
+                    errors.Add($"state '{state.Id}' {bindingError}");
             }
             foreach (var bounds in extension.Bounds)
                 if (!ValidBounds(bounds))
@@ -358,7 +358,7 @@ internal static class WorldStates
                 // The first state that declares a dock fixes its (property code, index) for all
                 // later states. For example, dock e/d at (P, 2) in one state and (P, 3) in another
                 // is an error, and the first slot stays recorded.
-                if (permanentDocks.TryGetValue(key, out var changed) && changed != next)
+                if (permanentDocks.TryGetValue(key, out var recorded) && recorded != next)
                 {
                     errors.Add($"state '{state.Id}' changes the permanent slot of dock '{extension.Id}/{dock.Id}'");
                     continue;
@@ -442,7 +442,7 @@ internal static class WorldStates
         if (!previous.Broken)
         {
             var remainingCuts = next.Rules.Where(r => r.Effect is ObjectEffect.Cut or ObjectEffect.CutCollision)
-                .Select(WorldStateSignatures.OfCut).ToList();
+                .Select(WorldStateSignatures.OfRule).ToList();
             foreach (var oldCut in previous.Cuts)
             {
                 // List.Remove consumes one matching signature per old cut. For example, two old
@@ -463,7 +463,7 @@ internal static class WorldStates
     // until this succeeds, so a half-built copy, cut or property can be removed again.
     private static void Populate(Applied result, Carried carry)
     {
-        var def = result.Expansion;
+        var expansion = result.Expansion;
         var state = result.State;
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         var owner = "state:" + state.Id;
@@ -481,7 +481,7 @@ internal static class WorldStates
         var lookupMilliseconds = stopwatch.ElapsedMilliseconds;
         foreach (var copy in changed)
         {
-            var placed = MainCopies.ApplyOne(def, copy, $"state '{state.Id}'", owner, templateLookup);
+            var placed = MainCopies.ApplyOne(expansion, copy, $"state '{state.Id}'", owner, templateLookup);
             // A copy that fails to build aborts the whole population, and the caller then removes
             // the candidate.
             if (placed == null)
@@ -503,7 +503,7 @@ internal static class WorldStates
         {
             if (rule.Effect is ObjectEffect.Cut or ObjectEffect.CutCollision)
             {
-                var signature = WorldStateSignatures.OfCut(rule);
+                var signature = WorldStateSignatures.OfRule(rule);
                 // Each carried cut is taken once, so repeated signatures each claim their own
                 // lease.
                 var carried = remainingCuts.FirstOrDefault(c => c.Signature == signature);
@@ -513,26 +513,26 @@ internal static class WorldStates
                     result.Cuts.Add(carried);
                     continue;
                 }
-                var cut = StateCuts.Apply(def, BuildPipeline.Index, rule, detachedKeepAlive);
+                var cut = StateCuts.Apply(expansion, BuildPipeline.Index, rule, detachedKeepAlive);
                 cut.Signature = signature;
                 result.Cuts.Add(cut);
                 continue;
             }
             if (rule.Effect == ObjectEffect.ClearDetails)
             {
-                result.Details.Add(StateDetails.Apply(def, BuildPipeline.Index, rule, $"'{def.Id}/{state.Id}' rule '{rule.Key}'"));
+                result.Details.Add(StateDetails.Apply(expansion, BuildPipeline.Index, rule, $"'{expansion.Id}/{state.Id}' rule '{rule.Key}'"));
                 continue;
             }
             if (rule.Effect == ObjectEffect.Paint)
             {
-                result.Paints.Add(StatePaint.Apply(def, BuildPipeline.Index, rule, $"'{def.Id}/{state.Id}' rule '{rule.Key}'"));
+                result.Paints.Add(StatePaint.Apply(expansion, BuildPipeline.Index, rule, $"'{expansion.Id}/{state.Id}' rule '{rule.Key}'"));
                 continue;
             }
             result.Rules.Add(rule);
-            ObjectRules.ApplyState(def, BuildPipeline.Index, rule, detachedKeepAlive, mainSnapshot);
+            ObjectRules.ApplyState(expansion, BuildPipeline.Index, rule, detachedKeepAlive, mainSnapshot);
             // A generic rule that matches nothing fails the state instead of standing with no
             // effect.
-            if (ObjectRules.AppliedTargets(def.Id, rule) == 0)
+            if (ObjectRules.AppliedTargets(expansion.Id, rule) == 0)
                 throw new InvalidOperationException($"state '{state.Id}' rule '{rule.Key}' matched no applicable targets");
         }
         // A removed solid keeps its physical extent until the baked navigation has been rebuilt.
@@ -540,7 +540,7 @@ internal static class WorldStates
 
         foreach (var move in state.Moves)
         {
-            var lease = ObjectMoves.Apply(def.Id + "/" + state.Id, move);
+            var lease = ObjectMoves.Apply(expansion.Id + "/" + state.Id, move);
             // A move that returns no lease is not recorded, so removal has nothing to undo for it.
             if (lease != null)
                 result.Moves.Add(lease);
@@ -554,7 +554,7 @@ internal static class WorldStates
             // A carried extension is already in the record and is not built again.
             if (carry.Properties.Any(k => k.ExtensionId == extension.Id))
                 continue;
-            result.Properties.Add(PropertyExtensions.Apply(def.Id, extension));
+            result.Properties.Add(PropertyExtensions.Apply(expansion.Id, extension));
         }
         var propertyMilliseconds = stopwatch.ElapsedMilliseconds;
         if (state.NavigationBounds is { } walkable)
@@ -563,12 +563,12 @@ internal static class WorldStates
             // and bakes as the server.
             if (InstanceFinder.IsClient && !InstanceFinder.IsServer)
             {
-                Core.Log.Msg($"world state: '{def.Id}/{state.Id}' geometry and property effects applied; NPC navigation is server-owned on this client");
+                Core.Log.Msg($"world state: '{expansion.Id}/{state.Id}' geometry and property effects applied; NPC navigation is server-owned on this client");
             }
             else
             {
-                result.Navigation = PropertyNavigation.BakeState(def.Id + "/" + state.Id, walkable, state.NavigationProbes,
-                    def.Root.transform, state.NavigationAgents, state.NavigationExistingFloor);
+                result.Navigation = PropertyNavigation.BakeState(expansion.Id + "/" + state.Id, walkable, state.NavigationProbes,
+                    expansion.Root.transform, state.NavigationAgents, state.NavigationExistingFloor);
             }
         }
         // The cover is one box that encloses the navigation volume, every extension bound and
@@ -586,7 +586,7 @@ internal static class WorldStates
         // A state with no navigation volume, no extension bounds and no cover boxes registers no
         // weather cover.
         if (cover.HasValue)
-            WeatherCover.AddState(CoverOwner(def, state), cover.Value);
+            WeatherCover.AddState(CoverOwner(expansion, state), cover.Value);
         var navigationMilliseconds = stopwatch.ElapsedMilliseconds;
         // The stopwatch readings are cumulative, so each phase is the difference from the previous
         // reading.
@@ -597,16 +597,16 @@ internal static class WorldStates
 
     // Reserves networked slots at load for the networked copies of every resolved state, one per copy scope, and remembers
     // the reserved scopes of the expansion.
-    internal static void ReserveNetworkParts(BuiltExpansion def)
+    internal static void ReserveNetworkParts(BuiltExpansion expansion)
     {
         var copies = new List<CopyDefinition>();
         var scopes = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var stateDefinition in def.Definition.WorldStates)
+        foreach (var stateDefinition in expansion.Definition.WorldStates)
         {
             // A state that failed validation gets no reserved slot.
-            if (stateDefinition == null || !Definitions.TryGetValue((def.Id, stateDefinition.Id), out var state))
+            if (stateDefinition == null || !Definitions.TryGetValue((expansion.Id, stateDefinition.Id), out var state))
             {
-                Core.Log.Warning($"world state: '{def.Id}' state '{stateDefinition?.Id}' is not resolved; its networked copies get no reserved slot");
+                Core.Log.Warning($"world state: '{expansion.Id}' state '{stateDefinition?.Id}' is not resolved; its networked copies get no reserved slot");
                 continue;
             }
             foreach (var copy in state.Copies)
@@ -619,16 +619,16 @@ internal static class WorldStates
             }
         }
         // This is recorded even when empty, so every networked copy added later warns.
-        ReservedScopes[def.Id] = scopes;
+        ReservedScopes[expansion.Id] = scopes;
         if (copies.Count == 0)
             return;
-        MainCopies.Reserve(def, copies);
+        MainCopies.Reserve(expansion, copies);
     }
 
     // One cover owner per state. A layer that moves an expansion's extension bounds re-resolves each state and calls Reapply,
     // which removes and re-adds the state's cover, so a later change to an extension's bounds takes effect the same way.
-    private static string CoverOwner(BuiltExpansion def, WorldStateDefinition state) =>
-        "'" + def.Id + "' world state " + state.Id;
+    private static string CoverOwner(BuiltExpansion expansion, WorldStateDefinition state) =>
+        "'" + expansion.Id + "' world state " + state.Id;
 
     private static bool Fail(string id, string stateId, Exception cause, out string error)
     {
@@ -656,9 +656,9 @@ internal static class WorldStates
             return true;
         }
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-        var def = BuildPipeline.Get(id);
+        var expansion = BuildPipeline.Get(id);
         WorldStateDefinition state = stateId == null ? null : Definitions[(id, stateId)];
-        if (state != null && def == null)
+        if (state != null && expansion == null)
             return Fail(id, stateId, new InvalidOperationException("the expansion has no placed world"), out error);
         // The carry plan is computed before anything is removed, from the previous record and the
         // target definition.
@@ -696,7 +696,7 @@ internal static class WorldStates
             {
                 // The candidate is registered before population. If TrackCopy is called during the
                 // build, it finds this record, and it skips a copy that is already listed.
-                applied = new Applied { Expansion = def, State = state, Broken = true };
+                applied = new Applied { Expansion = expansion, State = state, Broken = true };
                 Active[id] = applied;
                 Populate(applied, carry);
                 applied.Broken = false;

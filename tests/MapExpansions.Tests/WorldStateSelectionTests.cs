@@ -144,8 +144,8 @@ public class WorldStateSelectionTests
         var before = WorldStateSignatures.Of(copy);
         copy.Boxes[0].Material = "m";
         Assert.NotEqual(before, WorldStateSignatures.Of(copy));
-        Assert.NotEqual(WorldStateSignatures.OfCut(new ObjectRule { Effect = ObjectEffect.Cut, Name = "A" }),
-            WorldStateSignatures.OfCut(new ObjectRule { Effect = ObjectEffect.CutCollision, Name = "A" }));
+        Assert.NotEqual(WorldStateSignatures.OfRule(new ObjectRule { Effect = ObjectEffect.Cut, Name = "A" }),
+            WorldStateSignatures.OfRule(new ObjectRule { Effect = ObjectEffect.CutCollision, Name = "A" }));
 
         Assert.NotEqual(Places.StableGuid("e", "dock", "x/d"), Places.StableGuid("e", "dock-parking", "x/d"));
     }
